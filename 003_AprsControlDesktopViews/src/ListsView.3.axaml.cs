@@ -1,0 +1,7 @@
+namespace AprsControl.Desktop.Views;
+
+using Avalonia.Controls;
+
+public partial class ListsView : UserControl
+{
+}

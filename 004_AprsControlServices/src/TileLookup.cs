@@ -1,0 +1,11 @@
+namespace AprsControl.Services;
+
+/// <summary>
+/// Bytes is set only for a Hit; both miss kinds carry null.
+/// </summary>
+public readonly record struct TileLookup(TileLookupKind Kind, byte[]? Bytes)
+{
+    public static TileLookup Hit(byte[] bytes) => new(TileLookupKind.Hit, bytes);
+    public static TileLookup Fetch() => new(TileLookupKind.MissFetch, null);
+    public static TileLookup Offline() => new(TileLookupKind.MissOffline, null);
+}
