@@ -270,3 +270,23 @@ internal sealed class SystemConnectedChatIdleTimer : IConnectedChatIdleTimer, IA
         return ValueTask.CompletedTask;
     }
 }
+
+/// <summary>The AX.25 connected-mode link a <see cref="ConnectedChatSession"/> drives.</summary>
+public interface IConnectedChatTransport
+{
+    bool IsConnected { get; }
+    Task ConnectAsync(string peer, string route, CancellationToken cancellationToken);
+    Task SendHumanTextAsync(string text, CancellationToken cancellationToken);
+    Task DisconnectAsync(CancellationToken cancellationToken);
+}
+
+public interface IConnectedChatIdleTimer : IAsyncDisposable
+{
+    void Arm(TimeSpan dueTime);
+    void Cancel();
+}
+
+public interface IConnectedChatIdleTimerFactory
+{
+    IConnectedChatIdleTimer Create(Func<Task> elapsed);
+}

@@ -32,6 +32,10 @@ public enum RadioConnectionState
 
     /// <summary>Restart/retry required.</summary>
     Error,
+
+    // Shorter names the status chip uses for a running and a recovering link.
+    Connected = ReadySessionRunningListeningActive,
+    Reconnecting = RecoveringStartupFailureCoolingDown,
 }
 
 /// <summary>

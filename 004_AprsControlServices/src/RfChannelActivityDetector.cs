@@ -306,3 +306,12 @@ public sealed class RfChannelActivityDetector : IRfChannelBusyDetector
         return min < c ? min : c;
     }
 }
+
+/// <summary>A channel-busy witness the transmit path waits on.</summary>
+public interface IRfChannelBusyDetector
+{
+    bool IsBusy { get; }
+    Task<RfChannelWaitResult> WaitForClearAsync(CancellationToken ct = default);
+}
+
+public sealed record RfChannelWaitResult(bool Waited, bool TimedOut, TimeSpan Elapsed, string Reason);
