@@ -1,0 +1,254 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using AprsControl.Core.Aprs;
+using AprsControl.Data;
+using AprsControl.Data.Repositories;
+using AprsControl.Services;
+
+namespace AprsControl.Tests.Services;
+
+/// <summary>A python3 stand-in from stubs/ with its stdout lines collected and stdin open.</summary>
+internal sealed class Stub : IDisposable
+{
+    private readonly Process _p;
+    public ConcurrentQueue<string> Lines { get; } = new();
+
+    public Stub(string script, string args)
+    {
+        _p = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Hubs.RepoRoot(), "stubs", script)}\" {args}")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        _p.OutputDataReceived += (_, e) => { if (e.Data != null) Lines.Enqueue(e.Data); };
+        _p.BeginOutputReadLine();
+    }
+
+    public bool Saw(string text) => Lines.Any(l => l.Contains(text));
+
+    public async Task<string> WaitLineAsync(string start)
+    {
+        await Hubs.Until(() => Lines.Any(l => l.StartsWith(start)));
+        return Lines.First(l => l.StartsWith(start));
+    }
+
+    public void Type(string line) => _p.StandardInput.WriteLine(line);
+
+    public void Dispose()
+    {
+        if (!_p.HasExited) _p.Kill();
+        _p.Dispose();
+    }
+
+    /// <summary>stubs/air: returns the stub and its KISS port.</summary>
+    public static async Task<(Stub, int)> AirAsync()
+    {
+        var air = new Stub("air/air.py", "--kiss 0 --agw 0");
+        var line = await air.WaitLineAsync("# air kiss=");
+        return (air, int.Parse(line.Split(' ')[2]["kiss=".Length..]));
+    }
+
+    public static async Task<(Stub, int)> AprsIsAsync()
+    {
+        var s = new Stub("aprs-is/aprs_is.py", "0");
+        var line = await s.WaitLineAsync("listening on ");
+        return (s, int.Parse(line[(line.LastIndexOf(':') + 1)..]));
+    }
+}
+
+internal static class Hubs
+{
+    /// <summary>A hub on a fresh database (XDG_CONFIG_HOME in a temp folder), radio on the air's KISS port.</summary>
+    public static StationHub Create(int kissPort, params (string Key, string Value)[] settings)
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("aprs-hub-").FullName);
+        var s = new SettingsRepository(new AppDatabase());
+        s.Set("station.call", "N0HUB");
+        s.Set("station.lat", "49.058333");
+        s.Set("station.lon", "-72.029167");
+        s.Set("tnc.type", "direwolf-kiss");
+        s.Set("tnc.host", "127.0.0.1");
+        s.Set("tnc.port", kissPort.ToString());
+        foreach (var (k, v) in settings) s.Set(k, v);
+        return new StationHub();
+    }
+
+    public static async Task<StationHub> StartAsync(int kissPort, params (string, string)[] settings)
+    {
+        var hub = Create(kissPort, settings);
+        await hub.StartAsync();
+        await Until(() => hub.RadioConnected);
+        return hub;
+    }
+
+    public static string RepoRoot()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "AprsControl.sln"))) dir = Path.GetDirectoryName(dir)!;
+        return dir;
+    }
+
+    public static async Task Until(Func<bool> condition, int timeoutMs = 15000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (sw.ElapsedMilliseconds > timeoutMs) Assert.Fail("condition not reached in time");
+            await Task.Delay(100);
+        }
+    }
+}
+
+[Collection("StationHub")]
+public sealed class StationHubTests
+{
+    [Fact]
+    public async Task HeardPosition_BecomesHeardStation_WithTrackAndRoute()
+    {
+        var (air, port) = await Stub.AirAsync();
+        using var _ = air;
+        await using var hub = await Hubs.StartAsync(port);
+        var logged = new ConcurrentQueue<string>();
+        hub.LogLine += logged.Enqueue;
+        air.Type("N0XYZ-9>APRS,N0DIG*,WIDE2-1:!4903.50N/07201.75W>moving");
+        air.Type("N0XYZ-9>APRS,N0DIG*,WIDE2-1:!4904.00N/07202.00W>moving on");
+        await Hubs.Until(() => hub.Tracks.GetTrack("N0XYZ-9").Count == 2);
+
+        var row = hub.Heard.Get("N0XYZ-9")!;
+        Assert.Equal((49.067, -72.033), (Math.Round(row.Lat!.Value, 3), Math.Round(row.Lon!.Value, 3)));
+        Assert.Equal(("/", ">", "moving on", "RF", "N0DIG", false), (row.SymbolTable, row.SymbolCode, row.Comment, row.Source, row.Path, row.HeardDirect));
+        Assert.Equal("N0DIG", hub.Routes.Get("N0XYZ-9")!.Path);
+        Assert.Contains(logged, l => l == "RX RF: N0XYZ-9>APRS,N0DIG*,WIDE2-1:!4904.00N/07202.00W>moving on");
+    }
+
+    [Fact]
+    public async Task PositionBeacon_GoesOutWithPathAndSymbol()
+    {
+        var (air, port) = await Stub.AirAsync();
+        using var _ = air;
+        await using var hub = await Hubs.StartAsync(port, ("beacon.position_enabled", "1"), ("beacon.path", "WIDE1-1,WIDE2-1"),
+            ("beacon.symbol_table", "/"), ("beacon.symbol_code", ">"), ("beacon.comment", "hub test"));
+        await Hubs.Until(() => air.Saw("N0HUB>APZMSG,WIDE1-1,WIDE2-1:=4903.50N/07201.75W>hub test"));
+    }
+
+    [Theory]
+    [InlineData("WIDE2-2", false, "N0XYZ>APRS,N0HUB*,WIDE2-1:>net")]
+    [InlineData("WIDE2-2", true, null)]
+    [InlineData("WIDE1-1", true, "N0XYZ>APRS,N0HUB*:>net")]
+    public async Task Digipeater_RepeatsOnce_AsTheRulesSay(string path, bool fillIn, string? expected)
+    {
+        var (air, port) = await Stub.AirAsync();
+        using var _ = air;
+        await using var hub = await Hubs.StartAsync(port, ("digi.enabled", "1"), ("digi.fill_in", fillIn ? "1" : "0"));
+        air.Type($"N0XYZ>APRS,{path}:>net");
+        air.Type($"N0XYZ>APRS,{path}:>net");
+        air.Type("N0XYZ>APRS:>marker");
+        await Hubs.Until(() => hub.Heard.Get("N0XYZ")?.LastPacket?.EndsWith(">marker") == true);
+        await Task.Delay(500);
+        var repeats = air.Lines.Where(l => l.StartsWith("N0XYZ>APRS,N0HUB*")).ToList();
+        if (expected is null) Assert.Empty(repeats);
+        else Assert.Equal(expected, Assert.Single(repeats));
+    }
+
+    [Theory]
+    [InlineData(true, true, true)]
+    [InlineData(true, false, false)]
+    [InlineData(false, true, false)]
+    public async Task RfMessage_RelayedToAprsIs_OnlyWhenRelaySettingsAllow(bool enabled, bool rfToIs, bool relayed)
+    {
+        var (air, port) = await Stub.AirAsync();
+        var (isStub, isPort) = await Stub.AprsIsAsync();
+        using var _ = air;
+        using var __ = isStub;
+        await using var hub = await Hubs.StartAsync(port, ("aprsis.enabled", "1"), ("aprsis.server", "127.0.0.1"),
+            ("aprsis.port", isPort.ToString()), ("aprsis.passcode", AprsPasscode.Compute("N0HUB").ToString()),
+            ("message_relay.enabled", enabled ? "1" : "0"), ("message_relay.rf_to_is", rfToIs ? "1" : "0"));
+        await Hubs.Until(() => hub.AprsIsVerified);
+        air.Type("N0XYZ>APZMSG,WIDE1-1*::N0ABC    :hello{12");
+        await Hubs.Until(() => hub.Heard.Get("N0XYZ") != null);
+        if (relayed)
+            await Hubs.Until(() => isStub.Saw("<N0HUB> N0XYZ>APZMSG,WIDE1-1*,qAR,N0HUB::N0ABC    :hello{12"));
+        else
+        {
+            await Task.Delay(1000);
+            Assert.False(isStub.Saw(":N0ABC    :hello{12"));
+        }
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task AprsIsLogin_VerifiedOnlyWithTheCallsignsPasscode(bool rightPasscode)
+    {
+        var (isStub, isPort) = await Stub.AprsIsAsync();
+        using var _ = isStub;
+        var passcode = AprsPasscode.Compute("N0HUB") + (rightPasscode ? 0 : 1);
+        await using var hub = Hubs.Create(1, ("tnc.type", "none"), ("aprsis.enabled", "1"), ("aprsis.server", "127.0.0.1"),
+            ("aprsis.port", isPort.ToString()), ("aprsis.passcode", passcode.ToString()));
+        await hub.StartAsync();
+        await isStub.WaitLineAsync("login N0HUB");
+        Assert.StartsWith($"login N0HUB {(rightPasscode ? "verified" : "unverified")}: user N0HUB pass {passcode} vers AprsControl ",
+            isStub.Lines.First(l => l.StartsWith("login")));
+        await Hubs.Until(() => hub.AprsIsConnected && hub.AprsIsVerified == rightPasscode);
+        Assert.Equal(rightPasscode ? EgressPath.AprsIs : EgressPath.None, hub.CurrentEgress);
+    }
+
+    [Fact]
+    public async Task RadioProfileSwitch_MovesTheLinkToTheOtherRadio()
+    {
+        var (airA, portA) = await Stub.AirAsync();
+        var (airB, portB) = await Stub.AirAsync();
+        using var _ = airA;
+        using var __ = airB;
+        await using var hub = Hubs.Create(portA);
+        var store = new RadioProfileStore(hub.Settings);
+        var a = store.Create("Radio A");
+        hub.Settings.Set("tnc.port", portB.ToString());
+        var b = store.Create("Radio B");
+        await hub.StartAsync();
+        await Hubs.Until(() => hub.RadioConnected);
+        Assert.Equal($"KISS 127.0.0.1:{portB}", hub.RadioStatus.ShortDescription);
+
+        Assert.True(await hub.SwitchRadioProfileAsync(a.Id));
+        await Hubs.Until(() => hub.RadioConnected && hub.RadioStatus.ShortDescription == $"KISS 127.0.0.1:{portA}");
+        airA.Type("N0AAA>APRS:>on radio A");
+        await Hubs.Until(() => hub.Heard.Get("N0AAA") != null);
+        Assert.Equal((a.Id, portA.ToString()), (store.ActiveId, hub.Settings.Get("tnc.port")));
+        Assert.NotEqual(b.Id, store.ActiveId);
+    }
+
+    [Fact]
+    public async Task WxInject_SendsTheWeatherFrameOverTheRadio()
+    {
+        var (air, port) = await Stub.AirAsync();
+        using var _ = air;
+        await using var hub = await Hubs.StartAsync(port, ("wx.temp_f", "72"), ("wx.wind_dir", "180"), ("wx.wind_spd", "5"));
+        await hub.Wx.InjectAsync(toIs: false);
+        await Hubs.Until(() => air.Lines.Any(l => l.StartsWith("N0HUB>APZMSG,WIDE1-1,WIDE2-2:") && l.Contains("_180/005") && l.Contains("t072")));
+    }
+}
+
+public sealed class ConnectedChatSessionTests
+{
+    private sealed class FakeLink : IConnectedChatTransport
+    {
+        public List<string> Calls { get; } = new();
+        public bool IsConnected { get; private set; }
+        public Task ConnectAsync(string peer, string route, CancellationToken ct) { Calls.Add($"connect {peer} via {route}"); IsConnected = true; return Task.CompletedTask; }
+        public Task SendHumanTextAsync(string text, CancellationToken ct) { Calls.Add("send " + text); return Task.CompletedTask; }
+        public Task DisconnectAsync(CancellationToken ct) { Calls.Add("disconnect"); IsConnected = false; return Task.CompletedTask; }
+    }
+
+    [Fact]
+    public async Task ConnectsOnSend_DisconnectsAfterIdleTimeout()
+    {
+        var link = new FakeLink();
+        await using var session = new ConnectedChatSession("N0BBB", "N0DIG", link, idleTimeout: TimeSpan.FromMilliseconds(300));
+        await session.SendHumanTextAsync("hi");
+        await session.SendHumanTextAsync("again");
+        Assert.Equal(ConnectedChatSessionState.Connected, session.State);
+        await Hubs.Until(() => session.State == ConnectedChatSessionState.IdleDisconnected, 5000);
+        Assert.Equal(["connect N0BBB via N0DIG", "send hi", "send again", "disconnect"], link.Calls);
+    }
+}
