@@ -165,8 +165,8 @@ public static class TileMath
             minZoom, maxZoom,
             count,
             count * EstimatedBytesPerTile,
-            exceedsSafetyCap: count > safetyCap,
-            safetyCap: safetyCap);
+            ExceedsSafetyCap: count > safetyCap,
+            SafetyCap: safetyCap);
     }
 
     /// <summary>
