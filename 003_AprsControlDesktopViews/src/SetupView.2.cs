@@ -93,7 +93,7 @@ public partial class SetupView : UserControl
         string call = App.Services.Hub.Settings.Get("station.call", "NOCALL");
         // Without an own position the coordinates are passed as null; the callsign falls back to
         // "NOCALL" when unset.
-        string filter = AprsIsScopeFilter.Compose(scope, qth?.Lat, qth?.Lon, call, spotFilter: false);
+        string filter = AprsIsScopeFilter.Compose(scope, qth?.Lat, qth?.Lon, call);
         IsFilterPreviewText.Text = TrFmt("Setup.Internet.FilterPreview", filter);
     }
 

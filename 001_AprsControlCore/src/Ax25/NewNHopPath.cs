@@ -21,7 +21,7 @@ public static class NewNHopPath
     /// Parse a stored hop count back into the budget. Invalid or missing values, and numbers outside
     /// 0..MaxHops, use the clamped fallback instead.
     /// </summary>
-    public static int Parse(string? stored, int fallback = DefaultHops)
+    public static int Parse(string? stored, int defaultHops = DefaultHops)
     {
         // A stored value outside 0..8 is rejected outright, not clamped; for example "12" returns
         // the fallback instead of 8.
@@ -31,7 +31,7 @@ public static class NewNHopPath
         }
 
         // The fallback is clamped too, so a bad default cannot leave the budget.
-        return Clamp(fallback);
+        return Clamp(defaultHops);
     }
 
     /// <summary>Hop alias list for this budget, first transmit first: 1=[WIDE1-1], 2=[WIDE1-1,WIDE2-1], 0=[].</summary>
