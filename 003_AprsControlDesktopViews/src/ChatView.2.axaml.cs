@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using AprsControl.Core.Aprs;
-using AprsControl.Core.Packets;
 using AprsControl.Data.Models;
 using AprsControl.Data.Repositories;
 using AprsControl.Services;

@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using AprsControl.Core.Docs;
 using AprsControl.Core.Emergency;
-using AprsControl.Core.Protocol;
 using AprsControl.Data.Repositories;
 
 namespace AprsControl.Desktop.Views;

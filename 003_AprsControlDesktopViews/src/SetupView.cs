@@ -12,7 +12,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using AprsControl.Core.Aprs;
-using AprsControl.Core.Kenwood;
 using AprsControl.Core.Tnc;
 using AprsControl.Hardware.Kantronics;
 using AprsControl.Hardware.Serial;
