@@ -126,10 +126,30 @@ public sealed class RepositoryTests : IDisposable
     }
 
     [Fact]
-    public void Reopening_the_database_keeps_data()
+    public void Reopening_keeps_data_merges_cqcqcq_into_cq_and_drops_protocol_rows()
     {
         new RouteRepository(_db).Upsert("K1AB", "WIDE1-1", 1, "heard");
+        var chat = new ChatRepository(_db);
+        chat.AddMessage("CQCQCQ", "in", "K1AB: hello", null, ChatDeliveryStatus.Sent, DateTime.UtcNow);
+        chat.AddMessage("K1AB", "in", "hi", "1", ChatDeliveryStatus.Sent, DateTime.UtcNow);
+        chat.AddMessage("K1AB", "in", "ack12", null, ChatDeliveryStatus.Sent, DateTime.UtcNow);
         var again = new AppDatabase(_db.DatabasePath);
         Assert.Equal("WIDE1-1", new RouteRepository(again).Get("K1AB")!.Path);
+        chat = new ChatRepository(again);
+        Assert.Null(chat.GetThread("CQCQCQ"));
+        Assert.Equal("K1AB: hello", Assert.Single(chat.ListMessages("CQ")).Body);
+        Assert.Equal("hi", Assert.Single(chat.ListMessages("K1AB")).Body);
+    }
+
+    [Fact]
+    public void Fresh_start_clears_settings_once()
+    {
+        var settings = new SettingsRepository(_db);
+        settings.Set("station.call", "N0CALL");
+        Assert.True(FreshStartMigration.Apply(_db));
+        Assert.Null(settings.Get("station.call"));
+        settings.Set("station.call", "N0CALL");
+        Assert.False(FreshStartMigration.Apply(_db));
+        Assert.Equal("N0CALL", settings.Get("station.call"));
     }
 }
