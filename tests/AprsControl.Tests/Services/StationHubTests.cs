@@ -176,6 +176,27 @@ public sealed class StationHubTests
         }
     }
 
+    [Fact]
+    public async Task IsMessage_GatedToRf_OnlyForStationHeardOnRf()
+    {
+        var (air, port) = await Stub.AirAsync();
+        var (isStub, isPort) = await Stub.AprsIsAsync();
+        using var _ = air;
+        using var __ = isStub;
+        await using var hub = await Hubs.StartAsync(port, ("aprsis.enabled", "1"), ("aprsis.server", "127.0.0.1"),
+            ("aprsis.port", isPort.ToString()), ("message_relay.enabled", "1"), ("message_relay.is_to_rf", "1"),
+            ("message_relay.tx_path", "WIDE1-1"));
+        await Hubs.Until(() => hub.AprsIsConnected);
+        air.Type("N0ABC>APRS:>on rf");
+        await Hubs.Until(() => hub.Heard.Get("N0ABC") != null);
+        isStub.Type("K1ABC>APRS,TCPIP*,qAC,T2TEST::N0QQQ    :not here{6");
+        isStub.Type("K1ABC>APRS,TCPIP*,qAC,T2TEST::N0ABC    :hi{5");
+        await Hubs.Until(() => air.Saw("N0HUB>APZMSG,WIDE1-1:}K1ABC>APRS,TCPIP,N0HUB*::N0ABC    :hi{5"));
+        var c = hub.MessageRelay!.GetCounters();
+        Assert.Equal((1, 1, "N0QQQ not heard on RF"), (c.IsToRfSent, c.Dropped, c.LastDrop));
+        Assert.False(air.Saw(":N0QQQ    :"));
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
