@@ -386,13 +386,13 @@ namespace AprsControl.Desktop.Views
                 membersHost.Children.Clear();
                 // The member list is read fresh from the group on every rebuild, so it reflects
                 // adds and removes straight away.
-                foreach (var member in hub.ReliableGroups.Members(groupName))
+                foreach (var member in hub.ReliableGroups.ListMembers(groupName))
                 {
-                    var label = new TextBlock { Text = member.Callsign, VerticalAlignment = VerticalAlignment.Center, FontWeight = FontWeight.SemiBold };
+                    var label = new TextBlock { Text = member, VerticalAlignment = VerticalAlignment.Center, FontWeight = FontWeight.SemiBold };
                     var remove = new Button { Content = "×" };
                     // Removes one member and rebuilds the whole list, which also refreshes the
                     // count caption.
-                    remove.Click += (_, _) => { hub.ReliableGroups.RemoveMembers(groupName, new[] { member.Callsign }); Rebuild(); };
+                    remove.Click += (_, _) => { hub.ReliableGroups.RemoveMember(groupName, member); Rebuild(); };
                     var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
                     Grid.SetColumn(remove, 1);
                     grid.Children.Add(label);
@@ -401,9 +401,9 @@ namespace AprsControl.Desktop.Views
                 }
                 // The caption switches to a separate no-members text at zero instead of showing a
                 // count of 0.
-                capText.Text = hub.ReliableGroups.Members(groupName).Count == 0
+                capText.Text = hub.ReliableGroups.ListMembers(groupName).Count == 0
                     ? App.Tr("Chat.Reliable.NoMembersCap255")
-                    : string.Format(App.Tr("Chat.Reliable.MembersCountCap255"), hub.ReliableGroups.Members(groupName).Count);
+                    : string.Format(App.Tr("Chat.Reliable.MembersCountCap255"), hub.ReliableGroups.ListMembers(groupName).Count);
             }
 
             async void AddMember(object? sender, RoutedEventArgs args)
@@ -417,7 +417,7 @@ namespace AprsControl.Desktop.Views
                 }
                 try
                 {
-                    hub.ReliableGroups.AddMembers(groupName, tokens);
+                    foreach (var token in tokens) hub.ReliableGroups.AddMember(groupName, token);
                     // The box is cleared only after a successful add, so on an exception the typed
                     // text stays for correction.
                     memberBox.Text = string.Empty;
@@ -445,10 +445,9 @@ namespace AprsControl.Desktop.Views
                         error.IsVisible = true;
                         return;
                     }
-                    // Queue first to get the batch id, then try to send, then show progress for
-                    // that same id. A throw at any step leaves the text in the box.
-                    var batchId = hub.ReliableGroups.QueueMessage(groupName, text);
-                    hub.ReliableGroups.TrySend(batchId);
+                    // Fan out first to get the batch id, then show progress for that same id. A
+                    // throw at any step leaves the text in the box.
+                    var batchId = await hub.ReliableGroups.SendAsync(groupName, text);
                     ShowReliableProgress(progressHost, hub, batchId);
                     msgBox.Text = string.Empty;
                 }
