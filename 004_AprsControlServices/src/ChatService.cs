@@ -1,6 +1,5 @@
 using AprsControl.Core.Aprs;
 using AprsControl.Core.Ax25;
-using AprsControl.Core.Tnc;
 using AprsControl.Data.Repositories;
 
 namespace AprsControl.Services;
@@ -273,16 +272,11 @@ public sealed class ChatService
     private IReadOnlyList<string> RfPath(string key) =>
         SplitPath(Selection(key, file: false).EffectivePath);
 
-    /// <summary>WIDEn-N path for <paramref name="hops"/>; none where the TNC forces direct (VARA HF).</summary>
-    internal IReadOnlyList<string> HopsPath(int hops) => SplitPath(NewNHopPath.ToCanonical(hops));
+    /// <summary>UNPROTO channel (and bulletin) path from the station hop budget.</summary>
+    internal IReadOnlyList<string> ChannelPath() => NewNHopPath.ForHopCount(HopCount(null));
 
-    /// <summary>UNPROTO channel path from the station hop budget.</summary>
-    internal IReadOnlyList<string> ChannelPath() => HopsPath(HopCount(null));
-
-    private IReadOnlyList<string> SplitPath(string path) =>
-        VaraModem.ForcesDirectRfPath(_hub.Settings.Get("tnc.type")) || path.Length == 0
-            ? Array.Empty<string>()
-            : path.Split(',');
+    private static IReadOnlyList<string> SplitPath(string path) =>
+        path.Length == 0 ? Array.Empty<string>() : path.Split(',');
 
     /// <summary>Which links a send uses for an egress: RF, APRS-IS, or both.</summary>
     internal static (bool ToRf, bool ToAprsIs) Lanes(EgressPath egress) => egress switch
@@ -329,14 +323,11 @@ public sealed class ChatService
     {
         lock (_inboundGate)
         {
-            var thread = _repo.GetThread(key);
-            if (msgId is null && thread is not null && _repo.ListMessages(key).Any(x =>
+            if (msgId is null && _repo.ListMessages(key).Any(x =>
                     x.Direction == "in" && x.Body == body && (utc - x.CreatedUtc).Duration() < DedupeDefaults.FingerprintWindow))
                 return false;
-            // The thread row must exist before the message that points at it.
-            if (thread is null) _repo.UpsertThread(key, key, isChannel, utc, body, countUnread: false);
             if (_repo.AddMessage(key, "in", body, msgId, ChatDeliveryStatus.Acked, utc) is null) return false;
-            _repo.UpsertThread(key, thread?.DisplayName ?? key, isChannel, utc, body, countUnread: true);
+            _repo.UpsertThread(key, key, isChannel, utc, body, countUnread: true);
             return true;
         }
     }

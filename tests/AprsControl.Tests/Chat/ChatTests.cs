@@ -1,162 +1,120 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using AprsControl.Data;
 using AprsControl.Data.Repositories;
 using AprsControl.Services;
+using AprsControl.Tests.Services;
 
 namespace AprsControl.Tests.Chat;
 
-/// <summary>Two station hubs on one simulated channel (stubs/air/air.py, a KISS TCP relay).</summary>
+/// <summary>Chat services of station hubs on the simulated channel (stubs/air, helpers in Services/StationHubTests).</summary>
 [Collection("StationHub")]
-public sealed class ChatOverAirTests : IAsyncLifetime
+public sealed class ChatServiceTests
 {
-    private Process? _air;
-    private StationHub _a = null!, _b = null!;
-    private readonly List<string> _dirs = new();
-
-    public async Task InitializeAsync()
+    private sealed record Net(Stub Air, StationHub A, StationHub? B) : IAsyncDisposable
     {
-        var port = FreePort();
-        _air = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(RepoRoot(), "stubs", "air", "air.py")}\" --port {port}")
+        public async ValueTask DisposeAsync()
         {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        await Until(() => CanConnect(port));
-        _a = await StartHubAsync("N0AAA", port);
-        _b = await StartHubAsync("N0BBB", port);
+            await A.DisposeAsync();
+            if (B != null) await B.DisposeAsync();
+            Air.Dispose();
+        }
     }
 
-    public async Task DisposeAsync()
+    /// <summary>N0AAA and, when asked, N0BBB on one channel, retrying every 0.6 s.</summary>
+    private static async Task<Net> StationsAsync(bool two = true)
     {
-        await _a.DisposeAsync();
-        await _b.DisposeAsync();
-        if (_air is { HasExited: false }) _air.Kill();
-        foreach (var d in _dirs) try { Directory.Delete(d, true); } catch (IOException) { }
-    }
-
-    private async Task<StationHub> StartHubAsync(string call, int port)
-    {
-        var dir = Directory.CreateTempSubdirectory("aprs-chat-").FullName;
-        _dirs.Add(dir);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
-        var settings = new SettingsRepository(new AppDatabase());
-        settings.Set("station.call", call);
-        settings.Set("tnc.type", "direwolf-kiss");
-        settings.Set("tnc.host", "127.0.0.1");
-        settings.Set("tnc.port", port.ToString());
-        settings.Set("msg.hops", "0");
-        var hub = new StationHub { MessageRetryInterval = TimeSpan.FromMilliseconds(600) };
-        await hub.StartAsync(CancellationToken.None);
-        await Until(() => hub.RadioConnected);
-        return hub;
+        var (air, port) = await Stub.AirAsync();
+        async Task<StationHub> Start(string call)
+        {
+            var hub = await Hubs.StartAsync(port, ("station.call", call));
+            hub.MessageRetryInterval = TimeSpan.FromMilliseconds(600);
+            return hub;
+        }
+        return new Net(air, await Start("N0AAA"), two ? await Start("N0BBB") : null);
     }
 
     [Fact]
     public async Task DirectMessage_LandsInPeerThread_AndAckMakesItAcked()
     {
-        var ids = await _a.Chat.SendChatAsync("N0BBB", "hello bravo");
-        await Until(() => _a.Chat.GetStatusByMsgId("N0BBB", ids[0]) == ChatDeliveryStatus.Acked);
-        var inbound = Assert.Single(_b.Chat.GetMessages("N0AAA"));
+        await using var net = await StationsAsync();
+        var (a, b) = (net.A, net.B!);
+        var ids = await a.Chat.SendChatAsync("N0BBB", "hello bravo");
+        await Hubs.Until(() => a.Chat.GetStatusByMsgId("N0BBB", ids[0]) == ChatDeliveryStatus.Acked);
+        var inbound = Assert.Single(b.Chat.GetMessages("N0AAA"));
         Assert.Equal(("in", "hello bravo", ids[0]), (inbound.Direction, inbound.Body, inbound.MsgId));
-        Assert.Equal(1, _b.Chat.GetUnreadCount("N0AAA"));
-        _b.Chat.MarkRead("N0AAA");
-        Assert.Equal(0, _b.Chat.GetTotalUnreadCount());
+        Assert.Equal(1, b.Chat.GetUnreadCount("N0AAA"));
+        b.Chat.MarkRead("N0AAA");
+        Assert.Equal(0, b.Chat.GetTotalUnreadCount());
     }
 
     [Fact]
     public async Task UnansweredMessage_EndsFailedWhenReliable_ElseSentNoAck()
     {
-        var plain = await _a.Chat.SendChatAsync("N0ZZZ", "anyone");
-        var reliable = await _a.Chat.SendChatAsync("N0ZZZ", "anyone reliable", reliable: true);
-        await Until(() => _a.Chat.GetStatusByMsgId("N0ZZZ", plain[0]) == ChatDeliveryStatus.SentNoAck
-                          && _a.Chat.GetStatusByMsgId("N0ZZZ", reliable[0]) == ChatDeliveryStatus.Failed);
+        await using var net = await StationsAsync(two: false);
+        var a = net.A;
+        var plain = await a.Chat.SendChatAsync("N0ZZZ", "anyone");
+        var reliable = await a.Chat.SendChatAsync("N0ZZZ", "anyone there", reliable: true);
+        await Hubs.Until(() => a.Chat.GetStatusByMsgId("N0ZZZ", plain[0]) == ChatDeliveryStatus.SentNoAck
+                               && a.Chat.GetStatusByMsgId("N0ZZZ", reliable[0]) == ChatDeliveryStatus.Failed);
+        Assert.Equal(3, net.Air.Lines.Count(l => l.Contains(":N0ZZZ    :anyone there{")));
     }
 
     [Fact]
     public async Task RepeatedMessage_IsStoredOnce()
     {
-        for (var i = 0; i < 2; i++)
-            Assert.True(await _a.SendAprsAsync("APZMSG", ":N0BBB    :same again{7Q", Array.Empty<string>(), true, false));
-        await _a.Chat.SendChatAsync("N0BBB", "marker");
-        await Until(() => _b.Chat.GetMessages("N0AAA").Any(m => m.Body == "marker"));
-        Assert.Single(_b.Chat.GetMessages("N0AAA"), m => m.Body == "same again");
+        await using var net = await StationsAsync(two: false);
+        for (var i = 0; i < 2; i++) net.Air.Type("N0XYZ>APZMSG,WIDE1-1::N0AAA    :same again{7Q");
+        net.Air.Type("N0XYZ>APZMSG::N0AAA    :marker{7R");
+        await Hubs.Until(() => net.A.Chat.GetMessages("N0XYZ").Any(m => m.Body == "marker"));
+        Assert.Single(net.A.Chat.GetMessages("N0XYZ"), m => m.Body == "same again");
+        Assert.Equal(2, net.A.Chat.GetUnreadCount("N0XYZ"));
     }
 
     [Fact]
     public async Task ChannelText_ReachesJoinedChannelThread()
     {
-        Assert.Equal("TEAM", _a.GroupChat.Join("team"));
-        _b.GroupChat.Join("TEAM");
-        await _a.GroupChat.SendAsync("TEAM", "net check");
-        await Until(() => _b.Chat.GetMessages("TEAM").Any());
-        Assert.Equal("N0AAA: net check", _b.Chat.GetMessages("TEAM").Single().Body);
-        Assert.True(_b.GroupChat.IsGroup("TEAM"));
+        await using var net = await StationsAsync();
+        var (a, b) = (net.A, net.B!);
+        Assert.Equal("TEAM", a.GroupChat.Join("team"));
+        b.GroupChat.Join("TEAM");
+        await a.GroupChat.SendAsync("TEAM", "net check");
+        await Hubs.Until(() => b.Chat.GetMessages("TEAM").Any());
+        Assert.Equal("N0AAA: net check", b.Chat.GetMessages("TEAM").Single().Body);
+        Assert.True(b.GroupChat.IsGroup("TEAM"));
     }
 
     [Fact]
     public async Task Bulletin_ReceivedAfterJoin_NotAfterLeave()
     {
-        _b.Chat.JoinBulletin("EQ");
-        await _a.Chat.SendChatAsync("BLN1EQ", "quake drill");
-        await Until(() => _b.Chat.GetMessages("BLN1EQ").Any());
-        _b.Chat.LeaveBulletin("BLN1EQ");
-        await _a.Chat.SendChatAsync("BLN1EQ", "second drill");
-        var ids = await _a.Chat.SendChatAsync("N0BBB", "after");
-        await Until(() => _a.Chat.GetStatusByMsgId("N0BBB", ids[0]) == ChatDeliveryStatus.Acked);
-        Assert.Equal("N0AAA: quake drill", Assert.Single(_b.Chat.GetMessages("BLN1EQ")).Body);
+        await using var net = await StationsAsync(two: false);
+        var a = net.A;
+        a.Chat.JoinBulletin("eq");
+        net.Air.Type("N0XYZ>APZMSG::BLN1EQ   :quake drill");
+        await Hubs.Until(() => a.Chat.GetMessages("BLN1EQ").Any());
+        a.Chat.LeaveBulletin("BLN1EQ");
+        net.Air.Type("N0XYZ>APZMSG::BLN1EQ   :second drill");
+        net.Air.Type("N0XYZ>APZMSG::N0AAA    :marker{7S");
+        await Hubs.Until(() => a.Chat.GetMessages("N0XYZ").Any());
+        Assert.Equal("N0XYZ: quake drill", Assert.Single(a.Chat.GetMessages("BLN1EQ")).Body);
     }
 
     [Fact]
     public async Task ReliableGroup_FansOutAndReportsPerMemberProgress()
     {
-        _a.ReliableGroups.AddMember("OPS", "N0BBB");
-        var batch = await _a.ReliableGroups.SendAsync("OPS", "report in");
-        await Until(() => _a.ReliableGroups.GetBatchProgress("OPS", batch) is [{ Member: "N0BBB", Status: ChatDeliveryStatus.Acked }]);
+        await using var net = await StationsAsync();
+        net.A.ReliableGroups.AddMember("OPS", "N0BBB");
+        var batch = await net.A.ReliableGroups.SendAsync("OPS", "report in");
+        await Hubs.Until(() => net.A.ReliableGroups.GetBatchProgress("OPS", batch) is [{ Member: "N0BBB", Status: ChatDeliveryStatus.Acked }]);
     }
 
     [Fact]
-    public void Contacts_SaveValidCallsignsOnly_AndMapActions()
+    public async Task Contacts_SaveValidCallsignsOnly_AndMapActions()
     {
-        Assert.Throws<ArgumentException>(() => _a.Contacts.AddOrUpdate("not a call"));
-        Assert.Equal(StationAction.TrustedHeard, _a.Contacts.ResolveStationAction("N0BBB"));
-        _a.Contacts.AddOrUpdate("n0bbb-0", "Bravo");
-        Assert.Equal(StationAction.SavedContact, _a.Contacts.ResolveStationAction("N0BBB"));
-        Assert.Equal(StationAction.None, _a.Contacts.ResolveStationAction("N0AAA"));
-        Assert.Equal("Bravo", _a.Contacts.Get("N0BBB")?.DisplayName);
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    private static bool CanConnect(int port)
-    {
-        try { using var c = new TcpClient("127.0.0.1", port); return true; }
-        catch (SocketException) { return false; }
-    }
-
-    private static string RepoRoot()
-    {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "AprsControl.sln"))) dir = Path.GetDirectoryName(dir)!;
-        return dir;
-    }
-
-    internal static async Task Until(Func<bool> condition, int timeoutMs = 15000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (sw.ElapsedMilliseconds > timeoutMs) Assert.Fail("condition not reached in time");
-            await Task.Delay(100);
-        }
+        await using var hub = Hubs.Create(0, ("station.call", "N0AAA"));
+        Assert.Throws<ArgumentException>(() => hub.Contacts.AddOrUpdate("not a call"));
+        Assert.Equal(StationAction.TrustedHeard, hub.Contacts.ResolveStationAction("N0BBB"));
+        hub.Contacts.AddOrUpdate("n0bbb-0", "Bravo");
+        Assert.Equal(StationAction.SavedContact, hub.Contacts.ResolveStationAction("N0BBB"));
+        Assert.Equal(StationAction.None, hub.Contacts.ResolveStationAction("N0AAA"));
+        Assert.Equal("Bravo", hub.Contacts.Get("N0BBB")?.DisplayName);
     }
 }
 
