@@ -103,7 +103,10 @@ public sealed class ChatService
                     result == MessageSendResult.NotSent ? ChatDeliveryStatus.Failed : ChatDeliveryStatus.SentNoAck, now);
                 continue;
             }
-            var msgId = MsgIdFactory.Next();
+            // The id sequence restarts with the program; skipping ids the thread already holds keeps
+            // an ack from landing on an older message.
+            string msgId;
+            do msgId = MsgIdFactory.Next(); while (_repo.GetStatus(key, msgId) is not null);
             _repo.AddMessage(key, "out", part, msgId, ChatDeliveryStatus.Queued, now);
             lines.Add((part, msgId));
         }
