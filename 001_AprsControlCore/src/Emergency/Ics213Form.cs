@@ -11,6 +11,8 @@ public sealed class Ics213Form
     internal static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     public string Code { get; set; } = "";
+    /// <summary>Form kind on the wire (the "form" row of <see cref="ExportCsv"/>).</summary>
+    public string Kind => "ics213";
     public string IncidentName { get; set; } = "";
     public string To { get; set; } = "";
     public string From { get; set; } = "";
