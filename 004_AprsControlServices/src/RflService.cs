@@ -69,7 +69,7 @@ public sealed class RflService
     public Task<IReadOnlyList<RflRegistry>> ListByEventAsync(string eventId) =>
         Task.FromResult(_repo.ListByEvent(eventId));
 
-    /// <summary>Broadcasts a new local record, then stores it; throws when no link took it.</summary>
+    /// <summary>Stores and broadcasts a new local record; throws when no link took it.</summary>
     public async Task AddLocalAsync(string status, string name, int? age, string gender, string location,
         string? eventId = null)
     {
@@ -86,13 +86,14 @@ public sealed class RflService
             Timestamp = DateTime.UtcNow,
             IsLocal = true,
         };
+        // Stored before the broadcast, so a match notice answering it finds the local row.
+        row = _repo.Upsert(row).Row;
+        RegistryChanged?.Invoke();
         var sent = await _hub.SendAprsAsync(Destination, RflCodec.Encode(row), RfPath(),
             _hub.RadioConnected, _hub.AprsIsConnected);
         if (!sent)
-            throw new InvalidOperationException("RFL record not sent: no radio or APRS-IS link.");
-        row = _repo.Upsert(row).Row;
+            throw new InvalidOperationException("RFL record stored but not sent: no radio or APRS-IS link.");
         Status?.Invoke($"RFL {row.Status} {row.FullName} sent");
-        RegistryChanged?.Invoke();
         foreach (var remote in Matches(row))
             Notify(row, remote, sendBack: true);
     }

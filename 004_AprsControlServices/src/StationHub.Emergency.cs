@@ -1,3 +1,5 @@
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AprsControl.Tests")]
+
 namespace AprsControl.Services;
 
 public sealed partial class StationHub

@@ -1,0 +1,159 @@
+using System.Diagnostics;
+using System.Text;
+using AprsControl.Core.Docs;
+using AprsControl.Core.Emergency;
+using AprsControl.Core.Ot;
+using AprsControl.Data;
+using AprsControl.Data.Repositories;
+using AprsControl.Services;
+
+namespace AprsControl.Tests.Emergency;
+
+public sealed class EmergencyKindRuleTests
+{
+    [Theory]
+    [InlineData("ics213", true, OutboundTransportKind.RouteAwareRf, "ICS-213")]
+    [InlineData("ICSPACK", true, OutboundTransportKind.RouteAwareRf, "ICS-213")]
+    [InlineData("radiogram", false, OutboundTransportKind.RouteAwareRf, "Radiogram")]
+    [InlineData("listpack", false, OutboundTransportKind.RequiresDirectLane, "List")]
+    [InlineData("chatjpg", false, OutboundTransportKind.LocalRfOnly, "CHATJPG")]
+    public void FormKind_DecidesIerTransportAndLabel(string kind, bool ier, OutboundTransportKind transport, string label)
+    {
+        Assert.Equal(ier, IerForm.IsKind(kind));
+        Assert.Equal(transport, OutboundKindPolicy.Classify(kind));
+        Assert.Equal(label, Ics213CsvBuilder.RouteLabelFor(kind));
+    }
+
+    [Fact]
+    public void IerDocument_ReadsIcsCsvOnly()
+    {
+        var form = new Ics213Form { Code = "AB12CD", To = "N0BBB", From = "N0AAA", Subject = "Water", Message = "Need 40 L\nat shelter" };
+        var doc = Ier203Document.FromProtocolCsv(form.ExportCsv());
+        Assert.Equal(("ics213", "Water", "Need 40 L\nat shelter"), (doc!.Kind, doc.Form.Subject, doc.Form.Message));
+        Assert.Null(Ier203Document.FromProtocolCsv(new ArrlRadiogram { Text = "hello" }.ExportCsv()));
+        Assert.Null(Ier203Document.FromProtocolCsv(""));
+    }
+}
+
+/// <summary>Two station hubs on one simulated channel (stubs/air/air.py).</summary>
+[Collection("StationHub")]
+public sealed class EmergencyOverAirTests : IAsyncLifetime
+{
+    private Process? _air;
+    private StationHub _a = null!, _b = null!;
+    private readonly List<string> _dirs = new();
+
+    public async Task InitializeAsync()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
+        _air = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(root, "stubs", "air", "air.py")}\" --kiss 0 --agw 0")
+        {
+            RedirectStandardOutput = true,
+        })!;
+        // "# air kiss=<port> agw=<port>"
+        string line;
+        while (!(line = (await _air.StandardOutput.ReadLineAsync())!).StartsWith("# air")) { }
+        var port = int.Parse(line.Split(' ')[2]["kiss=".Length..]);
+        _ = _air.StandardOutput.ReadToEndAsync();
+        _a = await StartHubAsync("N0AAA", port);
+        _b = await StartHubAsync("N0BBB", port);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _a.DisposeAsync();
+        await _b.DisposeAsync();
+        if (_air is { HasExited: false }) _air.Kill();
+        foreach (var d in _dirs) try { Directory.Delete(d, true); } catch (IOException) { }
+    }
+
+    private async Task<StationHub> StartHubAsync(string call, int port)
+    {
+        var dir = Directory.CreateTempSubdirectory("aprs-emerg-").FullName;
+        _dirs.Add(dir);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+        var settings = new SettingsRepository(new AppDatabase());
+        settings.Set("station.call", call);
+        settings.Set("tnc.type", "direwolf-kiss");
+        settings.Set("tnc.host", "127.0.0.1");
+        settings.Set("tnc.port", port.ToString());
+        // Longer than the 1.8 s receive hold of the channel-activity detector, so a retry never
+        // keeps the peer from answering.
+        var hub = new StationHub { MessageRetryInterval = TimeSpan.FromSeconds(2.5) };
+        await hub.StartAsync(CancellationToken.None);
+        await Until(() => hub.RadioConnected);
+        return hub;
+    }
+
+    [Fact]
+    public async Task Ics213WithAttachment_ArrivesUnreadInPeerInbox()
+    {
+        var notices = new List<Ics213Notice>();
+        _b.Ics213.Received += notices.Add;
+        var form = new Ics213Form { To = "N0BBB", From = "N0AAA", Subject = "Count", Message = "42 people\nneed water" };
+        var doc = new TacticalBundleAttachment("count.txt", Encoding.UTF8.GetBytes("adults 30"));
+        var (packId, bundle) = Ics213Pack.BuildBundle(form);
+        var csv = form.ExportCsv();
+
+        var queued = await Ics213Pack.QueueOutboundAsync(_a, "N0BBB", csv, form.Kind, doc, Ier203Document.FromProtocolCsv(csv),
+            OutboundKindPolicy.Classify(form.Kind), packId, null, bundle, (Func<string, bool>?)null);
+        Assert.True(queued.Queued);
+        var lines = new List<string>();
+        var result = await Ics213Pack.FlushBundleAsync(_a, queued.TxOwner, queued.PeerCall, (l, _, s) => l.Add(s), lines);
+
+        Assert.True(result.Ok, result.Detail);
+        await Until(() => notices.Count == 1);
+        Assert.Equal(new Ics213Notice(packId, "Count", "N0AAA"), notices[0]);
+        Assert.Equal(1, _b.Ics213.UnreadCount);
+        var row = _b.Packs.Get(packId)!;
+        Assert.Equal(("in", csv), (row.Direction, row.Csv));
+        Assert.Equal("42 people\nneed water", Ics213Form.ImportMailboxCsv(row.Csv).Message);
+        var stored = Path.Combine(_b.Files.InboxDir, Assert.Single(row.PhotoNames));
+        Assert.Equal(doc.Content, File.ReadAllBytes(stored));
+        _b.Ics213.MarkRead(packId);
+        Assert.Equal(0, _b.Ics213.UnreadCount);
+    }
+
+    [Fact]
+    public async Task TransferThatNeverCompletes_RaisesTransferFailed()
+    {
+        string? failed = null;
+        _b.Files.TransferFailed += d => failed = d;
+        _b.Files.TransferTimeout = TimeSpan.FromSeconds(1);
+        var chunks = TacticalFileCodec.Encode(new byte[200], "bin", "part.bin", "DEAD01");
+        // META and the first part only; END never comes.
+        foreach (var c in chunks.Take(2))
+            Assert.Equal(MessageSendResult.Acked, await _a.SendMessageAsync("N0BBB", TacticalFileCodec.EncodeBody(c),
+                "F" + c.Seq, Array.Empty<string>(), true, false, 3, _a.MessageRetryInterval));
+        await Until(() => failed is not null);
+        Assert.Contains("DEAD01", failed);
+    }
+
+    [Fact]
+    public async Task SeekOnOneStation_AndMatchingFoundOnOther_RaiseMatchOnBoth()
+    {
+        var onA = new List<RflMatchNotice>();
+        var onB = new List<RflMatchNotice>();
+        _a.Rfl.MatchFound += onA.Add;
+        _b.Rfl.MatchFound += onB.Add;
+        await _a.Rfl.AddLocalAsync("SEEK", "Maria Lopez", 34, "F", "Zone 3", eventId: null);
+        await Until(() => _b.Rfl.ListByEventAsync("DFLT").Result.Count == 1);
+        await _b.Rfl.AddLocalAsync("FOUND", "MARIA LOPEZ", 35, "F", "Shelter 1", eventId: null);
+
+        await Until(() => onA.Count > 0 && onB.Count > 0);
+        var b = Assert.Single(onB);
+        Assert.Equal(("N0AAA", "FOUND", "Shelter 1", "SEEK", "Zone 3"), (b.PeerCall, b.LocalStatus, b.LocalLocation, b.RemoteStatus, b.RemoteLocation));
+        Assert.Equal(("N0BBB", "SEEK", "FOUND"), (onA[0].PeerCall, onA[0].LocalStatus, onA[0].RemoteStatus));
+    }
+
+    private static async Task Until(Func<bool> condition, int timeoutMs = 60000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (sw.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("condition not met");
+            await Task.Delay(50);
+        }
+    }
+}
