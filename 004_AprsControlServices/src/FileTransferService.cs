@@ -16,6 +16,7 @@ public sealed class FileTransferService
     private const int DefaultAttempts = 4;
     private readonly StationHub _hub;
     private readonly Dictionary<string, Inbound> _open = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _done = new(StringComparer.OrdinalIgnoreCase);
 
     public FileTransferService(StationHub hub)
     {
@@ -108,6 +109,10 @@ public sealed class FileTransferService
         long stamp;
         lock (_open)
         {
+            // A part repeated after the transfer ended (its ack was lost) is not a new transfer;
+            // a new one always starts with META.
+            if (chunk.Kind == "META") _done.Remove(key);
+            else if (_done.Contains(key)) return;
             if (!_open.TryGetValue(key, out t!))
                 _open[key] = t = new Inbound(from, chunk.DocId);
             stamp = ++t.Stamp;
@@ -159,6 +164,7 @@ public sealed class FileTransferService
         {
             if (!_open.TryGetValue(key, out var current) || current != t || t.Stamp != stamp) return;
             _open.Remove(key);
+            _done.Add(key);
         }
         Fail($"FILE {t.Id} from {t.From} stopped: incomplete after {TransferTimeout.TotalSeconds:0} s");
     }
@@ -168,6 +174,7 @@ public sealed class FileTransferService
         lock (_open)
         {
             if (_open.TryGetValue(key, out var current) && current == t) _open.Remove(key);
+            _done.Add(key);
         }
     }
 

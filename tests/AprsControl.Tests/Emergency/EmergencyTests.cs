@@ -116,18 +116,25 @@ public sealed class EmergencyOverAirTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task TransferThatNeverCompletes_RaisesTransferFailed()
+    public async Task TransferThatNeverCompletes_RaisesTransferFailed_ARepeatedEndDoesNot()
     {
-        string? failed = null;
-        _b.Files.TransferFailed += d => failed = d;
-        _b.Files.TransferTimeout = TimeSpan.FromSeconds(1);
-        var chunks = TacticalFileCodec.Encode(new byte[200], "bin", "part.bin", "DEAD01");
-        // META and the first part only; END never comes.
-        foreach (var c in chunks.Take(2))
+        var failed = new List<string>();
+        var received = new List<TacticalFile>();
+        _b.Files.TransferFailed += failed.Add;
+        _b.Files.FileReceived += (_, f) => received.Add(f);
+        _b.Files.TransferTimeout = TimeSpan.FromSeconds(6);
+        var done = TacticalFileCodec.Encode(new byte[10], "bin", "whole.bin", "DONE01");
+        // The whole file, its END once more (as after a lost ack), then META and one part of
+        // another file whose END never comes.
+        var parts = done.Append(done[^1]).Concat(TacticalFileCodec.Encode(new byte[200], "bin", "part.bin", "DEAD01").Take(2));
+        var n = 0;
+        foreach (var c in parts)
             Assert.Equal(MessageSendResult.Acked, await _a.SendMessageAsync("N0BBB", TacticalFileCodec.EncodeBody(c),
-                "F" + c.Seq, Array.Empty<string>(), true, false, 3, _a.MessageRetryInterval));
-        await Until(() => failed is not null);
-        Assert.Contains("DEAD01", failed);
+                "F" + n++, Array.Empty<string>(), true, false, 3, _a.MessageRetryInterval));
+        await Until(() => failed.Count > 0);
+        await Task.Delay(3000);
+        Assert.Contains("DEAD01", Assert.Single(failed));
+        Assert.Equal("whole.bin", Assert.Single(received).FileName);
     }
 
     [Fact]
