@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text;
 using AprsControl.Core.Aprs;
 using AprsControl.Core.Rfl;
 using AprsControl.Core.Tnc;
@@ -89,7 +91,7 @@ public sealed class RflService
         // Stored before the broadcast, so a match notice answering it finds the local row.
         row = _repo.Upsert(row).Row;
         RegistryChanged?.Invoke();
-        var sent = await _hub.SendAprsAsync(Destination, RflCodec.Encode(row), RfPath(),
+        var sent = await _hub.SendAprsAsync(Destination, Wire(row), RfPath(),
             _hub.RadioConnected, _hub.AprsIsConnected);
         if (!sent)
             throw new InvalidOperationException("RFL record stored but not sent: no radio or APRS-IS link.");
@@ -166,7 +168,7 @@ public sealed class RflService
     {
         try
         {
-            var result = await _hub.SendMessageAsync(peer, RflCodec.Encode(local), MsgIdFactory.Next(), RfPath(),
+            var result = await _hub.SendMessageAsync(peer, Wire(local), MsgIdFactory.Next(), RfPath(),
                 _hub.RadioConnected, _hub.AprsIsConnected, 3, _hub.MessageRetryInterval);
             Status?.Invoke($"RFL match notice to {peer}: {result}");
         }
@@ -175,6 +177,11 @@ public sealed class RflService
             _hub.Log($"RFL match notice to {peer} failed: {ex.Message}");
         }
     }
+
+    /// <summary>Frames carry ASCII text, so accents are dropped on the wire ("María" goes as "Maria").</summary>
+    private static string Wire(RflRegistry row) =>
+        new(RflCodec.Encode(row).Normalize(NormalizationForm.FormD)
+            .Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark).ToArray());
 
     /// <summary>The coverage path, or direct when the TNC forces a direct RF path (VARA HF).</summary>
     private IReadOnlyList<string> RfPath()

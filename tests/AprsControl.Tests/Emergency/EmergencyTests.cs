@@ -144,7 +144,7 @@ public sealed class EmergencyOverAirTests : IAsyncLifetime
         var onB = new List<RflMatchNotice>();
         _a.Rfl.MatchFound += onA.Add;
         _b.Rfl.MatchFound += onB.Add;
-        await _a.Rfl.AddLocalAsync("SEEK", "Maria Lopez", 34, "F", "Zone 3", eventId: null);
+        await _a.Rfl.AddLocalAsync("SEEK", "María López", 34, "F", "Zone 3", eventId: null);
         await Until(() => _b.Rfl.ListByEventAsync("DFLT").Result.Count == 1);
         await _b.Rfl.AddLocalAsync("FOUND", "MARIA LOPEZ", 35, "F", "Shelter 1", eventId: null);
 
