@@ -1,0 +1,112 @@
+using System.Net;
+using System.Net.Sockets;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using AprsControl.Data;
+using AprsControl.Data.Repositories;
+using AprsControl.Desktop.Views;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+[assembly: AvaloniaTestApplication(typeof(AprsControl.Desktop.Tests.TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AprsControl.Desktop.Tests;
+
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // The hub's database lives under XDG_CONFIG_HOME. The stored identity lets the main window
+        // skip onboarding; the internet check probes a closed loopback port.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("aprs-desk-").FullName);
+        var settings = new SettingsRepository(new AppDatabase());
+        settings.Set("onboarding.done", "1");
+        settings.Set("station.call", "N0CALL");
+        settings.Set("station.name", "Test station");
+        settings.Set("station.lat", "4.6");
+        settings.Set("station.lon", "-74.1");
+        settings.Set("ui.language", "en");
+        settings.Set("aprsis.server", "127.0.0.1");
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        settings.Set("aprsis.port", ((IPEndPoint)probe.LocalEndpoint).Port.ToString());
+        probe.Stop();
+        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+}
+
+/// <summary>Runs the tests by name, so the shutdown test, which stops the shared services, comes last.</summary>
+public sealed class ByNameOrderer : ITestCaseOrderer
+{
+    public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase =>
+        testCases.OrderBy(t => t.TestMethod.Method.Name, StringComparer.Ordinal);
+}
+
+[TestCaseOrderer("AprsControl.Desktop.Tests.ByNameOrderer", "AprsControl.Desktop.Tests")]
+public sealed class ShellTests
+{
+    private static readonly string[] Tabs = { "NavMap", "NavTacticalMap", "NavLists", "NavOps", "NavSetup", "NavHelp" };
+
+    private static MainWindow OpenMainWindow()
+    {
+        var window = MainWindow.Current ?? new MainWindow();
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    [AvaloniaFact]
+    public void A_MainWindowOpensWithSixTabsAfterOnboarding()
+    {
+        var window = OpenMainWindow();
+
+        var tabs = Tabs.Select(name => window.FindControl<Button>(name)).ToList();
+        Assert.All(tabs, tab => Assert.True(tab is { IsVisible: true }));
+        Assert.Equal(new object?[] { "Chat", "Map", "Raw", "Setup", "Help" },
+            tabs.Where(t => t!.Name != "NavLists").Select(t => t!.Content));
+        Assert.Empty(window.OwnedWindows.OfType<OnboardingWindow>());
+
+        tabs[3]!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.IsType<OpsView>(window.FindControl<ContentControl>("PageHost")!.Content);
+    }
+
+    [AvaloniaFact]
+    public void B_SwitchingTheLanguageChangesShownText()
+    {
+        var window = OpenMainWindow();
+        var mapTab = window.FindControl<Button>("NavTacticalMap")!;
+        Assert.Equal("Map", mapTab.Content);
+
+        App.Services.Localizer.SetLanguage("es");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Mapa", mapTab.Content);
+        Assert.Equal("es", App.Services.Localizer.EffectiveLanguage);
+        Assert.Equal("es", App.Services.Hub.Settings.Get("ui.language"));
+
+        App.Services.Localizer.SetLanguage("en");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Map", mapTab.Content);
+    }
+
+    [AvaloniaFact]
+    public async Task Z_ShutdownStepsRunInOrder()
+    {
+        var steps = new List<string>();
+        await App.ShutdownServicesAsync(new StepRecorder(steps));
+
+        Assert.Equal(new[] { "Network", "Maps", "Radio", "Helpers" }, steps);
+        Assert.Equal("Stopping network probe…", App.ShutdownStepText(steps[0]));
+        Assert.False(App.Services.Hub.IsRunning);
+    }
+
+    private sealed class StepRecorder(List<string> steps) : IProgress<string>
+    {
+        public void Report(string value) => steps.Add(value);
+    }
+}
