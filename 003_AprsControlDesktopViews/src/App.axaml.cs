@@ -81,8 +81,10 @@ public partial class App : Application
                 if (main.RequestGracefulShutdown())
                     e.Cancel = true;
             };
+            // Normally done by the window's sequence already; otherwise stopped here, off the
+            // UI thread, which no longer runs its loop.
             desktop.Exit += (_, _) =>
-                ShutdownServicesAsync(new Progress<string>()).GetAwaiter().GetResult();
+                Task.Run(() => ShutdownServicesAsync(new Progress<string>())).Wait(TimeSpan.FromSeconds(15));
         }
 
         base.OnFrameworkInitializationCompleted();

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Threading;
+using AprsControl.Core.Emergency;
 
 namespace AprsControl.Desktop.Views;
 
@@ -82,5 +83,70 @@ public static class SendStatusWindowHandoff
     {
         if (ReferenceEquals(field, status))
             field = null;
+    }
+}
+
+/// <summary>Asks before an ICS-213 form requested by another application is sent to a peer.</summary>
+public static class IcsRequestDialog
+{
+    /// <summary>
+    /// Shows the form as plain text (with its validation errors when asked) and returns true when
+    /// the operator confirms sending it to <paramref name="peer"/>.
+    /// </summary>
+    public static async Task<bool> Show(Control owner, string peer, Ics213Form form, string originApplication, bool validation)
+    {
+        if (TopLevel.GetTopLevel(owner) is not Window window)
+            return false;
+        var text = form.ExportPlainText();
+        if (validation && form.Validate() is { IsValid: false } check)
+            text = App.Tr("Lists.Forms.Validation") + "\n" + string.Join("\n", check.Errors) + "\n\n" + text;
+
+        var confirmed = false;
+        var dialog = new Window
+        {
+            Title = $"{App.Tr("Lists.Forms.IcsTitle")} - {originApplication}",
+            Width = 520,
+            SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+        };
+        ShellDialog.LimitToWorkArea(dialog);
+        var cancel = new Button { Content = App.Tr("Common.Cancel"), Classes = { "ghost" } };
+        cancel.Click += (_, _) => dialog.Close();
+        var send = new Button { Content = App.Tr("Lists.Forms.SendCsv"), Classes = { "primary" } };
+        send.Click += (_, _) =>
+        {
+            confirmed = true;
+            dialog.Close();
+        };
+        dialog.Content = new DockPanel
+        {
+            Margin = new Thickness(18),
+            Children =
+            {
+                new TextBlock
+                {
+                    [DockPanel.DockProperty] = Dock.Top,
+                    Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, App.Tr("Lists.Send.StatusTo"), peer),
+                    Classes = { "sectionTitle" },
+                    Margin = new Thickness(0, 0, 0, 8),
+                },
+                new StackPanel
+                {
+                    [DockPanel.DockProperty] = Dock.Bottom,
+                    Orientation = Orientation.Horizontal,
+                    Spacing = 8,
+                    Margin = new Thickness(0, 12, 0, 0),
+                    HorizontalAlignment = HorizontalAlignment.Right,
+                    Children = { cancel, send },
+                },
+                new ScrollViewer
+                {
+                    MaxHeight = 420,
+                    Content = new SelectableTextBlock { Text = text, TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = UiFonts.Small },
+                },
+            },
+        };
+        await dialog.ShowDialog(window);
+        return confirmed;
     }
 }

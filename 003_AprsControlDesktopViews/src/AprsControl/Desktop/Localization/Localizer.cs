@@ -54,6 +54,19 @@ public sealed class Localizer : INotifyPropertyChanged
         _app = app;
     }
 
+    private static CultureInfo LanguageCulture(string language)
+    {
+        try
+        {
+            return CultureInfo.GetCultureInfo(language);
+        }
+        catch (CultureNotFoundException)
+        {
+            // Without culture data (invariant globalization) only the texts switch.
+            return CultureInfo.InvariantCulture;
+        }
+    }
+
     private void Apply(string? tagOrAuto)
     {
         Preference = UiLanguagePreference.Normalize(tagOrAuto);
@@ -73,7 +86,7 @@ public sealed class Localizer : INotifyPropertyChanged
 
         // The OS culture stays when it already speaks the chosen language (es-CO keeps its number
         // format); otherwise the neutral culture of the language is used.
-        var culture = OsCulture.TwoLetterISOLanguageName == effective ? OsCulture : CultureInfo.GetCultureInfo(effective);
+        var culture = OsCulture.TwoLetterISOLanguageName == effective ? OsCulture : LanguageCulture(effective);
         CultureInfo.CurrentUICulture = culture;
         CultureInfo.DefaultThreadCurrentUICulture = culture;
 
