@@ -12,7 +12,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using AprsControl.Core.Aprs;
-using AprsControl.Core.Kenwood;
 using AprsControl.Core.Tnc;
 using AprsControl.Hardware.Kantronics;
 using AprsControl.Hardware.Serial;
@@ -552,7 +551,7 @@ public partial class SetupView : UserControl
             // A trailing '*' marks a hop as already used, so it is removed before the address is
             // parsed.
             var call = hop.TrimEnd('*');
-            var invalidHop = !AprsControl.Core.Ax25.Ax25Address.TryParse(call, ref addr)
+            var invalidHop = !AprsControl.Core.Ax25.Ax25Address.TryParse(call, out addr)
                 || call is "NOGATE" or "RFONLY" or "TCPIP" or "TCPXX"
                 || (call.Length == 3 && call.StartsWith('Q'));
             if (invalidHop)
