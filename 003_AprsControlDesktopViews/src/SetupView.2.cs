@@ -93,7 +93,7 @@ public partial class SetupView : UserControl
         string call = App.Services.Hub.Settings.Get("station.call", "NOCALL");
         // Without an own position the coordinates are passed as null; the callsign falls back to
         // "NOCALL" when unset.
-        string filter = AprsIsScopeFilter.Compose(scope, qth?.Lat, qth?.Lon, call, spotFilter: false);
+        string filter = AprsIsScopeFilter.Compose(scope, qth?.Lat, qth?.Lon, call, globalMessages: false);
         IsFilterPreviewText.Text = TrFmt("Setup.Internet.FilterPreview", filter);
     }
 
@@ -355,10 +355,10 @@ public partial class SetupView : UserControl
             box.Items.Add(NewItem(p, p));
     }
 
-    private void PopulateComPorts(ComboBox box, string? selected, bool includeBluetooth = false)
+    private void PopulateComPorts(ComboBox box, string? selected, bool addCatalogDefaults = false)
     {
         box.Items.Clear();
-        IReadOnlyList<string> ports = SerialPortEnumerator.List(includeBluetooth);
+        IReadOnlyList<string> ports = SerialPortEnumerator.List(addCatalogDefaults);
         // The placeholder keeps the saved value as its tag, so an unplugged device's port is not
         // lost on the next save.
         if (ports.Count == 0) box.Items.Add(NewItem(Tr("Setup.Common.NoPorts"), selected));

@@ -90,7 +90,7 @@ public partial class SetupView : UserControl
     _loadingDensity = false;
     CallText.Text = s.Get("station.call", "NOCALL");
     var locOk = AprsControl.Core.Aprs.GeoFormat.TryParseValue(s.Get("station.lat", ""), out var llat)
-      && AprsControl.Core.Aprs.GeoFormat.TryParseValue(s.Get("station.lon", ""), out var llon);
+      & AprsControl.Core.Aprs.GeoFormat.TryParseValue(s.Get("station.lon", ""), out var llon);
     LocText.Text = locOk
       ? TrFmt("Setup.Station.Location", AprsControl.Core.Aprs.GeoFormat.Pair(llat, llon), s.Get("station.name", "APRS Messenger"))
       : Tr("Setup.Station.LocationMissing");
@@ -193,7 +193,7 @@ public partial class SetupView : UserControl
     RelayPathBox.Text = s.Get("message_relay.tx_path", "WIDE1-1");
     AprsControl.Core.Aprs.CallsignPrefixFilter.TryParse(s.Get("message_relay.allow_prefixes", ""), out var prefixes, out _);
     RelayPrefixBox.Text = AprsControl.Core.Aprs.CallsignPrefixFilter.Format(prefixes);
-    HopCountBox.Fill(RelayHopsBox, AprsControl.Core.Ax25.NewNHopPath.Parse(s.Get("message_relay.is_to_rf_hops"), defaultHops: 3));
+    HopCountBox.Fill(RelayHopsBox, AprsControl.Core.Ax25.NewNHopPath.Parse(s.Get("message_relay.is_to_rf_hops"), fallback: 3));
     BeaconPathBox.Text = s.Get("beacon.path", "WIDE1-1,WIDE2-2");
     HopCountBox.Fill(MsgHopsBox, AprsControl.Core.Ax25.NewNHopPath.Parse(s.Get("msg.hops")));
     DigiEnabledBox.IsChecked = s.GetBool("digi.enabled", false);

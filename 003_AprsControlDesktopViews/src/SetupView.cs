@@ -552,7 +552,7 @@ public partial class SetupView : UserControl
             // A trailing '*' marks a hop as already used, so it is removed before the address is
             // parsed.
             var call = hop.TrimEnd('*');
-            var invalidHop = !AprsControl.Core.Ax25.Ax25Address.TryParse(call, ref addr)
+            var invalidHop = !AprsControl.Core.Ax25.Ax25Address.TryParse(call, out addr)
                 || call is "NOGATE" or "RFONLY" or "TCPIP" or "TCPXX"
                 || (call.Length == 3 && call.StartsWith('Q'));
             if (invalidHop)
