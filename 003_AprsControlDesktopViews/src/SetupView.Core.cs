@@ -193,7 +193,7 @@ public partial class SetupView : UserControl
     RelayPathBox.Text = s.Get("message_relay.tx_path", "WIDE1-1");
     AprsControl.Core.Aprs.CallsignPrefixFilter.TryParse(s.Get("message_relay.allow_prefixes", ""), out var prefixes, out _);
     RelayPrefixBox.Text = AprsControl.Core.Aprs.CallsignPrefixFilter.Format(prefixes);
-    HopCountBox.Fill(RelayHopsBox, AprsControl.Core.Ax25.NewNHopPath.Parse(s.Get("message_relay.is_to_rf_hops"), fallback: 3));
+    HopCountBox.Fill(RelayHopsBox, AprsControl.Core.Ax25.NewNHopPath.Parse(s.Get("message_relay.is_to_rf_hops"), defaultHops: 3));
     BeaconPathBox.Text = s.Get("beacon.path", "WIDE1-1,WIDE2-2");
     HopCountBox.Fill(MsgHopsBox, AprsControl.Core.Ax25.NewNHopPath.Parse(s.Get("msg.hops")));
     DigiEnabledBox.IsChecked = s.GetBool("digi.enabled", false);
