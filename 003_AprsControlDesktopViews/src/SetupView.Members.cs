@@ -19,7 +19,7 @@ public partial class SetupView
     private double _meterSmooth;
 
     // Transmit test: the tone session, the CAT rig it keys and the paused RF transmit queue.
-    private TxToneCalibration? _txCal;
+    private TxToneSession? _txCal;
     private IHamlibRigController? _testHamlib;
     private IAsyncDisposable? _testPttTxPause;
 
@@ -100,45 +100,51 @@ public partial class SetupView
         }
         SetPttStatus(Tr("Setup.Radio.KeyingPtt"));
 
-        ICalibrationPtt ptt;
+        // Disabled while keying, so a second click cannot release before the session exists.
+        TestPttButton.IsEnabled = false;
         try
         {
-            if (method == "CAT")
+            ICalibrationPtt ptt;
+            try
             {
-                var rig = new HamlibRigController();
-                _testHamlib = rig;
-                await rig.ConnectAsync(BuildHamlibConfig());
-                ptt = new HamlibCalibrationPtt(rig);
+                if (method == "CAT")
+                {
+                    var rig = new HamlibRigController();
+                    _testHamlib = rig;
+                    await rig.ConnectAsync(BuildHamlibConfig());
+                    ptt = new HamlibCalibrationPtt(rig);
+                }
+                else if (method is "DTR" or "RTS")
+                    ptt = new SerialCalibrationPtt(_serialKeyer, BuildPttSpec());
+                else
+                    ptt = new VoxCalibrationPtt();
             }
-            else if (method is "DTR" or "RTS")
-                ptt = new SerialCalibrationPtt(_serialKeyer, BuildPttSpec());
-            else
-                ptt = new VoxCalibrationPtt();
-        }
-        catch (Exception ex)
-        {
-            await StopTestPttAsync(TrFmt("Setup.Radio.HamlibPttFailed", ex.Message));
-            return;
-        }
+            catch (Exception ex)
+            {
+                await StopTestPttAsync(TrFmt("Setup.Radio.HamlibPttFailed", ex.Message));
+                return;
+            }
 
-        try
-        {
-            _txCal = await TxToneCalibration.StartAsync(TagOf(AudioOutBox) ?? "default", CurrentTxToneLevel(), ptt);
+            try
+            {
+                _txCal = await TxToneSession.StartAsync(TagOf(AudioOutBox) ?? "default", ptt, CurrentTxToneLevel(), TestPttLimit);
+            }
+            catch (Exception ex)
+            {
+                await StopTestPttAsync(TrFmt(method == "CAT" ? "Setup.Radio.HamlibPttFailed" : "Setup.Radio.TxCalFailed", ex.Message));
+                return;
+            }
         }
-        catch (Exception ex)
+        finally
         {
-            await StopTestPttAsync(TrFmt(method == "CAT" ? "Setup.Radio.HamlibPttFailed" : "Setup.Radio.TxCalFailed", ex.Message));
-            return;
+            TestPttButton.IsEnabled = true;
         }
-        SetPttStatus(method == "VOX" ? Tr("Setup.Radio.VoxToneHint") : Tr("Setup.Radio.StatusInitial"));
-
-        // Watchdog: a test left keyed is released after the limit, keeping the level reached.
-        var session = _txCal;
-        _ = Task.Delay(TestPttLimit).ContinueWith(_ =>
+        // The session's watchdog releases PTT after the limit; the level reached is kept and saved.
+        _txCal.AutoReleased += () =>
         {
-            if (_txCal != session || session == null) return;
             PostCalibrationAbort();
             PostPttStatus(Tr("Setup.Radio.PttReleasedSaved"));
-        });
+        };
+        SetPttStatus(method == "VOX" ? Tr("Setup.Radio.VoxToneHint") : Tr("Setup.Radio.StatusInitial"));
     }
 }

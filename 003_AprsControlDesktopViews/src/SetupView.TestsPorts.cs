@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Collections.Generic;
-using System.Drawing.Text;
 using System.IO;
 using System.Diagnostics;
 using System.Linq;
@@ -12,7 +11,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using AprsControl.Data.Entities;
 using AprsControl.Data.Repositories;
 using AprsControl.Services;
 using AprsControl.Core.Aprs;
