@@ -90,7 +90,7 @@ public partial class SetupView : UserControl
     _loadingDensity = false;
     CallText.Text = s.Get("station.call", "NOCALL");
     var locOk = AprsControl.Core.Aprs.GeoFormat.TryParseValue(s.Get("station.lat", ""), out var llat)
-      && AprsControl.Core.Aprs.GeoFormat.TryParseValue(s.Get("station.lon", ""), out var llon);
+      & AprsControl.Core.Aprs.GeoFormat.TryParseValue(s.Get("station.lon", ""), out var llon);
     LocText.Text = locOk
       ? TrFmt("Setup.Station.Location", AprsControl.Core.Aprs.GeoFormat.Pair(llat, llon), s.Get("station.name", "APRS Messenger"))
       : Tr("Setup.Station.LocationMissing");
