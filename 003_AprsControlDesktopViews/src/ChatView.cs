@@ -351,6 +351,11 @@ namespace AprsControl.Desktop.Views
 
         private async void ReliableGroups_Click(object? sender, RoutedEventArgs e)
         {
+            if (_activeIsChannel && _activeThread is not null && ReliableGroupService.IsValidGroupName(_activeThread))
+            {
+                await ShowReliableGroupPanelAsync(_activeThread);
+                return;
+            }
             ThreadTitle.Text = App.Tr("Chat.Reliable.InvalidGroupPrompt");
             await Task.CompletedTask;
         }
