@@ -133,6 +133,9 @@ public partial class ChatView
         UnfiledDeleteBtn = N<Button>(nameof(UnfiledDeleteBtn));
         UnfiledCancelBtn = N<Button>(nameof(UnfiledCancelBtn));
 
+        // Coming back to the chat counts the open thread's new lines as read.
+        AttachedToVisualTree += (_, _) => ReloadBubbles();
+
         // The reliable-group entry sits in the "+" menu beside the other ways to start a chat.
         if (AddConversationBtn.Flyout is MenuFlyout addFlyout)
             addFlyout.Items.Add(CreateMenuItem("Chat.NewConversation.ReliableGroup", ReliableGroups_Click));
@@ -180,7 +183,7 @@ public partial class ChatView
         BubbleHost.Children.Clear();
         if (_activeThread is null) return;
         var hub = App.Services.Hub;
-        if (this.IsAttachedToVisualTree())
+        if (VisualExtensions.IsAttachedToVisualTree(this))
             hub.Chat.MarkRead(_activeThread);
         foreach (var m in hub.Chat.GetFullHistory(_activeThread))
             BubbleHost.Children.Add(BuildBubble(m));
@@ -255,7 +258,7 @@ public partial class ChatView
             }
             else if (!hub.EmergencyActive || await TryLeaveSosAsync())
             {
-                hub.SetPresence(tag);
+                hub.PresenceStatus = tag;
             }
         }
         finally
@@ -451,17 +454,10 @@ public partial class ChatView
         cancel.Classes.Add("ghost");
         create.Click += (_, _) =>
         {
-            var name = UnprotoGroup.CanonicalizeGroupName(nameBox.Text?.Trim() ?? "");
-            if (!UnprotoGroup.IsValidGroupName(name))
-            {
-                error.Text = App.Tr("Chat.Reliable.InvalidGroupPrompt");
-                error.IsVisible = true;
-                return;
-            }
             try
             {
-                App.Services.Hub.GroupChat.Join(name);
-                created = name;
+                // Join checks the name (1-6 letters/digits) and returns the channel's thread key.
+                created = App.Services.Hub.GroupChat.Join(nameBox.Text?.Trim() ?? "");
                 dialog.Close();
             }
             catch (Exception ex) { error.Text = ex.Message; error.IsVisible = true; }
