@@ -17,7 +17,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using AssetCache = AprsControl.Services.CallsignAssets.AssetCache;
 
 namespace AprsControl.Desktop.Views;
 

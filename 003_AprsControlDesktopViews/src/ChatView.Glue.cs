@@ -183,7 +183,7 @@ public partial class ChatView
         BubbleHost.Children.Clear();
         if (_activeThread is null) return;
         var hub = App.Services.Hub;
-        if (VisualExtensions.IsAttachedToVisualTree(this))
+        if (Avalonia.VisualTree.VisualExtensions.IsAttachedToVisualTree(this))
             hub.Chat.MarkRead(_activeThread);
         foreach (var m in hub.Chat.GetFullHistory(_activeThread))
             BubbleHost.Children.Add(BuildBubble(m));
