@@ -1,0 +1,72 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using AprsControl.Desktop.Views;
+using Xunit;
+
+namespace AprsControl.Desktop.Tests.Chat;
+
+/// <summary>The chat screen's compose box, driven by keys as the operator uses it.</summary>
+public sealed class ChatComposeTests
+{
+    private static (Window Window, ChatView View) OpenChat(string peer)
+    {
+        var view = new ChatView();
+        var window = new Window { Content = view, Width = 1000, Height = 700 };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        view.OpenThread(peer);
+        Dispatcher.UIThread.RunJobs();
+        return (window, view);
+    }
+
+    private static void PressEnter(Window window)
+    {
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        // The send awaits the hub; let its continuation and the redraw run.
+        for (var i = 0; i < 20; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(25);
+        }
+    }
+
+    private static IEnumerable<string> BubbleTexts(ChatView view) =>
+        view.FindControl<StackPanel>("BubbleHost")!.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "");
+
+    [AvaloniaFact]
+    public void TypingAMessageAndPressingEnterSendsItThroughTheHubAndShowsTheBubble()
+    {
+        var (window, view) = OpenChat("K1ABC-7");
+        var compose = view.FindControl<TextBox>("ComposeBox")!;
+        compose.Focus();
+        window.KeyTextInput("Meet at the repeater");
+
+        PressEnter(window);
+
+        var sent = App.Services.Hub.Chat.GetFullHistory("K1ABC-7");
+        Assert.Contains(sent, m => m.Direction == "out" && m.Body == "Meet at the repeater" && m.MsgId is not null);
+        Assert.Contains("Meet at the repeater", BubbleTexts(view));
+        Assert.True(string.IsNullOrEmpty(compose.Text));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void AnEmptyComposeBoxSendsNothing()
+    {
+        var (window, view) = OpenChat("K1ABC-8");
+        var compose = view.FindControl<TextBox>("ComposeBox")!;
+        compose.Focus();
+        window.KeyTextInput("   ");
+
+        PressEnter(window);
+
+        Assert.Empty(App.Services.Hub.Chat.GetFullHistory("K1ABC-8"));
+        Assert.Empty(view.FindControl<StackPanel>("BubbleHost")!.Children);
+        Assert.True(compose.IsEnabled);
+        window.Close();
+    }
+}
