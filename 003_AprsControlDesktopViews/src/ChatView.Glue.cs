@@ -78,6 +78,8 @@ public partial class ChatView
     /// <summary>Group whose reliable-group dialog is open; ShowReliableProgress reads its batches.</summary>
     private string? _reliableGroupName;
 
+    private readonly Button _reliableGroupsBtn = new() { Padding = new Thickness(8, 2), Margin = new Thickness(0, 2, 0, 0) };
+
     private void InitializeComponent()
     {
         BuildLayout();
@@ -136,9 +138,10 @@ public partial class ChatView
         // Coming back to the chat counts the open thread's new lines as read.
         AttachedToVisualTree += (_, _) => ReloadBubbles();
 
-        // The reliable-group entry sits in the "+" menu beside the other ways to start a chat.
-        if (AddConversationBtn.Flyout is MenuFlyout addFlyout)
-            addFlyout.Items.Add(CreateMenuItem("Chat.NewConversation.ReliableGroup", ReliableGroups_Click));
+        // A channel's reliable-group roster and send sit with its route, shown while a channel is open.
+        _reliableGroupsBtn.Classes.Add("ghost");
+        _reliableGroupsBtn.Click += ReliableGroups_Click;
+        ((Panel)CqcqcqRoutePanel.Child!).Children.Add(_reliableGroupsBtn);
     }
 
     // ---- threads -------------------------------------------------------------------------
@@ -169,6 +172,7 @@ public partial class ChatView
         CqcqcqRoutePanel.IsVisible = _activeIsChannel && !isBulletin;
         if (PrivateRoutePanel.IsVisible) RefreshPrivateRoute();
         if (CqcqcqRoutePanel.IsVisible) RefreshCqcqcqRoute();
+        _reliableGroupsBtn.Content = string.Format(App.Tr("Chat.Reliable.Title"), key);
         RefreshHeaderPresence();
 
         hub.Chat.MarkRead(key);
@@ -479,7 +483,7 @@ public partial class ChatView
         if (created != null) OpenOrSelectThread(created);
     }
 
-    /// <summary>Erasing every history asks twice: a confirm, then the erase word typed out.</summary>
+    /// <summary>Erasing every history asks twice: a confirm, then the erase word (the Delete label) typed out.</summary>
     private async Task<bool> ConfirmClearAllAsync()
     {
         if (TopLevel.GetTopLevel(this) is not Window owner) return false;
@@ -515,7 +519,8 @@ public partial class ChatView
 
         var firstOk = new Button { Content = App.Tr("Common.Delete").ToUpperInvariant() };
         firstOk.Click += c.OnFirstConfirmClick;
-        c.First = MakeDialog(new TextBlock { Text = App.Tr("Chat.ClearAll.Confirm"), TextWrapping = TextWrapping.Wrap, FontSize = UiFonts.Base },
+        var question = string.Format(App.Tr("Chat.Unfiled.DeleteConfirm"), App.Services.Hub.Chat.GetThreads().Count);
+        c.First = MakeDialog(new TextBlock { Text = question, TextWrapping = TextWrapping.Wrap, FontSize = UiFonts.Base },
             firstOk, c.OnFirstCancelClick);
         await c.First.ShowDialog(owner);
         if (!c.FirstOk) return false;
@@ -529,7 +534,7 @@ public partial class ChatView
             Spacing = 8,
             Children =
             {
-                new TextBlock { Text = string.Format(App.Tr("Chat.ClearAll.TypeConfirm"), c.Word), TextWrapping = TextWrapping.Wrap, FontSize = UiFonts.Base },
+                new TextBlock { Text = question, TextWrapping = TextWrapping.Wrap, FontSize = UiFonts.Base },
                 c.TypeBox
             }
         };
