@@ -3,6 +3,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Collections.Generic;
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -36,6 +38,28 @@ public static class MapTiles
     // der Speicher eng, auch als Erstes hier raeumen und von dort erneut lesen, statt
     // das OS zu zwingen, die App nach dem Arbeitsspeicher zu beenden.
     public static void ClearMemory() => Mem.Clear();
+
+    // Tile sources the offline pack can take: the built-in servers and the one set in map.tile_url.
+    public static IReadOnlyList<(string Name, string Url)> ListProviders()
+    {
+        var list = new List<(string Name, string Url)>
+        {
+            ("std", "https://tile.openstreetmap.org/{z}/{x}/{y}.png"),
+            ("sat", "https://server.arcgisonline.com/ArcGIS/rest/services/World_Imagery/MapServer/tile/{z}/{y}/{x}"),
+        };
+        if (AprsControl.Services.OfflineMapService.TileUrlTemplate is { Length: > 0 } custom && list.All(p => p.Url != custom))
+            list.Add(("custom", custom));
+        return list;
+    }
+
+    // The chosen source serves every map tile from now on (kept in map.tile_url); decoded tiles of
+    // the old source are dropped.
+    public static void SetBackdrop(string url)
+    {
+        AprsControl.Services.OfflineMapService.TileUrlTemplate = url;
+        App.Services.Hub.Settings.Set("map.tile_url", url);
+        ClearMemory();
+    }
 
     public static double LonToX(double lon, int z) =>
         AprsControl.Core.Maps.TileMath.LonToX(lon, z);

@@ -317,6 +317,14 @@ namespace AprsControl.Services
             }
         }
 
+        /// <summary>Region pack from the tile source <paramref name="urlTemplate"/>, which becomes the tile source for every fetch.</summary>
+        public Task<PackProgress> PackRegionAsync(double lat, double lon, int radiusKm, int minZoom, int maxZoom,
+            string urlTemplate, IProgress<PackProgress>? progress = null, CancellationToken ct = default)
+        {
+            TileUrlTemplate = urlTemplate;
+            return DownloadRegionAsync(lat, lon, radiusKm, minZoom, maxZoom, progress, ct);
+        }
+
         public void CancelPack()
         {
             lock (_packLock)
@@ -416,8 +424,17 @@ namespace AprsControl.Services
             }
         }
 
+        /// <summary>Tile server URL with {z}/{x}/{y} used for every provider when set (setting map.tile_url).</summary>
+        public static string? TileUrlTemplate { get; set; }
+
         public static IEnumerable<string> TileUrls(string provider, int z, int x, int y)
         {
+            if (!string.IsNullOrWhiteSpace(TileUrlTemplate))
+            {
+                yield return TileUrlTemplate.Replace("{z}", z.ToString()).Replace("{x}", x.ToString()).Replace("{y}", y.ToString());
+                yield break;
+            }
+
             // "sat" has a single imagery URL. Any other provider, including "std", uses the two
             // OpenStreetMap URLs, tried in order.
             if (provider == "sat")
