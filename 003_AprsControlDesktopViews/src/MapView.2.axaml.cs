@@ -263,10 +263,13 @@ public partial class MapView : UserControl
         PositionPopup(box, x, y, PopupEstimatedHeight);
         PopupCanvas.Children.Add(box);
 
-        // Once the content has been measured, place the popup again with its real height.
+        // Once the content has been measured, place the popup again with its real height (only
+        // when that height changed: each placement lays the canvas out again).
+        var placedHeight = PopupEstimatedHeight;
         box.LayoutUpdated += (_, _) =>
         {
-            if (double.IsNaN(box.Bounds.Width) || box.Bounds.Width <= 0 || box.Bounds.Height <= 0) return;
+            if (double.IsNaN(box.Bounds.Width) || box.Bounds.Width <= 0 || box.Bounds.Height <= 0 || box.Bounds.Height == placedHeight) return;
+            placedHeight = box.Bounds.Height;
             PositionPopup(box, x, y, box.Bounds.Height);
         };
     }

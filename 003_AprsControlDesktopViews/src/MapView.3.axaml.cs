@@ -7,8 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using AprsControl.Data;
 using AprsControl.Desktop;
-using AprsControl.Desktop.Dialogs;
-using AprsControl.Desktop.ViewModels;
 using AprsControl.Core;
 using AprsControl.Services;
 
