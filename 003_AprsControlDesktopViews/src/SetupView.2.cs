@@ -5,11 +5,9 @@ using Avalonia.Threading;
 using AprsControl.Core.Aprs;
 using AprsControl.Core.Ax25;
 using AprsControl.Core.Maps;
-using AprsControl.Core.Os;
 using AprsControl.Core.Tnc;
 using AprsControl.Core.Util;
 using AprsControl.Data.Repositories;
-using AprsControl.Desktop.Presentation;
 using AprsControl.Desktop.Windows;
 using AprsControl.Hardware.Gps;
 using AprsControl.Hardware.Soundmodem;
@@ -355,10 +353,10 @@ public partial class SetupView : UserControl
             box.Items.Add(NewItem(p, p));
     }
 
-    private void PopulateComPorts(ComboBox box, string? selected, bool includeBluetooth = false)
+    private void PopulateComPorts(ComboBox box, string? selected, bool addCatalogDefaults = false)
     {
         box.Items.Clear();
-        IReadOnlyList<string> ports = SerialPortEnumerator.List(includeBluetooth);
+        IReadOnlyList<string> ports = SerialPortEnumerator.List(addCatalogDefaults);
         // The placeholder keeps the saved value as its tag, so an unplugged device's port is not
         // lost on the next save.
         if (ports.Count == 0) box.Items.Add(NewItem(Tr("Setup.Common.NoPorts"), selected));
