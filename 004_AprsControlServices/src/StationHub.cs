@@ -645,7 +645,7 @@ public sealed partial class StationHub : IAsyncDisposable
         if (toMe && msg.MessageId is { } id)
         {
             var ack = new AprsMessage { Addressee = p.Source, IsAck = true, MessageId = id }.Encode();
-            await SendAprsAsync(AprsToCall.Callsign, ack, MessageHopsPath(), toRf: !p.ViaInternet, toAprsIs: p.ViaInternet);
+            await SendAprsAsync(AprsToCall.Callsign, ack, MessageHopsPath(), !p.ViaInternet, p.ViaInternet, waitForClear: false, CancellationToken.None);
         }
         if (toMe || msg.IsBulletin || MultipartSplitter.IsBulletinAddressee(msg.Addressee) || _groups.IsJoined(msg.Addressee))
             MessageReceived?.Invoke(new InboundMessage(p.Source, msg.Addressee, msg.Text, msg.MessageId, p.Path, p.ViaInternet, p.ReceivedUtc));
@@ -709,8 +709,16 @@ public sealed partial class StationHub : IAsyncDisposable
     // ---- transmit -------------------------------------------------------------------------
 
     /// <summary>Sends MyCall>destination,path:info on RF and/or APRS-IS; true when it left on at least one.</summary>
-    internal async Task<bool> SendAprsAsync(string destination, string info, IReadOnlyList<string>? rfPath,
+    internal Task<bool> SendAprsAsync(string destination, string info, IReadOnlyList<string>? rfPath,
         bool toRf, bool toAprsIs, CancellationToken ct = default)
+        => SendAprsAsync(destination, info, rfPath, toRf, toAprsIs, waitForClear: true, ct);
+
+    /// <summary>
+    /// waitForClear false skips the channel-activity hold: an ack answers the frame just decoded,
+    /// whose own hold would otherwise delay it (the TNC still applies its CSMA).
+    /// </summary>
+    private async Task<bool> SendAprsAsync(string destination, string info, IReadOnlyList<string>? rfPath,
+        bool toRf, bool toAprsIs, bool waitForClear, CancellationToken ct)
     {
         var sent = false;
         if (toRf && _transport is { IsConnected: true } t && Ax25Address.TryParse(MyCall, out var src)
@@ -723,7 +731,7 @@ public sealed partial class StationHub : IAsyncDisposable
             var frame = Ax25Frame.CreateUi(src!, dst!, path, Encoding.ASCII.GetBytes(info));
             try
             {
-                await _dcd.WaitForClearAsync(ct);
+                if (waitForClear) await _dcd.WaitForClearAsync(ct);
                 await t.SendFrameAsync(frame.Encode(), ct);
                 Log("TX RF: " + frame.ToTnc2());
                 sent = true;
