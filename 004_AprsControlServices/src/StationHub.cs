@@ -690,9 +690,10 @@ public sealed partial class StationHub : IAsyncDisposable
         if (frame != null)
         {
             var route = RouteDiscovery.Discover(frame);
-            path = RouteDiscovery.PathToString(route.Hops);
+            // Through unnamed aliases only (e.g. WIDE1-1*) the path is unknown, not direct.
+            path = route.IsConfident ? RouteDiscovery.PathToString(route.Hops) : null;
             direct = route.HeardDirect;
-            if (route.IsConfident && call == p.Source)
+            if (path != null && call == p.Source)
                 Routes.Upsert(call, path, route.Hops.Count, "RF");
         }
         else
