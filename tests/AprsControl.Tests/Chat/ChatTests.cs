@@ -18,14 +18,14 @@ public sealed class ChatServiceTests
         }
     }
 
-    /// <summary>N0AAA and, when asked, N0BBB on one channel, retrying every 0.6 s.</summary>
+    /// <summary>N0AAA and, when asked, N0BBB on one channel, retrying every 2.5 s (more than the 1.8 s channel-busy hold after a heard frame).</summary>
     private static async Task<Net> StationsAsync(bool two = true)
     {
         var (air, port) = await Stub.AirAsync();
         async Task<StationHub> Start(string call)
         {
             var hub = await Hubs.StartAsync(port, ("station.call", call));
-            hub.MessageRetryInterval = TimeSpan.FromMilliseconds(600);
+            hub.MessageRetryInterval = TimeSpan.FromSeconds(2.5);
             return hub;
         }
         return new Net(air, await Start("N0AAA"), two ? await Start("N0BBB") : null);
