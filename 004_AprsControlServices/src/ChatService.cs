@@ -78,7 +78,8 @@ public sealed class ChatService
     /// Stores <paramref name="text"/> (split into APRS lines) as Queued in the peer's thread, returns
     /// the msgIds at once and delivers the lines in the background: Sent on the first transmission,
     /// then Acked, Rejected, or after the last retry Failed (reliable sends) / SentNoAck.
-    /// A bulletin thread gets its lines once, without msgId.
+    /// A bulletin thread, or a peer with ACK turned off (unless <paramref name="reliable"/>), gets
+    /// its lines once without msgId.
     /// </summary>
     public async Task<IReadOnlyList<string>> SendChatAsync(string peerOrThread, string text, CancellationToken ct = default, bool reliable = false)
     {
@@ -86,6 +87,7 @@ public sealed class ChatService
         var bulletin = MultipartSplitter.IsBulletinAddressee(key);
         // Throws ArgumentException before anything is stored when the peer is no callsign.
         if (!bulletin) DirectMessageRoute.CanonicalPeer(key);
+        var once = bulletin || !(reliable || GetDirectAck(key));
         var parts = MultipartSplitter.SplitChat(text);
         ct.ThrowIfCancellationRequested();
         var path = bulletin ? ChannelPath() : RfPath(key);
@@ -96,7 +98,7 @@ public sealed class ChatService
         {
             var now = DateTime.UtcNow;
             _repo.UpsertThread(key, key, bulletin, now, part, countUnread: false);
-            if (bulletin)
+            if (once)
             {
                 var result = await _hub.SendMessageAsync(key, part, null, path, toRf, toAprsIs, 1, _hub.MessageRetryInterval, ct: ct);
                 _repo.AddMessage(key, "out", part, null,
@@ -200,6 +202,19 @@ public sealed class ChatService
 
     /// <summary>Route for RF files to <paramref name="peer"/> (file hop budget); ArgumentException on a bad peer.</summary>
     public DirectRouteSelection GetFileRouteSelection(string peer) => Selection(peer, file: true);
+
+    /// <summary>Route for chat messages to <paramref name="peer"/> (chat hop budget); ArgumentException on a bad peer.</summary>
+    public DirectRouteSelection GetDirectRouteSelection(string peer) => Selection(peer, file: false);
+
+    public void SetDirectHopCount(string peer, int hops) =>
+        _hub.Settings.Set(DirectMessageRoute.HopCountSettingKey(peer), NewNHopPath.Clamp(hops).ToString());
+
+    /// <summary>Whether messages to <paramref name="peer"/> ask for an ack (msgId and retries); on by default.</summary>
+    public bool GetDirectAck(string peer) => _hub.Settings.GetBool(AckSettingKey(peer), true);
+
+    public void SetDirectAck(string peer, bool ack) => _hub.Settings.SetBool(AckSettingKey(peer), ack);
+
+    private static string AckSettingKey(string peer) => "chat.route." + DirectMessageRoute.CanonicalPeer(peer) + ".ack";
 
     public void SetDirectRouteMode(string peer, string mode) =>
         _hub.Settings.Set(DirectMessageRoute.ModeSettingKey(peer), DirectMessageRoute.NormalizeMode(mode));

@@ -55,6 +55,13 @@ public sealed class ChatServiceTests
         await Hubs.Until(() => a.Chat.GetStatusByMsgId("N0ZZZ", plain[0]) == ChatDeliveryStatus.SentNoAck
                                && a.Chat.GetStatusByMsgId("N0ZZZ", reliable[0]) == ChatDeliveryStatus.Failed);
         Assert.Equal(3, net.Air.Lines.Count(l => l.Contains(":N0ZZZ    :anyone there{")));
+
+        // With ACK off the line goes out once, without msgId.
+        a.Chat.SetDirectAck("N0ZZZ", false);
+        Assert.Empty(await a.Chat.SendChatAsync("N0ZZZ", "no ack wanted"));
+        Assert.Equal(ChatDeliveryStatus.SentNoAck, a.Chat.GetMessages("N0ZZZ").Last().Status);
+        await Hubs.Until(() => net.Air.Saw(":N0ZZZ    :no ack wanted"));
+        Assert.DoesNotContain(net.Air.Lines, l => l.Contains(":no ack wanted{"));
     }
 
     [Fact]
@@ -103,6 +110,23 @@ public sealed class ChatServiceTests
         net.A.ReliableGroups.AddMember("OPS", "N0BBB");
         var batch = await net.A.ReliableGroups.SendAsync("OPS", "report in");
         await Hubs.Until(() => net.A.ReliableGroups.GetBatchProgress("OPS", batch) is [{ Member: "N0BBB", Status: ChatDeliveryStatus.Acked }]);
+    }
+
+    [Theory]
+    [InlineData("hops", "", false, "WIDE1-1", false)]
+    [InlineData("learned", "N0DIG-2", true, "N0DIG-2", false)]
+    [InlineData("learned", "", true, "N0DIG", false)]
+    [InlineData("learned", "", false, "WIDE1-1,WIDE2-2", true)]
+    public async Task DirectRoute_FollowsModeManualAndLearnedPath(string mode, string manual, bool heard, string path, bool fallback)
+    {
+        await using var hub = Hubs.Create(0, ("msg.hops", "3"));
+        if (heard) hub.Routes.Upsert("N0BBB", "N0DIG", 1, "RF");
+        hub.Chat.SetDirectRouteMode("N0BBB", mode);
+        hub.Chat.SetDirectHopCount("N0BBB", mode == "hops" ? 1 : 3);
+        Assert.Equal(manual, hub.Chat.SetDirectManualPath("n0bbb", manual.ToLowerInvariant()));
+        var sel = hub.Chat.GetDirectRouteSelection("N0BBB");
+        Assert.Equal((path, fallback, heard), (sel.EffectivePath, sel.UsesFallback, sel.HasLearnedRoute));
+        Assert.Throws<ArgumentException>(() => hub.Chat.SetDirectManualPath("N0BBB", "N0DIG*"));
     }
 
     [Fact]
