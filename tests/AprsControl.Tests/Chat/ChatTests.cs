@@ -73,6 +73,10 @@ public sealed class ChatServiceTests
         await Hubs.Until(() => net.A.Chat.GetMessages("N0XYZ").Any(m => m.Body == "marker"));
         Assert.Single(net.A.Chat.GetMessages("N0XYZ"), m => m.Body == "same again");
         Assert.Equal(2, net.A.Chat.GetUnreadCount("N0XYZ"));
+
+        await net.A.Chat.SendManualAckAsync("N0XYZ", "7Q");
+        // Two automatic acks for the two copies, then the manual one.
+        await Hubs.Until(() => net.Air.Lines.Count(l => l.EndsWith("::N0XYZ    :ack7Q")) == 3);
     }
 
     [Fact]
@@ -177,6 +181,18 @@ public sealed class ChatRulesTests
         Assert.Equal(["N0CCC", "N0AAA", "N0BBB"], rows.Select(r => r.Contact.Callsign));
         Assert.Equal("ONLINE", rows[0].Presence);
         Assert.Null(rows[2].Thread);
+    }
+
+    [Fact]
+    public void Export_WritesOneLinePerMessageWithSenderAndStatus()
+    {
+        var at = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        var text = AprsControl.Data.Models.ChatExporter.ExportAll("N0AAA", [T("N0BBB"), T("TEAM", channel: true)], key => key == "TEAM"
+            ? [new ChatMessageRow(2, "TEAM", "in", "N0CCC: hi all", null, ChatDeliveryStatus.Acked, at)]
+            : [new ChatMessageRow(1, "N0BBB", "out", "hello", "1", ChatDeliveryStatus.Acked, at)]);
+        Assert.Contains("2026-05-01 12:00:00 UTC  N0AAA: hello  [Acked]", text);
+        Assert.Contains("== # TEAM ==", text);
+        Assert.Contains("UTC  N0CCC: hi all" + Environment.NewLine, text);
     }
 
     [Theory]
