@@ -18,14 +18,14 @@ public sealed class ChatServiceTests
         }
     }
 
-    /// <summary>N0AAA and, when asked, N0BBB on one channel, retrying every 0.6 s.</summary>
+    /// <summary>N0AAA and, when asked, N0BBB on one channel, retrying every 2.5 s (more than the 1.8 s channel-busy hold after a heard frame).</summary>
     private static async Task<Net> StationsAsync(bool two = true)
     {
         var (air, port) = await Stub.AirAsync();
         async Task<StationHub> Start(string call)
         {
             var hub = await Hubs.StartAsync(port, ("station.call", call));
-            hub.MessageRetryInterval = TimeSpan.FromMilliseconds(600);
+            hub.MessageRetryInterval = TimeSpan.FromSeconds(2.5);
             return hub;
         }
         return new Net(air, await Start("N0AAA"), two ? await Start("N0BBB") : null);
@@ -55,6 +55,13 @@ public sealed class ChatServiceTests
         await Hubs.Until(() => a.Chat.GetStatusByMsgId("N0ZZZ", plain[0]) == ChatDeliveryStatus.SentNoAck
                                && a.Chat.GetStatusByMsgId("N0ZZZ", reliable[0]) == ChatDeliveryStatus.Failed);
         Assert.Equal(3, net.Air.Lines.Count(l => l.Contains(":N0ZZZ    :anyone there{")));
+
+        // With ACK off the line goes out once, without msgId.
+        a.Chat.SetDirectAck("N0ZZZ", false);
+        Assert.Empty(await a.Chat.SendChatAsync("N0ZZZ", "no ack wanted"));
+        Assert.Equal(ChatDeliveryStatus.SentNoAck, a.Chat.GetMessages("N0ZZZ").Last().Status);
+        await Hubs.Until(() => net.Air.Saw(":N0ZZZ    :no ack wanted"));
+        Assert.DoesNotContain(net.Air.Lines, l => l.Contains(":no ack wanted{"));
     }
 
     [Fact]
@@ -66,6 +73,10 @@ public sealed class ChatServiceTests
         await Hubs.Until(() => net.A.Chat.GetMessages("N0XYZ").Any(m => m.Body == "marker"));
         Assert.Single(net.A.Chat.GetMessages("N0XYZ"), m => m.Body == "same again");
         Assert.Equal(2, net.A.Chat.GetUnreadCount("N0XYZ"));
+
+        await net.A.Chat.SendManualAckAsync("N0XYZ", "7Q");
+        // Two automatic acks for the two copies, then the manual one.
+        await Hubs.Until(() => net.Air.Lines.Count(l => l.EndsWith("::N0XYZ    :ack7Q")) == 3);
     }
 
     [Fact]
@@ -103,6 +114,23 @@ public sealed class ChatServiceTests
         net.A.ReliableGroups.AddMember("OPS", "N0BBB");
         var batch = await net.A.ReliableGroups.SendAsync("OPS", "report in");
         await Hubs.Until(() => net.A.ReliableGroups.GetBatchProgress("OPS", batch) is [{ Member: "N0BBB", Status: ChatDeliveryStatus.Acked }]);
+    }
+
+    [Theory]
+    [InlineData("hops", "", false, "WIDE1-1", false)]
+    [InlineData("learned", "N0DIG-2", true, "N0DIG-2", false)]
+    [InlineData("learned", "", true, "N0DIG", false)]
+    [InlineData("learned", "", false, "WIDE1-1,WIDE2-2", true)]
+    public async Task DirectRoute_FollowsModeManualAndLearnedPath(string mode, string manual, bool heard, string path, bool fallback)
+    {
+        await using var hub = Hubs.Create(0, ("msg.hops", "3"));
+        if (heard) hub.Routes.Upsert("N0BBB", "N0DIG", 1, "RF");
+        hub.Chat.SetDirectRouteMode("N0BBB", mode);
+        hub.Chat.SetDirectHopCount("N0BBB", mode == "hops" ? 1 : 3);
+        Assert.Equal(manual, hub.Chat.SetDirectManualPath("n0bbb", manual.ToLowerInvariant()));
+        var sel = hub.Chat.GetDirectRouteSelection("N0BBB");
+        Assert.Equal((path, fallback, heard), (sel.EffectivePath, sel.UsesFallback, sel.HasLearnedRoute));
+        Assert.Throws<ArgumentException>(() => hub.Chat.SetDirectManualPath("N0BBB", "N0DIG*"));
     }
 
     [Fact]
@@ -153,6 +181,18 @@ public sealed class ChatRulesTests
         Assert.Equal(["N0CCC", "N0AAA", "N0BBB"], rows.Select(r => r.Contact.Callsign));
         Assert.Equal("ONLINE", rows[0].Presence);
         Assert.Null(rows[2].Thread);
+    }
+
+    [Fact]
+    public void Export_WritesOneLinePerMessageWithSenderAndStatus()
+    {
+        var at = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        var text = AprsControl.Data.Models.ChatExporter.ExportAll("N0AAA", [T("N0BBB"), T("TEAM", channel: true)], key => key == "TEAM"
+            ? [new ChatMessageRow(2, "TEAM", "in", "N0CCC: hi all", null, ChatDeliveryStatus.Acked, at)]
+            : [new ChatMessageRow(1, "N0BBB", "out", "hello", "1", ChatDeliveryStatus.Acked, at)]);
+        Assert.Contains("2026-05-01 12:00:00 UTC  N0AAA: hello  [Acked]", text);
+        Assert.Contains("== # TEAM ==", text);
+        Assert.Contains("UTC  N0CCC: hi all" + Environment.NewLine, text);
     }
 
     [Theory]
