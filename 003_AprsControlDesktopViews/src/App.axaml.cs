@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
-using AprsControl.Core.Util;
 using AprsControl.Desktop.Localization;
 using AprsControl.Desktop.Views;
 
@@ -26,37 +25,15 @@ public partial class App : Application
     public static string ShutdownStepText(string code) => Tr("Shutdown.Step." + code);
 
     /// <summary>
-    /// Stops the background services in order, reporting each step code before it runs. Runs once;
-    /// later calls return at once.
+    /// Stops the background services in order (see <see cref="AppServices.ShutdownAsync"/>). Runs
+    /// once; later calls return at once.
     /// </summary>
-    public static async Task ShutdownServicesAsync(IProgress<string> progress)
+    public static Task ShutdownServicesAsync(IProgress<string> progress)
     {
         var services = Services;
         if (services is null || Interlocked.Exchange(ref _shutdownStarted, 1) == 1)
-            return;
-
-        await Step(progress, "Network", () => services.Network.StopAsync());
-        await Step(progress, "Maps", () =>
-        {
-            services.Maps.Dispose();
             return Task.CompletedTask;
-        });
-        // The hub's stop ends beacons, relay, APRS-IS, the radio link and its helper processes.
-        await Step(progress, "Radio", () => services.Hub.StopAsync());
-        await Step(progress, "Helpers", () => services.Hub.DisposeAsync().AsTask());
-    }
-
-    private static async Task Step(IProgress<string> progress, string code, Func<Task> action)
-    {
-        progress.Report(code);
-        try
-        {
-            await action();
-        }
-        catch (Exception ex)
-        {
-            AppLogger.Error("Shutdown." + code, ex);
-        }
+        return services.ShutdownAsync(progress);
     }
 
     public override void Initialize() => AvaloniaXamlLoader.Load(this);

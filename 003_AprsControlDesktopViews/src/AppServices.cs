@@ -1,4 +1,5 @@
 using AprsControl.Core.Maps;
+using AprsControl.Core.Util;
 using AprsControl.Desktop.Localization;
 using AprsControl.Services;
 
@@ -32,5 +33,35 @@ public sealed class AppServices
         var maps = OfflineMapService.CreateDefault();
         maps.Mode = MapOfflineModeParser.Parse(settings.Get("map.offline_mode", "auto"));
         return new AppServices(hub, network, maps, new Localizer(settings));
+    }
+
+    /// <summary>
+    /// Stops the services in order, reporting each Shutdown.Step.* code before its step runs. A
+    /// failing step is logged and the next one still runs.
+    /// </summary>
+    public async Task ShutdownAsync(IProgress<string> progress)
+    {
+        await Step(progress, "Network", () => Network.StopAsync());
+        await Step(progress, "Maps", () =>
+        {
+            Maps.Dispose();
+            return Task.CompletedTask;
+        });
+        // The hub's stop ends beacons, relay, APRS-IS, the radio link and its helper processes.
+        await Step(progress, "Radio", () => Hub.StopAsync());
+        await Step(progress, "Helpers", () => Hub.DisposeAsync().AsTask());
+    }
+
+    private static async Task Step(IProgress<string> progress, string code, Func<Task> action)
+    {
+        progress.Report(code);
+        try
+        {
+            await action();
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error("Shutdown." + code, ex);
+        }
     }
 }

@@ -10,8 +10,6 @@ using AprsControl.Data;
 using AprsControl.Data.Repositories;
 using AprsControl.Desktop.Views;
 using Xunit;
-using Xunit.Abstractions;
-using Xunit.Sdk;
 
 [assembly: AvaloniaTestApplication(typeof(AprsControl.Desktop.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -41,28 +39,20 @@ public static class TestApp
     }
 }
 
-/// <summary>Runs the tests by name, so the shutdown test, which stops the shared services, comes last.</summary>
-public sealed class ByNameOrderer : ITestCaseOrderer
-{
-    public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase =>
-        testCases.OrderBy(t => t.TestMethod.Method.Name, StringComparer.Ordinal);
-}
-
-[TestCaseOrderer("AprsControl.Desktop.Tests.ByNameOrderer", "AprsControl.Desktop.Tests")]
 public sealed class ShellTests
 {
     private static readonly string[] Tabs = { "NavMap", "NavTacticalMap", "NavLists", "NavOps", "NavSetup", "NavHelp" };
 
     private static MainWindow OpenMainWindow()
     {
-        var window = MainWindow.Current ?? new MainWindow();
+        var window = new MainWindow();
         window.Show();
         Dispatcher.UIThread.RunJobs();
         return window;
     }
 
     [AvaloniaFact]
-    public void A_MainWindowOpensWithSixTabsAfterOnboarding()
+    public void MainWindowOpensWithSixTabsAfterOnboarding()
     {
         var window = OpenMainWindow();
 
@@ -77,7 +67,7 @@ public sealed class ShellTests
     }
 
     [AvaloniaFact]
-    public void B_SwitchingTheLanguageChangesShownText()
+    public void SwitchingTheLanguageChangesShownText()
     {
         var window = OpenMainWindow();
         var mapTab = window.FindControl<Button>("NavTacticalMap")!;
@@ -95,14 +85,18 @@ public sealed class ShellTests
     }
 
     [AvaloniaFact]
-    public async Task Z_ShutdownStepsRunInOrder()
+    public async Task ShutdownStepsRunInOrder()
     {
+        // A second set of services on the same data folder, so the shared one stays up for the
+        // other tests.
+        var services = AppServices.Create();
+        await services.Hub.StartAsync();
         var steps = new List<string>();
-        await App.ShutdownServicesAsync(new StepRecorder(steps));
+        await services.ShutdownAsync(new StepRecorder(steps));
 
         Assert.Equal(new[] { "Network", "Maps", "Radio", "Helpers" }, steps);
         Assert.Equal("Stopping network probe…", App.ShutdownStepText(steps[0]));
-        Assert.False(App.Services.Hub.IsRunning);
+        Assert.False(services.Hub.IsRunning);
     }
 
     private sealed class StepRecorder(List<string> steps) : IProgress<string>

@@ -49,6 +49,9 @@ public sealed class Localizer : INotifyPropertyChanged
     /// <summary>Puts the catalog into the application's resources; later switches replace it there.</summary>
     public void Publish(Application app)
     {
+        // A dictionary has one owner: moving to a new application instance releases the old one.
+        if (_app is not null && _app != app)
+            _app.Resources.MergedDictionaries.Remove(_resources);
         if (!app.Resources.MergedDictionaries.Contains(_resources))
             app.Resources.MergedDictionaries.Add(_resources);
         _app = app;
