@@ -1,4 +1,7 @@
+using System.Runtime.InteropServices;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
 using AprsControl.Services;
 
 namespace AprsControl.Desktop;
@@ -21,16 +24,23 @@ public static class Program
                 cts.Cancel();
             };
             // SIGTERM (service managers, kill) stops the hub the same way.
-            using var term = System.Runtime.InteropServices.PosixSignalRegistration.Create(
-                System.Runtime.InteropServices.PosixSignal.SIGTERM, ctx =>
-                {
-                    ctx.Cancel = true;
-                    cts.Cancel();
-                });
+            using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx =>
+            {
+                ctx.Cancel = true;
+                cts.Cancel();
+            });
             UnattendedHost.RunAsync(args, cts.Token).GetAwaiter().GetResult();
             return 0;
         }
 
+        // SIGTERM asks the desktop lifetime to shut down, which runs the window's graceful
+        // sequence (App: ShutdownRequested -> RequestGracefulShutdown).
+        using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx =>
+        {
+            ctx.Cancel = true;
+            Dispatcher.UIThread.Post(() =>
+                (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.TryShutdown());
+        });
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
 
