@@ -27,8 +27,12 @@ public static class MapTiles
     // Host (App.axaml.cs) gibt die gemeinsame Karten-Zentrale weiter — Cache und
     // Quell-/Online-Einstellung sind damit ueberall identisch. Ohne Host faellt es
     // auf eine eigene Instanz am Standardpfad zurueck.
-    public static void Attach(AprsControl.Services.OfflineMapService maps) =>
+    public static void Attach(AprsControl.Services.OfflineMapService maps)
+    {
         _maps = maps ?? throw new ArgumentNullException(nameof(maps));
+        // Tile server set in map.tile_url (see SetBackdrop); unset = the built-in servers.
+        AprsControl.Services.OfflineMapService.TileUrlTemplate = App.Services?.Hub.Settings.Get("map.tile_url");
+    }
 
     public static AprsControl.Services.OfflineMapService Maps =>
         _maps ??= AprsControl.Services.OfflineMapService.CreateDefault();
