@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using AprsControl.Core.Ot;
 
 namespace AprsControl.Desktop.Views;
 
@@ -94,6 +95,14 @@ public partial class IcsSendStatusWindow : Window
         {
             MarkComplete(false, line);
         }
+    }
+
+    /// <summary>Send-path progress line; a Result line ends the send ("[fail] …" as failed).</summary>
+    public void AppendLine(SendStatusKind kind, string line)
+    {
+        AppendStatus(line);
+        if (kind == SendStatusKind.Result)
+            MarkComplete(!line.StartsWith("[fail]", StringComparison.Ordinal), "");
     }
 
     public void MarkComplete(bool ok, string message)

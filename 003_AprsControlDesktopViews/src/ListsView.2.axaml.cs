@@ -190,7 +190,7 @@ public partial class ListsView : UserControl
 
         TacticalBundleAttachment? icsDoc = IerForm.IsKind(form.Kind) ? _icsDoc : null;
         // A zero-length attachment counts as no attachment.
-        if (icsDoc is { Bytes.Length: 0 })
+        if (icsDoc is { Content.Length: 0 })
         {
             icsDoc = null;
         }
@@ -241,7 +241,7 @@ public partial class ListsView : UserControl
             {
                 SetTransferStatus(App.Tr("Lists.Forms.QueueFailed"));
                 status.AppendLine(SendStatusKind.Transport, "[fail] " + App.Tr("Lists.Forms.QueueFailed"));
-                status.Complete();
+                status.MarkComplete(false, "");
                 return;
             }
 
@@ -304,7 +304,7 @@ public partial class ListsView : UserControl
         catch (Exception ex)
         {
             status.AppendLine(SendStatusKind.Transport, "[fail] " + ex.Message);
-            status.Complete();
+            status.MarkComplete(false, "");
             SetTransferStatus(string.Format(CultureInfo.CurrentCulture,
                 App.Tr("Lists.Forms.SendFailed"), ex.Message));
         }

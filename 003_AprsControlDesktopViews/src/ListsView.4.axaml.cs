@@ -41,64 +41,6 @@ public partial class ListsView : UserControl
     }
   });
 
-  private async Task SendIcsAsync(string peer, Ics213Form form)
-  {
-    // Second guard here because the click handler awaits nothing before calling, but other callers
-    // may reach this directly while a send is running.
-    if (_sendingIcs)
-    {
-      SetTransferStatus(App.Tr("Lists.Send.AlreadySending"));
-      _sendStatus?.Activate();
-      return;
-    }
-
-    _sendingIcs = true;
-    if (IcsSendBtn != null)
-      IcsSendBtn.IsEnabled = false;
-
-    var statusWindow = OpenSendStatus(peer);
-    // The code is fixed before sending so the plain send and the mailbox entry share it.
-    var csv = form.ExportCsv();
-    var code = form.EnsureCode();
-    try
-    {
-      if (_icsDoc == null)
-      {
-        await App.Services.Hub.Files.SendAsync(peer, Encoding.UTF8.GetBytes(csv), "ics213", "ics213.csv",
-            CancellationToken.None, code, null, 0);
-        ShowSentMailbox(code, "ics213", csv, Array.Empty<string>(), peer);
-        statusWindow?.MarkComplete(true, App.Tr("Lists.Send.StatusDelivered"));
-        return;
-      }
-
-      var packed = TacticalBundle.Pack("ics213", csv, Array.Empty<byte[]>(), _icsDoc);
-      // Checked before sending so an oversized pack fails here, reaches the catch and is reported,
-      // rather than going out over the link.
-      TacticalFileCodec.EnsureFits1200(packed, "icspack", "ics213.zip", code);
-      var remotePath = await App.Services.Hub.Files.SendAsync(peer, packed, "icspack", "ics213.zip",
-          CancellationToken.None, code, null, 0);
-      // The pack id is the remote file name up to its first dash, so a name without a dash yields
-      // the whole name; the local mailbox entry is keyed by this id, not by the form code.
-      var packId = Path.GetFileName(remotePath).Split('-')[0];
-      var files = PersistPackFiles(packId, TacticalBundle.Unpack(packed));
-      ShowSentMailbox(packId, "icspack", csv, files, peer);
-      statusWindow?.MarkComplete(true, App.Tr("Lists.Send.StatusDelivered"));
-    }
-    catch (Exception ex)
-    {
-      SetTransferStatus(ex.Message);
-      statusWindow?.MarkComplete(false, ex.Message);
-    }
-    finally
-    {
-      // Cleared in finally so a failed send still re-enables the button; otherwise the guard would
-      // block every later send.
-      _sendingIcs = false;
-      if (IcsSendBtn != null)
-        IcsSendBtn.IsEnabled = true;
-    }
-  }
-
   /// <summary>
   /// async void event handler: every exception must be caught here, since none can reach a caller.
   /// </summary>
