@@ -78,7 +78,7 @@ public sealed class SetupViewTests
         Assert.Equal("offline", settings.Get("map.offline_mode"));
         Assert.Equal(MapOfflineMode.OfflineOnly, App.Services.Maps.Mode);
         // Applied live: the hub opens the KISS TCP link that was just saved.
-        using var link = await tnc.AcceptTcpClientAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(15));
+        using var link = await tnc.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(15));
         tnc.Stop();
     }
 
@@ -86,7 +86,7 @@ public sealed class SetupViewTests
     public void SaveComputesThePasscodeFromTheCallsign()
     {
         var settings = App.Services.Hub.Settings;
-        var call = settings.Get("station.call");
+        var call = settings.Get("station.call", "N0CALL");
         settings.Set("station.call", "EA4XYZ-9");
         try
         {
