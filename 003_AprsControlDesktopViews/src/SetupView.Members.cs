@@ -45,6 +45,8 @@ public partial class SetupView
         {
             if (o is ComboBoxItem it && string.Equals(it.Tag?.ToString(), tag, StringComparison.OrdinalIgnoreCase))
             {
+                // Selecting the current item again refreshes the shown text after a language change.
+                if (box.SelectedItem == it) box.SelectedItem = null;
                 box.SelectedItem = it;
                 return;
             }
