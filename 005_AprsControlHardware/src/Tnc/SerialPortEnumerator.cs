@@ -6,8 +6,9 @@ namespace AprsControl.Hardware.Tnc;
 public static class SerialPortEnumerator
 {
     /// <summary>
-    /// The OS serial ports, sorted. On macOS the /dev/cu.* call-out devices are listed; Bluetooth
-    /// serial devices (macOS *Bluetooth*, Linux /dev/rfcomm*) only when asked for.
+    /// The OS serial ports and /dev/tty* links to pseudo terminals, sorted. On macOS the /dev/cu.*
+    /// call-out devices are listed; Bluetooth serial devices (macOS *Bluetooth*, Linux /dev/rfcomm*)
+    /// only when asked for.
     /// </summary>
     public static IReadOnlyList<string> List(bool includeBluetooth = false)
     {
@@ -16,6 +17,10 @@ public static class SerialPortEnumerator
             ports.Add(OperatingSystem.IsMacOS() ? PreferCalloutDevice(p) : p);
         if (OperatingSystem.IsMacOS())
             foreach (var p in Glob("/dev", "cu.*")) ports.Add(p);
+        // Virtual serial ports: /dev/tty* links to a pseudo terminal, such as those socat makes.
+        if (OperatingSystem.IsLinux())
+            foreach (var p in Glob("/dev", "tty*"))
+                if (new FileInfo(p).LinkTarget is { } target && target.Contains("pts", StringComparison.Ordinal)) ports.Add(p);
         if (OperatingSystem.IsLinux() && includeBluetooth)
             foreach (var p in Glob("/dev", "rfcomm*")) ports.Add(p);
         if (!includeBluetooth)
