@@ -74,7 +74,11 @@ public sealed class HamlibRigController : IHamlibRigController, IAsyncDisposable
             catch (SocketException)
             {
                 client.Dispose();
-                if (DateTime.UtcNow > deadline) { await StopAsync(); throw new TimeoutException("rigctld did not open its TCP port."); }
+                if (DateTime.UtcNow > deadline)
+                {
+                    await StopAsync();
+                    throw new TimeoutException($"rigctld did not start listening: is the radio on {config.SerialPort} powered and at {config.BaudRate} bps?");
+                }
                 await Task.Delay(100, ct);
             }
         }
