@@ -100,12 +100,22 @@ public partial class SetupView
             MeterBar.Value = 0;
             MeterHint.Text = Tr("Setup.AudioTests.DisabledDuringTx");
         }
-        SetPttStatus(Tr("Setup.Radio.KeyingPtt"));
-
         // Disabled while keying, so a second click cannot release before the session exists.
         TestPttButton.IsEnabled = false;
         try
         {
+            SetPttStatus(Tr("Setup.Radio.PausingRf"));
+            try
+            {
+                using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                _testPttTxPause = await App.Services.Hub.PauseRfTransmitAsync(wait.Token);
+            }
+            catch (Exception ex)
+            {
+                await StopTestPttAsync(TrFmt("Setup.Radio.PauseFailed", ex.Message));
+                return;
+            }
+            SetPttStatus(Tr("Setup.Radio.KeyingPtt"));
             ICalibrationPtt ptt;
             try
             {

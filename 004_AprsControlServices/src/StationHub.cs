@@ -47,6 +47,7 @@ public sealed partial class StationHub : IAsyncDisposable
     private readonly object _pendingLock = new();
     private readonly Dictionary<string, TaskCompletionSource<MessageSendResult>> _pendingAcks = new(StringComparer.OrdinalIgnoreCase);
     private readonly SemaphoreSlim _switchGate = new(1, 1);
+    private readonly SemaphoreSlim _rfTxGate = new(1, 1);
 
     private CancellationTokenSource? _runCts;
     private CancellationTokenSource? _radioCts;
@@ -460,7 +461,11 @@ public sealed partial class StationHub : IAsyncDisposable
                     Channel = type is "kiss-serial" or "kantronics" ? Int("tnc.kiss_channel", 0) : 0,
                     EnterKantronicsKiss = kantronics,
                     LeaveKind = kantronics ? KissLeaveKind.KantronicsTerminal : KissLeaveKind.None,
+                    Hbaud = kantronics && int.TryParse(Settings.Get("tnc.kantronics_hbaud", ""), out var hb) ? hb : null,
                 };
+                var serial = (KissSerialTransport)transport;
+                serial.LogLine += Log;
+                _dcd.SetHardwareCarrierProbe(() => serial.CarrierDetect, "RS-232 CD");
                 break;
         }
         _transport = transport;
@@ -473,6 +478,7 @@ public sealed partial class StationHub : IAsyncDisposable
     {
         var t = _transport;
         _transport = null;
+        _dcd.SetHardwareCarrierProbe(null, "");
         if (t != null)
         {
             t.FrameReceived -= OnFrame;
@@ -520,7 +526,7 @@ public sealed partial class StationHub : IAsyncDisposable
         if (_digi?.TryDigipeat(frame) is { } repeat && _transport is { } t)
         {
             Log("TX RF: " + repeat.ToTnc2());
-            _ = Guard(t.SendFrameAsync(repeat.Encode()), "digipeat");
+            _ = Guard(SendRfFrameAsync(t, repeat.Encode(), default), "digipeat");
         }
     }
 
@@ -733,7 +739,7 @@ public sealed partial class StationHub : IAsyncDisposable
             try
             {
                 if (waitForClear) await _dcd.WaitForClearAsync(ct);
-                await t.SendFrameAsync(frame.Encode(), ct);
+                await SendRfFrameAsync(t, frame.Encode(), ct);
                 Log("TX RF: " + frame.ToTnc2());
                 sent = true;
             }
@@ -915,6 +921,31 @@ public sealed partial class StationHub : IAsyncDisposable
             IntOrNull(prefix + "kiss_slottime"), IntOrNull(prefix + "kiss_txtail"),
             Settings.Get(prefix + "kiss_fullduplex") is null ? null : Settings.GetBool(prefix + "kiss_fullduplex"));
         return p == new KissParameters(null, null, null, null, null) ? null : p;
+    }
+
+    /// <summary>Holds every RF send (packets and digipeats) until the returned handle is disposed (Setup's Test PTT).</summary>
+    public async Task<IAsyncDisposable> PauseRfTransmitAsync(CancellationToken ct = default)
+    {
+        await _rfTxGate.WaitAsync(ct);
+        return new RfTxPause(_rfTxGate);
+    }
+
+    private sealed class RfTxPause(SemaphoreSlim gate) : IAsyncDisposable
+    {
+        private int _released;
+
+        public ValueTask DisposeAsync()
+        {
+            if (Interlocked.Exchange(ref _released, 1) == 0) gate.Release();
+            return ValueTask.CompletedTask;
+        }
+    }
+
+    private async Task SendRfFrameAsync(IFrameTransport t, byte[] frame, CancellationToken ct)
+    {
+        await _rfTxGate.WaitAsync(ct);
+        try { await t.SendFrameAsync(frame, ct); }
+        finally { _rfTxGate.Release(); }
     }
 
     private async Task Guard(Task task, string what)

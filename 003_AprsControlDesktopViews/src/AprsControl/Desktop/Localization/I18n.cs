@@ -791,7 +791,7 @@ public static class I18n
         ["Chat.PrivateRoute.Label"] = "ROUTE",
         ["Chat.PrivateRoute.Learned"] = "Learned",
         ["Chat.PrivateRoute.Manual.Watermark"] = "Manual path, e.g. N0DIGI-2,N1DIGI-1",
-        ["Chat.Reliable.Capacity"] = "At {0} baud: {1} members, about {2} can be served safely; each confirmed exchange takes about {3} s.",
+        ["Chat.Reliable.Capacity"] = "At {0} baud: {1} members, about {2} can be served safely; each confirmed exchange takes about {3:0.#} s.",
         ["Chat.Reliable.Help"] = "The message is sent to each member separately and waits for each acknowledgement.",
         ["Chat.Reliable.InvalidGroupPrompt"] = "Open a channel first to send a reliable group message.",
         ["Chat.Reliable.LastProgress"] = "PROGRESS",
