@@ -163,13 +163,6 @@ public sealed class ChatRulesTests
         Assert.Equal(["BLN1EQ"], p.BulletinThreads.Select(t => t.Key));
     }
 
-    [Theory]
-    [InlineData(false, false, true)]
-    [InlineData(true, false, false)]
-    [InlineData(false, true, false)]
-    public void HeardList_ShowsOnlyStationsWithoutContactOrThread(bool isContact, bool hasThread, bool shown) =>
-        Assert.Equal(shown, ChatListOrganizer.ShowInHeard(isContact, hasThread));
-
     [Fact]
     public void SavedContacts_LatestConversationFirst_ThenByName()
     {

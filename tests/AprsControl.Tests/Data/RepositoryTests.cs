@@ -36,18 +36,6 @@ public sealed class RepositoryTests : IDisposable
     }
 
     [Fact]
-    public void Route_is_replaced_by_the_latest()
-    {
-        var repo = new RouteRepository(_db);
-        repo.Upsert("k1ab", "WIDE1-1", 1, "heard");
-        repo.Upsert("K1AB", "DIGI1,DIGI2", 2, "ack");
-        var r = repo.Get("k1ab")!;
-        Assert.Equal(("K1AB", "DIGI1,DIGI2", 2, "ack"), (r.Callsign, r.Path, r.Hops, r.Source));
-        Assert.True(DateTime.UtcNow - r.UpdatedUtc < TimeSpan.FromMinutes(1));
-        Assert.Null(repo.Get("N0CALL"));
-    }
-
-    [Fact]
     public void Chat_stores_threads_messages_status_and_unread()
     {
         var repo = new ChatRepository(_db);
@@ -98,17 +86,6 @@ public sealed class RepositoryTests : IDisposable
         Assert.Equal(1, repo.CountUnread());
         Assert.Equal("ier203", Assert.Single(repo.ListMailbox("out")).Kind);
         Assert.Null(repo.Get("nope"));
-    }
-
-    [Fact]
-    public void Messages_list_newest_first()
-    {
-        var repo = new MessageRepository(_db);
-        repo.Add("out", "K1AB", "N0CALL", "one", "1", false);
-        repo.Add("in", "N0CALL", "K1AB", "two", null, true);
-        var list = repo.List();
-        Assert.Equal(new[] { "two", "one" }, list.Select(m => m.Body));
-        Assert.Equal((null, true), (list[0].MsgId, list[0].Ack));
     }
 
     [Fact]

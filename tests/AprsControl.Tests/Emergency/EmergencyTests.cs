@@ -1,11 +1,9 @@
-using System.Diagnostics;
 using System.Text;
 using AprsControl.Core.Docs;
 using AprsControl.Core.Emergency;
 using AprsControl.Core.Ot;
-using AprsControl.Data;
-using AprsControl.Data.Repositories;
 using AprsControl.Services;
+using AprsControl.Tests.Services;
 
 namespace AprsControl.Tests.Emergency;
 
@@ -39,23 +37,12 @@ public sealed class EmergencyKindRuleTests
 [Collection("StationHub")]
 public sealed class EmergencyOverAirTests : IAsyncLifetime
 {
-    private Process? _air;
+    private Stub _air = null!;
     private StationHub _a = null!, _b = null!;
-    private readonly List<string> _dirs = new();
 
     public async Task InitializeAsync()
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
-        _air = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(root, "stubs", "air", "air.py")}\" --kiss 0 --agw 0")
-        {
-            RedirectStandardOutput = true,
-        })!;
-        // "# air kiss=<port> agw=<port>"
-        string line;
-        while (!(line = (await _air.StandardOutput.ReadLineAsync())!).StartsWith("# air")) { }
-        var port = int.Parse(line.Split(' ')[2]["kiss=".Length..]);
-        _ = _air.StandardOutput.ReadToEndAsync();
+        (_air, var port) = await Stub.AirAsync();
         _a = await StartHubAsync("N0AAA", port);
         _b = await StartHubAsync("N0BBB", port);
     }
@@ -64,25 +51,15 @@ public sealed class EmergencyOverAirTests : IAsyncLifetime
     {
         await _a.DisposeAsync();
         await _b.DisposeAsync();
-        if (_air is { HasExited: false }) _air.Kill();
-        foreach (var d in _dirs) try { Directory.Delete(d, true); } catch (IOException) { }
+        _air.Dispose();
     }
 
-    private async Task<StationHub> StartHubAsync(string call, int port)
+    private static async Task<StationHub> StartHubAsync(string call, int port)
     {
-        var dir = Directory.CreateTempSubdirectory("aprs-emerg-").FullName;
-        _dirs.Add(dir);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
-        var settings = new SettingsRepository(new AppDatabase());
-        settings.Set("station.call", call);
-        settings.Set("tnc.type", "direwolf-kiss");
-        settings.Set("tnc.host", "127.0.0.1");
-        settings.Set("tnc.port", port.ToString());
+        var hub = await Hubs.StartAsync(port, ("station.call", call));
         // Longer than the 1.8 s receive hold of the channel-activity detector, so a retry never
         // keeps the peer from answering.
-        var hub = new StationHub { MessageRetryInterval = TimeSpan.FromSeconds(2.5) };
-        await hub.StartAsync(CancellationToken.None);
-        await Until(() => hub.RadioConnected);
+        hub.MessageRetryInterval = TimeSpan.FromSeconds(2.5);
         return hub;
     }
 
@@ -154,13 +131,5 @@ public sealed class EmergencyOverAirTests : IAsyncLifetime
         Assert.Equal(("N0BBB", "SEEK", "FOUND"), (onA[0].PeerCall, onA[0].LocalStatus, onA[0].RemoteStatus));
     }
 
-    private static async Task Until(Func<bool> condition, int timeoutMs = 60000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (sw.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("condition not met");
-            await Task.Delay(50);
-        }
-    }
+    private static Task Until(Func<bool> condition) => Hubs.Until(condition, 60000);
 }

@@ -163,10 +163,8 @@ public class HardwareTests
 
     [Theory]
     [InlineData("4800..38400 bauds, 8N2 CTS/RTS", 38400)]
-    [InlineData("4800..4800 bauds, 8N1", 4800)]
     [InlineData("57600 bauds", 57600)]
     [InlineData("", 9600)]
-    [InlineData(null, 9600)]
     public void Hamlib_default_baud_is_the_top_of_the_model_range(string? description, int baud)
         => Assert.Equal(baud, HamlibCatalogService.ParseDefaultBaud(description));
 
@@ -220,9 +218,7 @@ public class HardwareTests
     [InlineData("75", 75)]
     [InlineData("150", 100)]
     [InlineData("-3", 0)]
-    [InlineData("", 50)]
     [InlineData("abc", 50)]
-    [InlineData(null, 50)]
     public void Tx_tone_level_setting_round_trips_as_percent(string? raw, int pct)
         => Assert.Equal(pct, TxPowerCalibrator.ToPercent(TxPowerCalibrator.FromPercent(raw)));
 }

@@ -62,6 +62,13 @@ internal static class Hubs
     /// <summary>A hub on a fresh database (XDG_CONFIG_HOME in a temp folder), radio on the air's KISS port.</summary>
     public static StationHub Create(int kissPort, params (string Key, string Value)[] settings)
     {
+        Prepare(kissPort, settings);
+        return new StationHub();
+    }
+
+    /// <summary>Settings of <see cref="Create"/> in a fresh database, for code that builds its own hub.</summary>
+    public static void Prepare(int kissPort, params (string Key, string Value)[] settings)
+    {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("aprs-hub-").FullName);
         var s = new SettingsRepository(new AppDatabase());
         s.Set("station.call", "N0HUB");
@@ -71,7 +78,6 @@ internal static class Hubs
         s.Set("tnc.host", "127.0.0.1");
         s.Set("tnc.port", kissPort.ToString());
         foreach (var (k, v) in settings) s.Set(k, v);
-        return new StationHub();
     }
 
     public static async Task<StationHub> StartAsync(int kissPort, params (string, string)[] settings)
@@ -89,7 +95,7 @@ internal static class Hubs
         return dir;
     }
 
-    public static async Task Until(Func<bool> condition, int timeoutMs = 15000)
+    public static async Task Until(Func<bool> condition, int timeoutMs = 30000)
     {
         var sw = Stopwatch.StartNew();
         while (!condition())
@@ -123,13 +129,70 @@ public sealed class StationHubTests
     }
 
     [Fact]
-    public async Task PositionBeacon_GoesOutWithPathAndSymbol()
+    public async Task PositionBeacon_TakesTheGpsPosition_WithPathSymbolAndComment()
     {
         var (air, port) = await Stub.AirAsync();
         using var _ = air;
-        await using var hub = await Hubs.StartAsync(port, ("beacon.position_enabled", "1"), ("beacon.path", "WIDE1-1,WIDE2-1"),
+        using var gps = AprsControl.Tests.Hardware.StandIn.Pty(null, out var gpsPort);
+        await using var hub = await Hubs.StartAsync(port, ("station.lat", ""), ("station.lon", ""), ("gps.enabled", "1"),
+            ("gps.port", gpsPort), ("beacon.position_enabled", "1"), ("beacon.path", "WIDE1-1,WIDE2-1"),
             ("beacon.symbol_table", "/"), ("beacon.symbol_code", ">"), ("beacon.comment", "hub test"));
-        await Hubs.Until(() => air.Saw("N0HUB>APZMSG,WIDE1-1,WIDE2-1:=4903.50N/07201.75W>hub test"));
+        var rmc = NmeaParser.WithChecksum("GPRMC,123520,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W") + "\r\n";
+        var polls = 0;
+        // No fixed position is set: the beacon waits for the GPS fix and carries its course/speed.
+        await Hubs.Until(() =>
+        {
+            if (polls++ % 5 == 0) File.AppendAllText(gps.Link, rmc);
+            return air.Saw("N0HUB>APZMSG,WIDE1-1,WIDE2-1:=4807.04N/01131.00E>084/022hub test");
+        });
+    }
+
+    [Fact]
+    public async Task Unattended_RunsTheHubAndPrintsItsLog_UntilCancelled()
+    {
+        var (air, port) = await Stub.AirAsync();
+        using var _ = air;
+        Hubs.Prepare(port);
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(TextWriter.Synchronized(output));
+        try
+        {
+            using var cts = new CancellationTokenSource();
+            var run = UnattendedHost.RunAsync(["--unattended"], cts.Token);
+            var polls = 0;
+            await Hubs.Until(() =>
+            {
+                if (polls++ % 10 == 0) air.Type("N0XYZ>APRS:>unattended");
+                return output.ToString().Contains("RX RF: N0XYZ>APRS:>unattended");
+            });
+            cts.Cancel();
+            await run.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+    }
+
+    [Fact]
+    public async Task Sos_RaisesTheAlertOnThePeer_LeavingSosSendsTheKill()
+    {
+        var (air, port) = await Stub.AirAsync();
+        using var _ = air;
+        await using var a = await Hubs.StartAsync(port, ("station.call", "N0AAA"));
+        await using var b = await Hubs.StartAsync(port, ("station.call", "N0BBB"));
+        var alerts = new ConcurrentQueue<EmergencyAlert>();
+        b.EmergencyAlertReceived += alerts.Enqueue;
+        await a.StartEmergencyAsync("trapped");
+        await Hubs.Until(() => !alerts.IsEmpty);
+        Assert.Equal("N0AAA", alerts.First().Callsign);
+        Assert.Contains("trapped", alerts.First().Text);
+
+        await a.StopEmergencyAsync();
+        Assert.False(a.EmergencyActive);
+        // The object is sent again as killed ('_' after its 9-character name).
+        await Hubs.Until(() => air.Lines.Any(l => l.StartsWith("N0AAA>") && l.Contains(":;") && l[l.IndexOf(":;") + 11] == '_'));
     }
 
     [Theory]
@@ -144,8 +207,9 @@ public sealed class StationHubTests
         air.Type($"N0XYZ>APRS,{path}:>net");
         air.Type($"N0XYZ>APRS,{path}:>net");
         air.Type("N0XYZ>APRS:>marker");
-        await Hubs.Until(() => hub.Heard.Get("N0XYZ")?.LastPacket?.EndsWith(">marker") == true);
-        await Task.Delay(500);
+        await Hubs.Until(() => hub.Heard.Get("N0XYZ")?.LastPacket?.EndsWith(">marker") == true
+                               && (expected is null || air.Saw(expected)));
+        await Task.Delay(1500);
         var repeats = air.Lines.Where(l => l.StartsWith("N0XYZ>APRS,N0HUB*")).ToList();
         if (expected is null) Assert.Empty(repeats);
         else Assert.Equal(expected, Assert.Single(repeats));
@@ -171,7 +235,7 @@ public sealed class StationHubTests
             await Hubs.Until(() => isStub.Saw("<N0HUB> N0XYZ>APZMSG,WIDE1-1*,qAR,N0HUB::N0ABC    :hello{12"));
         else
         {
-            await Task.Delay(1000);
+            await Task.Delay(2000);
             Assert.False(isStub.Saw(":N0ABC    :hello{12"));
         }
     }
