@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Styling;
 using Avalonia.Threading;
 using AprsControl.Data;
 using AprsControl.Data.Repositories;
@@ -67,21 +68,33 @@ public sealed class ShellTests
     }
 
     [AvaloniaFact]
-    public void SwitchingTheLanguageChangesShownText()
+    public void SetupAppearanceSwitchesThemeAndLanguageLive()
     {
         var window = OpenMainWindow();
-        var mapTab = window.FindControl<Button>("NavTacticalMap")!;
-        Assert.Equal("Map", mapTab.Content);
-
-        App.Services.Localizer.SetLanguage("es");
+        window.FindControl<Button>("NavSetup")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
-        Assert.Equal("Mapa", mapTab.Content);
-        Assert.Equal("es", App.Services.Localizer.EffectiveLanguage);
-        Assert.Equal("es", App.Services.Hub.Settings.Get("ui.language"));
-
-        App.Services.Localizer.SetLanguage("en");
-        Dispatcher.UIThread.RunJobs();
-        Assert.Equal("Map", mapTab.Content);
+        var setup = Assert.IsType<SetupView>(window.FindControl<ContentControl>("PageHost")!.Content);
+        void Pick(string box, string tag)
+        {
+            var combo = setup.FindControl<ComboBox>(box)!;
+            combo.SelectedItem = combo.Items.OfType<ComboBoxItem>().Single(i => (string?)i.Tag == tag);
+            Dispatcher.UIThread.RunJobs();
+        }
+        var settings = App.Services.Hub.Settings;
+        try
+        {
+            Pick("ThemeBox", "dark");
+            Pick("LanguageBox", "es");
+            Assert.Equal(ThemeVariant.Dark, Application.Current!.ActualThemeVariant);
+            Assert.Equal("Mapa", window.FindControl<Button>("NavTacticalMap")!.Content);
+            Assert.Equal(("dark", "es"), (settings.Get("ui.theme"), settings.Get("ui.language")));
+        }
+        finally
+        {
+            settings.Set("ui.theme", UiThemeManager.Apply("light"));
+            App.Services.Localizer.SetLanguage("en");
+            Dispatcher.UIThread.RunJobs();
+        }
     }
 
     [AvaloniaFact]

@@ -23,11 +23,11 @@ public sealed class ChatComposeTests
         return (window, view);
     }
 
-    private static void PressEnter(Window window)
+    private static void PressEnter(Window window, Func<bool>? done = null)
     {
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
-        // The send awaits the hub; let its continuation and the redraw run.
-        for (var i = 0; i < 20; i++)
+        // The send awaits the hub; let its continuation and the redraw run (up to 10 s when a result is awaited).
+        for (var i = 0; i < (done is null ? 20 : 400) && done?.Invoke() != true; i++)
         {
             Dispatcher.UIThread.RunJobs();
             Thread.Sleep(25);
@@ -45,7 +45,7 @@ public sealed class ChatComposeTests
         compose.Focus();
         window.KeyTextInput("Meet at the repeater");
 
-        PressEnter(window);
+        PressEnter(window, () => BubbleTexts(view).Contains("Meet at the repeater"));
 
         var sent = App.Services.Hub.Chat.GetFullHistory("K1ABC-7");
         Assert.Contains(sent, m => m.Direction == "out" && m.Body == "Meet at the repeater" && m.MsgId is not null);

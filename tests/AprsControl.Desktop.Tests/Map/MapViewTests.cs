@@ -1,7 +1,9 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.LogicalTree;
+using AprsControl.Core.Aprs;
 using AprsControl.Core.Maps;
 using AprsControl.Data.Repositories;
 using AprsControl.Desktop.Views;
@@ -69,6 +71,39 @@ public sealed class MapViewTests
         Assert.Equal(10, App.Services.Hub.StationPersistenceMinutes);
         Assert.Null(PinAt(map, "N0OLD"));
         Assert.DoesNotContain("N0OLD", Listed());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void StationList_PutsHeartbeatPeersFirst_AndTheToolbarAndPopupAct()
+    {
+        var hub = App.Services.Hub;
+        hub.Heard.Upsert(new HeardStationRow("N0EMS", 4.62, -74.09, "/", ">", EmsgPresence.HeardMarker, DateTime.UtcNow,
+            "N0EMS>APRS:!", "RF", null, true));
+        hub.Routes.Upsert("N0EMS", "", 0, "RF");
+        var (map, window) = ShowMap(("N0PLN", 4.61, -74.08, TimeSpan.FromMinutes(2)));
+        string[] Texts(Control c) => c.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
+        void Click(Button b)
+        {
+            b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        // Live heartbeat rows come first with their status and learned route; the counters agree.
+        var rows = map.FindControl<StackPanel>("StationListHost")!.Children.OfType<Button>().ToList();
+        Assert.Equal(["N0EMS", "ONLINE · " + App.Tr("Map.Popup.Direct")], Texts(rows[0])[1..3]);
+        Assert.Equal("1", map.FindControl<TextBlock>("MessengerCountText")!.Text);
+        Assert.Equal("1·" + map.FindControl<TextBlock>("HeardCountText")!.Text, map.FindControl<TextBlock>("VisibleStationCountText")!.Text);
+
+        map.ApplyCamera(new MapCameraState(4.6, -74.1, 10, "std", ""));
+        Click(map.GetLogicalDescendants().OfType<Button>().Single(b => (b.Content as string) == "+"));
+        var layer = map.FindControl<ComboBox>("LayerBox")!;
+        layer.SelectedItem = layer.Items.OfType<ComboBoxItem>().Single(i => (string?)i.Tag == "sat");
+        Click(rows.Single(r => Texts(r).Contains("N0PLN")));
+        Assert.Equal((11, "sat", "N0PLN"), (map.CaptureCamera().Zoom, map.CaptureCamera().Layer, map.CaptureCamera().SelectedCallsign));
+
+        Click(map.GetLogicalDescendants().OfType<Button>().Single(b => (b.Content as string) == App.Tr("Map.Action.SaveContact")));
+        Assert.True(hub.Contacts.IsContact("N0PLN"));
         window.Close();
     }
 }
