@@ -7,6 +7,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using AprsControl.Core.Ax25;
+using AprsControl.Core.Kiss;
 using AprsControl.Data;
 using AprsControl.Data.Repositories;
 using AprsControl.Desktop.Views;
@@ -95,6 +97,45 @@ public sealed class ShellTests
             App.Services.Localizer.SetLanguage("en");
             Dispatcher.UIThread.RunJobs();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task RadioChipTitleAndRawLogFollowTheTncTraffic()
+    {
+        var window = OpenMainWindow();
+        var hub = App.Services.Hub;
+        var tnc = new TcpListener(IPAddress.Loopback, 0);
+        tnc.Start();
+        var port = ((IPEndPoint)tnc.LocalEndpoint).Port;
+        hub.Settings.Set("tnc.type", "direwolf-kiss");
+        hub.Settings.Set("tnc.host", "127.0.0.1");
+        hub.Settings.Set("tnc.port", port.ToString());
+        await hub.StartAsync();
+        await hub.ApplyLiveSettingsAsync();
+        using var link = await tnc.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(15));
+        Pump(() => window.FindControl<TextBlock>("RadioDetailText")!.Text == $"KISS 127.0.0.1:{port}");
+        Assert.Equal(App.Tr("MainWindow.Status.Connected"), window.FindControl<TextBlock>("RadioStateText")!.Text);
+
+        Assert.True(Ax25Frame.TryParseTnc2("K1XYZ>APZMSG::N0CALL   :are you there{3", out var frame));
+        await link.GetStream().WriteAsync(KissFramer.Encode(frame!.Encode()));
+        Pump(() => hub.Chat.GetUnreadCount("K1XYZ") == 1 && window.Title!.EndsWith(")"));
+        Assert.EndsWith($"({hub.Chat.GetTotalUnreadCount() + hub.Ics213.UnreadCount})", window.Title);
+
+        window.FindControl<Button>("NavOps")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var log = Assert.IsType<OpsView>(window.FindControl<ContentControl>("PageHost")!.Content).FindControl<TextBox>("LogBox")!;
+        Pump(() => log.Text?.Contains("RX RF: K1XYZ>APZMSG::N0CALL   :are you there{3") == true);
+        tnc.Stop();
+    }
+
+    /// <summary>Runs the UI thread until the condition holds (the hub works on other threads).</summary>
+    private static void Pump(Func<bool> condition)
+    {
+        for (var i = 0; i < 600 && !condition(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(25);
+        }
+        Assert.True(condition());
     }
 
     [AvaloniaFact]
