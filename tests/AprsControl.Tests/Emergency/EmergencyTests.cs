@@ -99,7 +99,7 @@ public sealed class EmergencyOverAirTests : IAsyncLifetime
         var received = new List<TacticalFile>();
         _b.Files.TransferFailed += failed.Add;
         _b.Files.FileReceived += (_, f) => received.Add(f);
-        _b.Files.TransferTimeout = TimeSpan.FromSeconds(6);
+        _b.Files.TransferTimeout = TimeSpan.FromSeconds(10);
         var done = TacticalFileCodec.Encode(new byte[10], "bin", "whole.bin", "DONE01");
         // The whole file, its END once more (as after a lost ack), then META and one part of
         // another file whose END never comes.

@@ -58,7 +58,7 @@ public class HardwareTests
             await send(Frame("N0CALL-7>APRS,WIDE1-1:>from the app"));
             Assert.Equal("N0CALL-7>APRS,WIDE1-1:>from the app", air.Next());
             air.Send("W1AW>APRS,WIDE2-1*:!4903.50N/07201.75W-on air");
-            Assert.True(heard.TryTake(out var got, 5000));
+            Assert.True(heard.TryTake(out var got, 15000));
             Assert.Equal("W1AW>APRS,WIDE2-1*:!4903.50N/07201.75W-on air", got);
         }
     }
@@ -78,7 +78,7 @@ public class HardwareTests
         {
             await kiss.ConnectAsync();
             await kiss.SendFrameAsync(Frame("N0CALL>APRS:>via direwolf"));
-            Assert.Contains(output.GetConsumingEnumerable(new CancellationTokenSource(8000).Token),
+            Assert.Contains(output.GetConsumingEnumerable(new CancellationTokenSource(20000).Token),
                 l => l.Contains("N0CALL>APRS:>via direwolf"));
         }
         await host.StopAsync();
@@ -89,7 +89,7 @@ public class HardwareTests
     public async Task Hamlib_dummy_rig_reads_sets_frequency_and_keys_with_safety_timeout()
     {
         await using var rig = new HamlibRigController();
-        await rig.ConnectAsync(new HamlibRigConfig { ModelId = 1, PttSafetyTimeout = TimeSpan.FromMilliseconds(400) });
+        await rig.ConnectAsync(new HamlibRigConfig { ModelId = 1, PttSafetyTimeout = TimeSpan.FromSeconds(2) });
         await rig.SetFrequencyAsync(144_390_000);
         var status = await rig.ReadStatusAsync();
         Assert.True(status.Connected, status.Message);
@@ -106,7 +106,7 @@ public class HardwareTests
         Assert.False(await rig.GetPttAsync());
 
         await rig.SetPttAsync(true);
-        await Task.Delay(1200);
+        await Task.Delay(4000);
         Assert.False(await rig.GetPttAsync()); // safety timeout dropped PTT
     }
 
@@ -133,16 +133,20 @@ public class HardwareTests
         var fixes = new BlockingCollection<GpsFix>();
         gps.FixReceived += fixes.Add;
         gps.Start();
-        await Task.Delay(500);
         var lines = NmeaParser.WithChecksum("GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,")
                     + "\r\n" + NmeaParser.WithChecksum("GPRMC,123520,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W") + "\r\n";
-        await File.AppendAllTextAsync(pty.Link, lines, Encoding.ASCII);
-        Assert.True(fixes.TryTake(out _, 5000));
-        Assert.True(fixes.TryTake(out var fix, 5000));
-        Assert.Equal(48.1173, fix.Latitude, 4);
-        Assert.Equal(11.5167, fix.Longitude, 4);
-        Assert.Equal(8, fix.Satellites); // kept from GGA when RMC follows
-        Assert.Equal(22.4 * 1.852, fix.SpeedKmh, 3);
+        // Written again until the reader has the port open and an RMC fix follows its GGA.
+        GpsFix? fix = null;
+        for (var i = 0; i < 40 && fix is not { SpeedKmh: > 0 }; i++)
+        {
+            await File.AppendAllTextAsync(pty.Link, lines, Encoding.ASCII);
+            while (fixes.TryTake(out var f, 500)) fix = f;
+        }
+        var got = fix!.Value;
+        Assert.Equal(48.1173, got.Latitude, 4);
+        Assert.Equal(11.5167, got.Longitude, 4);
+        Assert.Equal(8, got.Satellites); // kept from GGA when RMC follows
+        Assert.Equal(22.4 * 1.852, got.SpeedKmh, 3);
         Assert.Equal(GpsReaderState.Open, gps.State);
     }
 

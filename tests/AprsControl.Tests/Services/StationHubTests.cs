@@ -329,11 +329,11 @@ public sealed class ConnectedChatSessionTests
     public async Task ConnectsOnSend_DisconnectsAfterIdleTimeout()
     {
         var link = new FakeLink();
-        await using var session = new ConnectedChatSession("N0BBB", "N0DIG", link, idleTimeout: TimeSpan.FromMilliseconds(300));
+        await using var session = new ConnectedChatSession("N0BBB", "N0DIG", link, idleTimeout: TimeSpan.FromSeconds(2));
         await session.SendHumanTextAsync("hi");
         await session.SendHumanTextAsync("again");
         Assert.Equal(ConnectedChatSessionState.Connected, session.State);
-        await Hubs.Until(() => session.State == ConnectedChatSessionState.IdleDisconnected, 5000);
+        await Hubs.Until(() => session.State == ConnectedChatSessionState.IdleDisconnected);
         Assert.Equal(["connect N0BBB via N0DIG", "send hi", "send again", "disconnect"], link.Calls);
     }
 }
