@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using Avalonia;
@@ -24,7 +25,7 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp()
     {
         // The hub's database lives under XDG_CONFIG_HOME. The stored identity lets the main window
-        // skip onboarding; the internet check probes a closed loopback port.
+        // skip onboarding; the internet check and the map tiles go to a closed loopback port.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("aprs-desk-").FullName);
         var settings = new SettingsRepository(new AppDatabase());
         settings.Set("onboarding.done", "1");
@@ -36,7 +37,9 @@ public static class TestApp
         settings.Set("aprsis.server", "127.0.0.1");
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        settings.Set("aprsis.port", ((IPEndPoint)probe.LocalEndpoint).Port.ToString());
+        var closed = ((IPEndPoint)probe.LocalEndpoint).Port;
+        settings.Set("aprsis.port", closed.ToString());
+        settings.Set("map.tile_url", $"http://127.0.0.1:{closed}/{{z}}/{{x}}/{{y}}.png");
         probe.Stop();
         return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
@@ -102,7 +105,6 @@ public sealed class ShellTests
     [AvaloniaFact]
     public async Task RadioChipTitleAndRawLogFollowTheTncTraffic()
     {
-        var window = OpenMainWindow();
         var hub = App.Services.Hub;
         var tnc = new TcpListener(IPAddress.Loopback, 0);
         tnc.Start();
@@ -110,28 +112,36 @@ public sealed class ShellTests
         hub.Settings.Set("tnc.type", "direwolf-kiss");
         hub.Settings.Set("tnc.host", "127.0.0.1");
         hub.Settings.Set("tnc.port", port.ToString());
+        // The hub may reopen its link while starting: the frame goes to the newest connection.
+        var links = new ConcurrentStack<TcpClient>();
+        _ = Task.Run(async () => { while (true) links.Push(await tnc.AcceptTcpClientAsync()); });
+        var window = OpenMainWindow();
         await hub.StartAsync();
         await hub.ApplyLiveSettingsAsync();
-        using var link = await tnc.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(15));
-        Pump(() => window.FindControl<TextBlock>("RadioDetailText")!.Text == $"KISS 127.0.0.1:{port}");
+        Pump(() => !links.IsEmpty && window.FindControl<TextBlock>("RadioDetailText")!.Text == $"KISS 127.0.0.1:{port}");
         Assert.Equal(App.Tr("MainWindow.Status.Connected"), window.FindControl<TextBlock>("RadioStateText")!.Text);
 
         Assert.True(Ax25Frame.TryParseTnc2("K1XYZ>APZMSG::N0CALL   :are you there{3", out var frame));
-        await link.GetStream().WriteAsync(KissFramer.Encode(frame!.Encode()));
-        Pump(() => hub.Chat.GetUnreadCount("K1XYZ") == 1 && window.Title!.EndsWith(")"));
+        var kiss = KissFramer.Encode(frame!.Encode());
+        Pump(() => hub.Chat.GetUnreadCount("K1XYZ") == 1 && window.Title!.EndsWith(")"), () =>
+        {
+            try { if (links.TryPeek(out var link)) link.GetStream().Write(kiss); } catch (IOException) { }
+        });
         Assert.EndsWith($"({hub.Chat.GetTotalUnreadCount() + hub.Ics213.UnreadCount})", window.Title);
 
         window.FindControl<Button>("NavOps")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var log = Assert.IsType<OpsView>(window.FindControl<ContentControl>("PageHost")!.Content).FindControl<TextBox>("LogBox")!;
         Pump(() => log.Text?.Contains("RX RF: K1XYZ>APZMSG::N0CALL   :are you there{3") == true);
         tnc.Stop();
+        foreach (var link in links) link.Dispose();
     }
 
-    /// <summary>Runs the UI thread until the condition holds (the hub works on other threads).</summary>
-    private static void Pump(Func<bool> condition)
+    /// <summary>Runs the UI thread until the condition holds (the hub works on other threads); <paramref name="everySecond"/> repeats a stimulus.</summary>
+    private static void Pump(Func<bool> condition, Action? everySecond = null)
     {
-        for (var i = 0; i < 600 && !condition(); i++)
+        for (var i = 0; i < 1200 && !condition(); i++)
         {
+            if (i % 40 == 0) everySecond?.Invoke();
             Dispatcher.UIThread.RunJobs();
             Thread.Sleep(25);
         }

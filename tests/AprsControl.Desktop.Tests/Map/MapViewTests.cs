@@ -17,8 +17,6 @@ public sealed class MapViewTests
 {
     private static (MapView Map, Window Window) ShowMap(params (string Call, double Lat, double Lon, TimeSpan Age)[] heard)
     {
-        // Tiles go to a closed loopback port: the map draws offline tiles and never leaves the machine.
-        OfflineMapService.TileUrlTemplate = "http://127.0.0.1:9/{z}/{x}/{y}.png";
         foreach (var (call, lat, lon, age) in heard)
             App.Services.Hub.Heard.Upsert(new HeardStationRow(call, lat, lon, "/", ">", "", DateTime.UtcNow - age,
                 $"{call}>APRS:!", "RF", null, true));

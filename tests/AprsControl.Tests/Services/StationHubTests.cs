@@ -76,6 +76,7 @@ internal static class Hubs
         s.Set("station.lon", "-72.029167");
         s.Set("tnc.type", "direwolf-kiss");
         s.Set("tnc.host", "127.0.0.1");
+        s.Set("aprsis.server", "127.0.0.1");
         s.Set("tnc.port", kissPort.ToString());
         foreach (var (k, v) in settings) s.Set(k, v);
     }
