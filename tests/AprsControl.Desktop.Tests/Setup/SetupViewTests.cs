@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using AprsControl.Core.Maps;
 using AprsControl.Desktop.Views;
@@ -100,6 +101,40 @@ public sealed class SetupViewTests
         finally
         {
             settings.Set("station.call", call);
+        }
+    }
+
+    [AvaloniaFact]
+    public void OnboardingRefusesSsidAndBadPosition_ThenStoresTheIdentityWithItsPasscode()
+    {
+        var settings = App.Services.Hub.Settings;
+        var keep = new[] { "station.call", "station.name", "station.lat", "station.lon", "aprsis.passcode" }
+            .Select(k => (k, settings.Get(k))).ToList();
+        try
+        {
+            var dialog = new OnboardingWindow();
+            dialog.Show();
+            Dispatcher.UIThread.RunJobs();
+            var finish = dialog.GetLogicalDescendants().OfType<Button>().Single(b => (b.Content as string) == App.Tr("Onboarding.GetStarted"));
+            string Finish(string call, string lat)
+            {
+                (dialog.FindControl<TextBox>("CallBox")!.Text, dialog.FindControl<TextBox>("NameBox")!.Text) = (call, "");
+                (dialog.FindControl<TextBox>("LatBox")!.Text, dialog.FindControl<TextBox>("LonBox")!.Text) = (lat, "-74.1");
+                finish.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Dispatcher.UIThread.RunJobs();
+                return dialog.FindControl<TextBlock>("ErrorText")!.Text ?? "";
+            }
+
+            Assert.Equal(App.Tr("Onboarding.Error.NoSsid"), Finish("ea4xyz-9", "4.6"));
+            Assert.Equal(App.Tr("Onboarding.Error.Coordinates"), Finish("ea4xyz", "91"));
+            Assert.Equal("N0CALL", settings.Get("station.call"));
+            Finish("ea4xyz", "4.6");
+            Assert.Equal(("EA4XYZ", "EA4XYZ", "23457"), (settings.Get("station.call"), settings.Get("station.name"), settings.Get("aprsis.passcode")));
+            Assert.False(dialog.IsVisible);
+        }
+        finally
+        {
+            foreach (var (k, v) in keep) settings.Set(k, v ?? "");
         }
     }
 }
