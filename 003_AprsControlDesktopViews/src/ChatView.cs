@@ -353,7 +353,9 @@ namespace AprsControl.Desktop.Views
         {
             if (_activeIsChannel && _activeThread is not null && ReliableGroupService.IsValidGroupName(_activeThread))
             {
-                await ShowReliableGroupPanelAsync(_activeThread);
+                _reliableGroupName = _activeThread;
+                try { await ShowReliableGroupDialogAsync(_activeThread); }
+                finally { _reliableGroupName = null; }
                 return;
             }
             ThreadTitle.Text = App.Tr("Chat.Reliable.InvalidGroupPrompt");
