@@ -88,9 +88,7 @@ public sealed class ContactService
     }
 
     public static bool MatchesQuery(string callsign, string? displayName, string? query) =>
-        string.IsNullOrWhiteSpace(query)
-        || callsign.Contains(query.Trim(), StringComparison.OrdinalIgnoreCase)
-        || (displayName?.Contains(query.Trim(), StringComparison.OrdinalIgnoreCase) ?? false);
+        ChatListOrganizer.MatchesSearch(query, callsign, displayName);
 
     /// <summary>Contacts first (with names), then heard stations that are neither contacts nor this station.</summary>
     public static IEnumerable<ContactChoice> BuildDestinationChoices(IReadOnlyList<ContactRow> contacts, IEnumerable<string> heard, string? ownCall)
