@@ -14,8 +14,6 @@ public sealed class DireWolfConfig
     public string Ptt { get; set; } = "";
     public string Callsign { get; set; } = "NOCALL";
     public int KissPort { get; set; } = 18501;
-    /// <summary>0 turns the AGW port off.</summary>
-    public int AgwPort { get; set; }
     public int Baud { get; set; } = 1200;
     public int? TxDelay { get; set; }
     public int? Persist { get; set; }
@@ -43,7 +41,7 @@ public sealed class DireWolfConfig
         if (TxTail is int t) Line($"TXTAIL {t}");
         if (FullDuplex) Line("FULLDUP ON");
         Line($"KISSPORT {KissPort}");
-        Line($"AGWPORT {AgwPort}");
+        Line("AGWPORT 0"); // AGW port off: the program talks KISS to its own Dire Wolf
         return sb.ToString();
     }
 }
