@@ -119,7 +119,10 @@ public partial class SetupView
             ICalibrationPtt ptt;
             try
             {
-                if (method == "CAT")
+                // The hub's running CAT link already holds the serial port: Test PTT keys through it.
+                if (method == "CAT" && App.Services.Hub.CatConnected)
+                    ptt = new ActiveHamlibCalibrationPtt(App.Services.Hub.HoldCatPttAsync);
+                else if (method == "CAT")
                 {
                     var rig = new HamlibRigController();
                     _testHamlib = rig;

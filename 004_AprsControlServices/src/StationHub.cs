@@ -8,6 +8,7 @@ using AprsControl.Core.Util;
 using AprsControl.Data;
 using AprsControl.Data.Repositories;
 using AprsControl.Hardware.Agw;
+using AprsControl.Hardware.Cat;
 using AprsControl.Hardware.DireWolf;
 using AprsControl.Hardware.Gps;
 using AprsControl.Hardware.Kiss;
@@ -59,6 +60,7 @@ public sealed partial class StationHub : IAsyncDisposable
     private AgwClient? _agw;
     private DireWolfHost? _direWolf;
     private VaraHost? _vara;
+    private HamlibRigController? _cat;
     private AprsIsClient? _aprsIs;
     private DigipeaterEngine? _digi;
     private string _radioKey = "", _isKey = "", _gpsKey = "";
@@ -123,6 +125,8 @@ public sealed partial class StationHub : IAsyncDisposable
     public bool IsRunning { get; private set; }
     public RadioConnectionStatus RadioStatus { get; private set; }
     public bool RadioConnected => _transport?.IsConnected == true;
+    /// <summary>Whether the Hamlib CAT link (hamlib.enabled) is running.</summary>
+    public bool CatConnected => _cat?.IsConnected == true;
     public bool AprsIsEnabled => Settings.GetBool("aprsis.enabled", false);
     public bool AprsIsConnected => _aprsIs?.IsConnected == true;
     public bool AprsIsVerified => _aprsIs is { IsConnected: true, IsVerified: true };
@@ -395,6 +399,9 @@ public sealed partial class StationHub : IAsyncDisposable
     private async Task OpenRadioAsync(string type, CancellationToken ct)
     {
         var host = NonBlank(Settings.Get("tnc.host"), "127.0.0.1");
+        if (Settings.GetBool("hamlib.enabled", false) && Settings.GetBool("hamlib.model_confirmed", false)
+            && int.TryParse(Settings.Get("hamlib.model_id"), out var modelId))
+            await OpenCatAsync(modelId, ct);
         IFrameTransport transport;
         switch (type)
         {
@@ -403,11 +410,14 @@ public sealed partial class StationHub : IAsyncDisposable
                 var kissPort = Int("soundcard.kiss_port", 18501);
                 if (Settings.GetBool("soundcard.managed", true))
                 {
+                    // CAT PTT: Dire Wolf keys through the hub's rigctld (Hamlib model 2 = NET rigctl).
+                    var ptt = Settings.Get("soundcard.ptt", "-");
+                    if (ptt.StartsWith("HAMLIB", StringComparison.OrdinalIgnoreCase) && _cat != null) ptt = $"RIG 2 127.0.0.1:{_cat.TcpPort}";
                     _direWolf = new DireWolfHost(new DireWolfConfig
                     {
                         AudioIn = Settings.Get("soundcard.audio_in", Settings.Get("soundcard.audio", "default")),
                         AudioOut = Settings.Get("soundcard.audio_out", Settings.Get("soundcard.audio", "default")),
-                        Ptt = Settings.Get("soundcard.ptt", "-"),
+                        Ptt = ptt,
                         Callsign = MyCall,
                         KissPort = kissPort,
                         Baud = Int("rf.baud", 1200),
@@ -474,6 +484,44 @@ public sealed partial class StationHub : IAsyncDisposable
         await transport.ConnectAsync(ct);
     }
 
+    /// <summary>Starts rigctld for the hamlib.* settings and, with hamlib.tune_enabled, tunes to tnc.freq_hz.</summary>
+    private async Task OpenCatAsync(int modelId, CancellationToken ct)
+    {
+        _cat = new HamlibRigController();
+        await _cat.ConnectAsync(new HamlibRigConfig
+        {
+            ModelId = modelId,
+            SerialPort = Settings.Get("hamlib.serial", ""),
+            BaudRate = Int("hamlib.baud", 9600),
+            CivAddress = IntOrNull("hamlib.civ_address"),
+            DtrState = Settings.Get("hamlib.dtr_state", "Default"),
+            RtsState = Settings.Get("hamlib.rts_state", "Default"),
+        }, ct);
+        Log($"CAT connected: Hamlib model {modelId} {Settings.Get("hamlib.serial", "")}".TrimEnd() + $" (rigctld 127.0.0.1:{_cat.TcpPort})");
+        if (!Settings.GetBool("hamlib.tune_enabled", false)) return;
+        var hz = long.TryParse(Settings.Get("tnc.freq_hz"), out var f) ? f : 144_390_000;
+        await _cat.SetFrequencyAsync(hz, ct);
+        Log($"CAT tuned to {hz} Hz");
+    }
+
+    /// <summary>Keys PTT through the running CAT link until the returned handle is disposed (Setup's Test PTT).</summary>
+    public async Task<IAsyncDisposable> HoldCatPttAsync(CancellationToken ct = default)
+    {
+        var cat = _cat is { IsConnected: true } c ? c : throw new InvalidOperationException("The CAT link is not running.");
+        await cat.SetPttAsync(true, ct);
+        return new CatPttHold(cat);
+    }
+
+    private sealed class CatPttHold(HamlibRigController cat) : IAsyncDisposable
+    {
+        private int _released;
+
+        public async ValueTask DisposeAsync()
+        {
+            if (Interlocked.Exchange(ref _released, 1) == 0) await cat.SetPttAsync(false);
+        }
+    }
+
     private async Task CloseRadioAsync()
     {
         var t = _transport;
@@ -490,6 +538,8 @@ public sealed partial class StationHub : IAsyncDisposable
         _direWolf = null;
         if (_vara != null) await Quiet(_vara.StopAsync());
         _vara = null;
+        if (_cat != null) await QuietDispose(_cat);
+        _cat = null;
     }
 
     private async Task StopRadioAsync()

@@ -28,12 +28,15 @@ public sealed class HamlibRigController : IHamlibRigController, IAsyncDisposable
 
     public bool IsConnected => _client?.Connected == true && _rigctld is { HasExited: false };
 
+    /// <summary>Loopback TCP port rigctld listens on (other Hamlib clients reach the radio through it as model 2).</summary>
+    public int TcpPort { get; private set; }
+
     public async Task ConnectAsync(HamlibRigConfig config, CancellationToken ct = default)
     {
         await StopAsync();
         var exe = _rigctldPath ?? DireWolfHost.FindTool("rigctld")
             ?? throw new FileNotFoundException("Hamlib rigctld not found (install hamlib / libhamlib-utils).");
-        int tcpPort = FreeLoopbackPort();
+        int tcpPort = TcpPort = FreeLoopbackPort();
         var args = new List<string> { "-m", config.ModelId.ToString(CultureInfo.InvariantCulture), "-P", "RIG" };
         if (!string.IsNullOrWhiteSpace(config.SerialPort)) args.AddRange(["-r", config.SerialPort.Trim(), "-s", config.BaudRate.ToString(CultureInfo.InvariantCulture)]);
         if (config.CivAddress is int civ) args.AddRange(["-c", civ.ToString(CultureInfo.InvariantCulture)]);

@@ -10,7 +10,7 @@ public sealed class DireWolfConfig
 {
     public string AudioIn { get; set; } = "default";
     public string AudioOut { get; set; } = "default";
-    /// <summary>soundcard.ptt spec: "&lt;port&gt; DTR|RTS", "GPIO n"; "-", "" or HAMLIB/OMNIRIG = no PTT line in Dire Wolf.</summary>
+    /// <summary>soundcard.ptt spec: "&lt;port&gt; DTR|RTS", "GPIO n", "RIG model port"; "-", "" or HAMLIB/OMNIRIG = no PTT line in Dire Wolf.</summary>
     public string Ptt { get; set; } = "";
     public string Callsign { get; set; } = "NOCALL";
     public int KissPort { get; set; } = 18501;

@@ -240,6 +240,29 @@ public sealed class StationHubTests
     }
 
     [Fact]
+    public async Task HamlibCat_TunesTheRig_KeysDireWolfAndTestPttThroughRigctld()
+    {
+        var kissPort = AprsControl.Tests.Hardware.StandIn.FreePort();
+        await using var hub = Hubs.Create(0, ("tnc.type", "soundcard"), ("soundcard.audio", "null"), ("soundcard.ptt", "HAMLIB"),
+            ("soundcard.kiss_port", kissPort.ToString()), ("hamlib.enabled", "1"), ("hamlib.model_id", "1"),
+            ("hamlib.model_confirmed", "1"), ("hamlib.tune_enabled", "1"), ("tnc.freq_hz", "145825000"));
+        var logged = new ConcurrentQueue<string>();
+        hub.LogLine += logged.Enqueue;
+        await hub.StartAsync();
+        await Hubs.Until(() => hub.RadioConnected && hub.CatConnected);
+        var line = logged.First(l => l.StartsWith("CAT connected: Hamlib model 1"));
+        var rig = line[(line.LastIndexOf(':') + 1)..^1];
+        string Rigctl(string cmd) => Process.Start(new ProcessStartInfo("rigctl", $"-m 2 -r 127.0.0.1:{rig} {cmd}")
+            { RedirectStandardOutput = true })!.StandardOutput.ReadToEnd().Trim();
+
+        Assert.Equal("145825000", Rigctl("f"));
+        Assert.Contains($"PTT RIG 2 127.0.0.1:{rig}\n", File.ReadAllText(Path.Combine(Path.GetTempPath(), $"aprscontrol-direwolf-{kissPort}.conf")));
+        await using (await hub.HoldCatPttAsync())
+            Assert.Equal("1", Rigctl("t"));
+        Assert.Equal("0", Rigctl("t"));
+    }
+
+    [Fact]
     public async Task WxInject_SendsTheWeatherFrameOverTheRadio()
     {
         var (air, port) = await Stub.AirAsync();
