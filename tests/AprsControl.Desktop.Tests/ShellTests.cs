@@ -6,10 +6,12 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using AprsControl.Core.Ax25;
 using AprsControl.Core.Kiss;
+using AprsControl.Core.Maps;
 using AprsControl.Data;
 using AprsControl.Data.Repositories;
 using AprsControl.Desktop.Views;
@@ -146,6 +148,32 @@ public sealed class ShellTests
             Thread.Sleep(25);
         }
         Assert.True(condition());
+    }
+
+    [AvaloniaFact]
+    public void UndockingTheMapHandsTheCameraToAFloatingWindowAndBack()
+    {
+        TacticalMapWindow? floating = null;
+        using var watch = Window.WindowOpenedEvent.AddClassHandler(typeof(TacticalMapWindow), (s, _) => floating = (TacticalMapWindow)s!);
+        var window = OpenMainWindow();
+        window.FindControl<Button>("NavTacticalMap")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var map = window.GetLogicalDescendants().OfType<MapView>().Single();
+        void Toggle(MapView view)
+        {
+            view.FindControl<Button>("DockToggleBtn")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        map.ApplyCamera(new MapCameraState(4.6, -74.1, 9, "sat", ""));
+        Toggle(map);
+        Assert.True(floating is { IsVisible: true });
+        Assert.Equal((9, "sat"), (floating!.Map.CaptureCamera().Zoom, floating.Map.CaptureCamera().Layer));
+
+        floating.Map.ApplyCamera(new MapCameraState(4.6, -74.1, 12, "std", ""));
+        Toggle(floating.Map);
+        Assert.False(floating.IsVisible);
+        Assert.Equal((12, "std"), (map.CaptureCamera().Zoom, map.CaptureCamera().Layer));
     }
 
     [AvaloniaFact]
