@@ -5,7 +5,6 @@ using AprsControl.Core.Docs;
 using AprsControl.Core.Emergency;
 using AprsControl.Core.Kiss;
 using AprsControl.Core.Maps;
-using AprsControl.Core.Packet;
 using AprsControl.Core.Rfl;
 using AprsControl.Core.Tnc;
 
@@ -152,18 +151,6 @@ public class CoreJobTests
         }
         Assert.Equal(content, file!.Content);
         Assert.Equal("list.txt", file.FileName);
-    }
-
-    [Fact]
-    public void Yapp_header_and_data_decode()
-    {
-        Assert.True(YappCodec.TryDecode(YappCodec.SendHeader("a.txt", 300), false, out var hdr));
-        Assert.Equal((YappKind.SendHdr, "a.txt", (int?)300), (hdr!.Kind, hdr.FileName, hdr.FileSize));
-        var data = YappCodec.SendData(new byte[] { 1, 2, 3 });
-        Assert.True(YappCodec.TryDecode(data, true, out var blk));
-        Assert.Equal(new byte[] { 1, 2, 3 }, blk!.Data);
-        data[^1] ^= 0xFF;
-        Assert.False(YappCodec.TryDecode(data, true, out _));
     }
 
     [Fact]

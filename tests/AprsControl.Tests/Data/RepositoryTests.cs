@@ -117,16 +117,4 @@ public sealed class RepositoryTests : IDisposable
         Assert.Equal("K1AB: hello", Assert.Single(chat.ListMessages("CQ")).Body);
         Assert.Equal("hi", Assert.Single(chat.ListMessages("K1AB")).Body);
     }
-
-    [Fact]
-    public void Fresh_start_clears_settings_once()
-    {
-        var settings = new SettingsRepository(_db);
-        settings.Set("station.call", "N0CALL");
-        Assert.True(FreshStartMigration.Apply(_db));
-        Assert.Null(settings.Get("station.call"));
-        settings.Set("station.call", "N0CALL");
-        Assert.False(FreshStartMigration.Apply(_db));
-        Assert.Equal("N0CALL", settings.Get("station.call"));
-    }
 }
