@@ -41,12 +41,17 @@ internal sealed class Stub : IDisposable
         _p.Dispose();
     }
 
+    /// <summary>Air stand-ins by KISS port, so a starting hub can wait until the air hears it.</summary>
+    public static readonly ConcurrentDictionary<int, Stub> Airs = new();
+
     /// <summary>stubs/air: returns the stub and its KISS port.</summary>
     public static async Task<(Stub, int)> AirAsync()
     {
         var air = new Stub("air/air.py", "--kiss 0 --agw 0");
         var line = await air.WaitLineAsync("# air kiss=");
-        return (air, int.Parse(line.Split(' ')[2]["kiss=".Length..]));
+        var port = int.Parse(line.Split(' ')[2]["kiss=".Length..]);
+        Airs[port] = air;
+        return (air, port);
     }
 
     public static async Task<(Stub, int)> AprsIsAsync()
@@ -86,6 +91,9 @@ internal static class Hubs
         var hub = Create(kissPort, settings);
         await hub.StartAsync();
         await Until(() => hub.RadioConnected);
+        // The air has taken the link once it relays the hub's first frame (its presence beacon);
+        // lines typed before that would miss the hub.
+        if (Stub.Airs.TryGetValue(kissPort, out var air)) await Until(() => air.Lines.Any(l => l.StartsWith(hub.MyCall + ">")));
         return hub;
     }
 
@@ -298,8 +306,12 @@ public sealed class StationHubTests
 
         Assert.True(await hub.SwitchRadioProfileAsync(a.Id));
         await Hubs.Until(() => hub.RadioConnected && hub.RadioStatus.ShortDescription == $"KISS 127.0.0.1:{portA}");
-        airA.Type("N0AAA>APRS:>on radio A");
-        await Hubs.Until(() => hub.Heard.Get("N0AAA") != null);
+        var polls = 0;
+        await Hubs.Until(() =>
+        {
+            if (polls++ % 10 == 0) airA.Type("N0AAA>APRS:>on radio A");
+            return hub.Heard.Get("N0AAA") != null;
+        });
         Assert.Equal((a.Id, portA.ToString()), (store.ActiveId, hub.Settings.Get("tnc.port")));
         Assert.NotEqual(b.Id, store.ActiveId);
     }
