@@ -1247,6 +1247,8 @@ public static class I18n
         ["MainWindow.Title"] = "APRS Messenger",
         ["Nav.Dashboard"] = "Chat",
         ["Nav.Map"] = "Mapa",
+        ["Nav.Emergency"] = "Emergencia",
+        ["Nav.Help"] = "Ayuda",
         ["TacticalMap.Title"] = "Mapa táctico",
         ["Emergency.Float.Title"] = "Emergencia",
         ["Shell.Undock"] = "Desacoplar",
