@@ -158,7 +158,12 @@ public sealed class DireWolfHost : IAsyncDisposable
     {
         var p = _process;
         _process = null;
-        if (p is null) return;
+        if (p is not null) await StopProcessAsync(p);
+    }
+
+    /// <summary>Kills a helper process (and its children) and waits up to 5 s for it to exit.</summary>
+    internal static async Task StopProcessAsync(Process p)
+    {
         try
         {
             if (!p.HasExited)

@@ -70,17 +70,7 @@ public sealed class VaraHost
     {
         var p = _process;
         _process = null;
-        if (p is null) return;
-        try
-        {
-            if (!p.HasExited)
-            {
-                p.Kill(entireProcessTree: true);
-                await p.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(5));
-            }
-        }
-        catch (Exception) { }
-        p.Dispose();
+        if (p is not null) await DireWolfHost.StopProcessAsync(p);
     }
 
     /// <summary>True when something accepts a TCP connection on host:port within 3 s.</summary>
