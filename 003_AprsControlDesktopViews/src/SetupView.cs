@@ -12,6 +12,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using AprsControl.Core.Aprs;
+using AprsControl.Core.Kenwood;
 using AprsControl.Core.Tnc;
 using AprsControl.Hardware.Tnc;
 using AprsControl.Hardware.Cat;

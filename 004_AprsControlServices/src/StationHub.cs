@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using AprsControl.Core.Aprs;
 using AprsControl.Core.Ax25;
+using AprsControl.Core.Kenwood;
 using AprsControl.Core.Kiss;
 using AprsControl.Core.Tnc;
 using AprsControl.Core.Util;
@@ -326,7 +327,7 @@ public sealed partial class StationHub : IAsyncDisposable
         => OwnedHelperSettings.Capture(Settings) + string.Join("|", new[]
         {
             "tnc.agw_port", "tnc.kiss_channel", "tnc.kiss_txdelay", "tnc.kiss_persist", "tnc.kiss_slottime",
-            "tnc.kiss_txtail", "tnc.kiss_fullduplex", "tnc.link", "tnc.kenwood_model",
+            "tnc.kiss_txtail", "tnc.kiss_fullduplex", "tnc.link", "tnc.kenwood_model", "tnc.kenwood_9600",
         }.Select(k => Settings.Get(k, "")));
 
     private string IsKey()
@@ -465,12 +466,14 @@ public sealed partial class StationHub : IAsyncDisposable
                 throw new NotSupportedException("Bluetooth LE link is not available on this system.");
             default: // kenwood, radtel-rt950, kiss-serial, kantronics
                 var kantronics = type == "kantronics";
+                var kenwood = type == "kenwood";
                 transport = new KissSerialTransport(Settings.Get("tnc.serial", "COM3"), Int("tnc.baud", type == "radtel-rt950" ? 115200 : 9600))
                 {
                     Parameters = type is "kiss-serial" or "kantronics" ? KissParams("tnc.") : null,
                     Channel = type is "kiss-serial" or "kantronics" ? Int("tnc.kiss_channel", 0) : 0,
                     EnterKantronicsKiss = kantronics,
-                    LeaveKind = kantronics ? KissLeaveKind.KantronicsTerminal : KissLeaveKind.None,
+                    EnterKissCommands = kenwood ? KenwoodKissSequence.For(Settings.Get("tnc.kenwood_model", "TM-D700"), Settings.GetBool("tnc.kenwood_9600", false)) : null,
+                    LeaveKind = kantronics ? KissLeaveKind.KantronicsTerminal : kenwood ? KissLeaveKind.ExitKiss : KissLeaveKind.None,
                     Hbaud = kantronics && int.TryParse(Settings.Get("tnc.kantronics_hbaud", ""), out var hb) ? hb : null,
                 };
                 var serial = (KissSerialTransport)transport;

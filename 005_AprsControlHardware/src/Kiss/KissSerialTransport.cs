@@ -5,8 +5,9 @@ using AprsControl.Hardware.Tnc;
 namespace AprsControl.Hardware.Kiss;
 
 /// <summary>
-/// KISS over a serial port (KISS TNCs, Kantronics KPC/KAM, Radtel RT-950 UART). With
-/// <see cref="EnterKantronicsKiss"/> the TNC is taken from command mode into KISS first; on dispose
+/// KISS over a serial port (KISS TNCs, Kantronics KPC/KAM, Kenwood built-in TNCs, Radtel RT-950 UART).
+/// With <see cref="EnterKantronicsKiss"/> or <see cref="EnterKissCommands"/> the TNC is taken from
+/// command mode into KISS first; on dispose
 /// the <see cref="LeaveKind"/> exit traffic is sent.
 /// </summary>
 public sealed class KissSerialTransport : IFrameTransport
@@ -27,6 +28,8 @@ public sealed class KissSerialTransport : IFrameTransport
     public bool EnterKantronicsKiss { get; init; }
     /// <summary>Kantronics radio-channel speed (HBAUD) written before INTFACE KISS when set.</summary>
     public int? Hbaud { get; init; }
+    /// <summary>Commands sent line by line to enter KISS (a Kenwood model's sequence) instead of the Kantronics ones.</summary>
+    public IReadOnlyList<string>? EnterKissCommands { get; init; }
     public KissLeaveKind LeaveKind { get; init; } = KissLeaveKind.None;
 
     public event Action<byte[]>? FrameReceived;
@@ -51,7 +54,7 @@ public sealed class KissSerialTransport : IFrameTransport
         var port = SerialLink.Open(_portName, _baudRate);
         try
         {
-            if (EnterKantronicsKiss)
+            if (EnterKantronicsKiss || EnterKissCommands is not null)
                 await EnterKissAsync(port, ct);
         }
         catch
@@ -70,6 +73,12 @@ public sealed class KissSerialTransport : IFrameTransport
     {
         // A TNC left in KISS by an earlier session ignores text commands, so leave KISS first.
         await KissSessionLeave.SendAsync((b, c) => SerialLink.WriteAsync(port, b, c), null, KissLeaveKind.ExitKiss, Log, ct);
+        if (EnterKissCommands is { } commands)
+        {
+            foreach (var command in commands)
+                await CommandAsync(port, command, ct, waitMs: command == "RESTART" ? 1500 : 400);
+            return;
+        }
         await CommandAsync(port, "", ct);
         await CommandAsync(port, "XFLOW OFF", ct);
         if (Hbaud is int hb)

@@ -1,5 +1,8 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using AprsControl.Core.Aprs;
 using AprsControl.Data;
 using AprsControl.Data.Repositories;
@@ -337,6 +340,26 @@ public sealed class StationHubTests
         await using (await hub.HoldCatPttAsync())
             Assert.Equal("1", Rigctl("t"));
         Assert.Equal("0", Rigctl("t"));
+    }
+
+    [Theory]
+    [InlineData("TM-D700", false, "TC 1\rTNC 2\rDTB 0\rTC 0\rKISS ON\rRESTART\r")]
+    [InlineData("TH-D74", true, "TN 2,1\r")]
+    public async Task Kenwood_SendsTheModelsKissSequence_BeforeItsFirstFrame(string model, bool use9600, string sequence)
+    {
+        var radio = new TcpListener(IPAddress.Loopback, 0);
+        radio.Start();
+        using var pty = AprsControl.Tests.Hardware.StandIn.Pty(((IPEndPoint)radio.LocalEndpoint).Port, out _);
+        using var wire = await radio.AcceptTcpClientAsync();
+        await using var hub = await Hubs.StartAsync(0, ("tnc.type", "kenwood"), ("tnc.serial", pty.Link),
+            ("tnc.kenwood_model", model), ("tnc.kenwood_9600", use9600 ? "1" : "0"));
+        var got = new List<byte>();
+        var buf = new byte[4096];
+        using var cts = new CancellationTokenSource(30000);
+        while (!Encoding.Latin1.GetString(got.ToArray()).Contains("\xC0\x00"))
+            got.AddRange(buf[..await wire.GetStream().ReadAsync(buf, cts.Token)]);
+        // Leaves an earlier session's KISS, types the sequence, then speaks KISS.
+        Assert.StartsWith("\xC0\xFF\xC0\xC0\xFF\xC0" + sequence + "\xC0\x00", Encoding.Latin1.GetString(got.ToArray()));
     }
 
     [Fact]
