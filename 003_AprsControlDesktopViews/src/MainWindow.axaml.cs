@@ -681,6 +681,14 @@ public partial class MainWindow : Window
                     && string.IsNullOrEmpty(empty.Tag?.ToString()))
                 {
                     empty.Content = status.ShortDescription;
+                    // The closed box shows a copy taken on selection: reselect so it shows the new text.
+                    if (RadioProfileStatusBox.SelectedItem == empty)
+                    {
+                        _loadingStatusProfiles = true;
+                        RadioProfileStatusBox.SelectedIndex = -1;
+                        RadioProfileStatusBox.SelectedIndex = 0;
+                        _loadingStatusProfiles = false;
+                    }
                 }
             }
         }

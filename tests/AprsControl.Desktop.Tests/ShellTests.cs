@@ -134,6 +134,11 @@ public sealed class ShellTests
         window.FindControl<Button>("NavOps")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var log = Assert.IsType<OpsView>(window.FindControl<ContentControl>("PageHost")!.Content).FindControl<TextBox>("LogBox")!;
         Pump(() => log.Text?.Contains("RX RF: K1XYZ>APZMSG::N0CALL   :are you there{3") == true);
+
+        // Another radio saved: the chip's box (no profile saved) shows it, not the one it showed before.
+        hub.Settings.Set("tnc.port", (port + 1).ToString());
+        await hub.ApplyLiveSettingsAsync();
+        Pump(() => window.FindControl<ComboBox>("RadioProfileStatusBox")!.SelectionBoxItem as string == $"KISS 127.0.0.1:{port + 1}");
         tnc.Stop();
         foreach (var link in links) link.Dispose();
     }
