@@ -51,6 +51,18 @@ public sealed class ListsViewTests
     }
 
     [AvaloniaFact]
+    public void SendWithAnEmptyToAsksForThePeer()
+    {
+        var view = new ListsView();
+        var window = Show(view);
+        view.FindControl<TextBox>("IcsSubject")!.Text = "Water";
+
+        Click(view.FindControl<Button>("IcsSendBtn")!);
+        Assert.Equal(App.Tr("Lists.Send.NeedPeer"), view.FindControl<TextBlock>("TransferStatus")!.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void HelpSearchNarrowsTheTopics()
     {
         var view = new HelpView();
