@@ -89,6 +89,7 @@ public partial class ChatView : UserControl
     /// </summary>
     private void OnContactsChanged() => Dispatcher.UIThread.Post(() =>
     {
+        _lastHeardFingerprint = null;
         ReloadMyContacts();
         RefreshThreadLists();
         RefreshHeardList();

@@ -526,7 +526,9 @@ namespace AprsControl.Desktop.Views
 
         public void ReloadStations()
         {
-            // Refreshes the profile, the contacts list and the heard list.
+            // Refreshes the profile, the contacts list and the heard list; the heard list is rebuilt
+            // even when its stations are unchanged, since a thread removed or archived changes it.
+            _lastHeardFingerprint = null;
             LoadMyProfile();
             // The profile is loaded first, then the contacts and heard lists are refreshed.
             ReloadMyContacts();

@@ -4,6 +4,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using AprsControl.Core.Aprs;
+using AprsControl.Data.Repositories;
 using AprsControl.Desktop.Views;
 using Xunit;
 
@@ -67,6 +69,24 @@ public sealed class ChatComposeTests
         Assert.Empty(App.Services.Hub.Chat.GetFullHistory("K1ABC-8"));
         Assert.Empty(view.FindControl<StackPanel>("BubbleHost")!.Children);
         Assert.True(compose.IsEnabled);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void AStationSavedAsAContactLeavesTheHeardList()
+    {
+        var hub = App.Services.Hub;
+        hub.Heard.Upsert(new HeardStationRow("K1HRD", 4.62, -74.09, "/", ">", EmsgPresence.HeardMarker, DateTime.UtcNow,
+            "K1HRD>APRS:!", "RF", null, true));
+        var (window, view) = OpenChat("K1ABC-9");
+        view.ReloadStations();
+        string[] Heard() => view.FindControl<StackPanel>("StationHost")!.GetLogicalDescendants()
+            .OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
+        Assert.Contains("K1HRD", Heard());
+
+        hub.Contacts.AddOrUpdate("K1HRD");
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain("K1HRD", Heard());
         window.Close();
     }
 }
