@@ -392,9 +392,10 @@ public partial class MapView : UserControl
         icon.Cursor = new Avalonia.Input.Cursor(StandardCursorType.Hand);
         label.Cursor = new Avalonia.Input.Cursor(StandardCursorType.Hand);
         // Both the icon and the label react to press and hover, and both highlight the icon, so
-        // the label acts as part of the pin.
-        icon.PointerPressed += (_, _) => PinPressed(p);
-        label.PointerPressed += (_, _) => PinPressed(p);
+        // the label acts as part of the pin. Only the left button selects: PinPressed rebuilds the
+        // markers, which would drop the pin before its right-click menu opens.
+        icon.PointerPressed += (_, e) => { if (e.GetCurrentPoint(icon).Properties.IsLeftButtonPressed) PinPressed(p); };
+        label.PointerPressed += (_, e) => { if (e.GetCurrentPoint(label).Properties.IsLeftButtonPressed) PinPressed(p); };
         icon.PointerEntered += (_, _) => HoverPin(icon, true);
         label.PointerEntered += (_, _) => HoverPin(icon, true);
         icon.PointerExited += (_, _) => HoverPin(icon, false);
