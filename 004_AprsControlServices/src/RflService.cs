@@ -60,7 +60,7 @@ public sealed class RflService
     public Task<RflEvent> CreateEventAsync(string name, string date, string place) =>
         Task.FromResult(_repo.UpsertEvent(new RflEvent
         {
-            EventId = RflCodec.NormalizeEventId(name),
+            EventId = RflCodec.EventIdFromName(name),
             Name = name,
             EventDate = date,
             Place = place,

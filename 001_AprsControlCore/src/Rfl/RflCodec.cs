@@ -25,6 +25,19 @@ public static class RflCodec
         return id.Length == 0 ? DefaultEventId : id;
     }
 
+    /// <summary>
+    /// The id an event name gives: its letters and digits (accents dropped, upper case) when they fit
+    /// in 8, else the first 4 and 4 characters of a hash of them all, so names alike share an id and
+    /// different names do not.
+    /// </summary>
+    public static string EventIdFromName(string? name)
+    {
+        var key = KeepAlnum(NormalizeName(name), int.MaxValue);
+        if (key.Length <= 8) return NormalizeEventId(key);
+        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(key));
+        return key[..4] + new string(hash[..4].Select(b => IdAlphabet[b % IdAlphabet.Length]).ToArray());
+    }
+
     /// <summary>A random 8-character record id.</summary>
     public static string NewRecordId()
     {

@@ -1,13 +1,14 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using AprsControl.Desktop.Views;
 using Xunit;
 
 namespace AprsControl.Desktop.Tests.Lists;
 
-/// <summary>The Emergency screen's ICS-213 form and the Help screen's search, driven through their controls.</summary>
+/// <summary>The Emergency screen's ICS-213 form and reunion events, and the Help screen's search, driven through their controls.</summary>
 public sealed class ListsViewTests
 {
     private static Window Show(Control view)
@@ -59,6 +60,24 @@ public sealed class ListsViewTests
 
         Click(view.FindControl<Button>("IcsSendBtn")!);
         Assert.Equal(App.Tr("Lists.Send.NeedPeer"), view.FindControl<TextBlock>("TransferStatus")!.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void TwoEventNamesMakeTwoEvents_ANameTypedAlikeSharesOne()
+    {
+        var view = new RflView();
+        var window = Show(view);
+        var create = view.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == App.Tr("Rfl.Event.Create"));
+        foreach (var name in new[] { "Rhine Flood 2026", "Rhine Flood 2027", "RHINE flood-2027" })
+        {
+            view.FindControl<TextBox>("EventName")!.Text = name;
+            Click(create);
+        }
+
+        var events = App.Services.Hub.Rfl.ListEventsAsync().Result.Where(e => e.Name.Contains("flood", StringComparison.OrdinalIgnoreCase)).ToList();
+        Assert.Equal(["RHINE flood-2027", "Rhine Flood 2026"], events.Select(e => e.Name).Order(StringComparer.Ordinal));
+        Assert.NotEqual(events[0].EventId, events[1].EventId);
         window.Close();
     }
 
