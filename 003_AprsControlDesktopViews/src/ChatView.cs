@@ -406,11 +406,8 @@ namespace AprsControl.Desktop.Views
                     grid.Children.Add(remove);
                     membersHost.Children.Add(new Border { Classes = { "card" }, Padding = new Thickness(6), Child = grid });
                 }
-                // The caption switches to a separate no-members text at zero instead of showing a
-                // count of 0.
-                capText.Text = hub.ReliableGroups.ListMembers(groupName).Count == 0
-                    ? App.Tr("Chat.Reliable.NoMembersCap255")
-                    : string.Format(App.Tr("Chat.Reliable.MembersCountCap255"), hub.ReliableGroups.ListMembers(groupName).Count);
+                // The caption shows the capacity derived from the radio's bitrate.
+                new ReliableGroupPanel { Hub = hub, GroupName = groupName, CapText = capText }.RefreshCapacity();
             }
 
             async void AddMember(object? sender, RoutedEventArgs args)
