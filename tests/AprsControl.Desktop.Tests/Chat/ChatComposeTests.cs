@@ -76,8 +76,9 @@ public sealed class ChatComposeTests
     public void AStationSavedAsAContactLeavesTheHeardList()
     {
         var hub = App.Services.Hub;
-        hub.Heard.Upsert(new HeardStationRow("K1HRD", 4.62, -74.09, "/", ">", EmsgPresence.HeardMarker, DateTime.UtcNow,
-            "K1HRD>APRS:!", "RF", null, true));
+        HeardStationRow Row(TimeSpan age) => new("K1HRD", 4.62, -74.09, "/", ">", EmsgPresence.HeardMarker, DateTime.UtcNow - age,
+            "K1HRD>APRS:!", "RF", null, true);
+        hub.Heard.Upsert(Row(TimeSpan.Zero));
         var (window, view) = OpenChat("K1ABC-9");
         view.ReloadStations();
         string[] Heard() => view.FindControl<StackPanel>("StationHost")!.GetLogicalDescendants()
@@ -87,6 +88,7 @@ public sealed class ChatComposeTests
         hub.Contacts.AddOrUpdate("K1HRD");
         Dispatcher.UIThread.RunJobs();
         Assert.DoesNotContain("K1HRD", Heard());
+        hub.Heard.Upsert(Row(TimeSpan.FromDays(2))); // out of the map's window for the tests that count stations
         window.Close();
     }
 }
