@@ -7,7 +7,7 @@ namespace AprsControl.Hardware.Kiss;
 /// <summary>
 /// KISS over a serial port (KISS TNCs, Kantronics KPC/KAM, Kenwood built-in TNCs, Radtel RT-950 UART).
 /// With <see cref="EnterKantronicsKiss"/> or <see cref="EnterKissCommands"/> the TNC is taken from
-/// command mode into KISS first; on dispose
+/// command mode into KISS first; on dispose of a link that is still up
 /// the <see cref="LeaveKind"/> exit traffic is sent.
 /// </summary>
 public sealed class KissSerialTransport : IFrameTransport
@@ -103,7 +103,7 @@ public sealed class KissSerialTransport : IFrameTransport
     {
         var port = _port;
         if (port is null) return;
-        if (sendLeave && port.IsOpen && _pump is { } pump)
+        if (sendLeave && port.IsOpen && _pump is { IsOpen: true } pump)
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             try

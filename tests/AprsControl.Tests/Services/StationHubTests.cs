@@ -363,6 +363,24 @@ public sealed class StationHubTests
     }
 
     [Fact]
+    public async Task Kenwood_ALinkThatDrops_ConnectsAgainOnceThePortIsBack()
+    {
+        var (air, port) = await Stub.AirAsync();
+        using var airRun = air;
+        var pty = AprsControl.Tests.Hardware.StandIn.Pty(port, out _);
+        var hub = Hubs.Create(port, ("tnc.type", "kenwood"), ("tnc.serial", pty.Link), ("tnc.kenwood_model", "TM-D700"));
+        var log = new ConcurrentQueue<string>();
+        hub.LogLine += log.Enqueue;
+        await hub.StartAsync();
+        await Hubs.Until(() => hub.RadioConnected);
+        pty.Dispose(); // the USB cable is pulled
+        await Hubs.Until(() => log.Any(l => l.StartsWith("Radio link lost")));
+        using var back = AprsControl.Tests.Hardware.StandIn.Pty(port, out _, pty.Link);
+        await Hubs.Until(() => log.Count(l => l.StartsWith("Radio connected")) == 2);
+        await hub.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(15)); // throws when the disposal hangs
+    }
+
+    [Fact]
     public async Task WxInject_SendsTheWeatherFrameOverTheRadio()
     {
         var (air, port) = await Stub.AirAsync();
