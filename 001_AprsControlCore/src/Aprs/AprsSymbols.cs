@@ -25,7 +25,7 @@ public static class AprsSymbols
     new('/', 'l', "Computer / laptop", "💻", "#B07CE8"),
     new('/', 'k', "Truck", "🚚", "#F0B429"),
     new('/', 'b', "Bicycle", "🚴", "#2BD576"),
-    new('/', 'u', "Bus", "🚌", "#F0B429"),
+    new('/', 'U', "Bus", "🚌", "#F0B429"),
     new('/', 'Y', "Yacht / boat", "⛵", "#5AC8FA"),
     new('/', 'O', "Balloon", "🎈", "#FF7AD9"),
     new('/', 'y', "Antenna site", "📶", "#9BB0C9"),

@@ -101,12 +101,12 @@ public static class CallsignRegions
         UsePrefixes(WithinPrefixes(new GeoBox(57.8, 8.1, 54.6, 15.2), Europe, new[] { "OZ" }), new[] { "OZ", "OU", "OV", "5P" }, ref map);
         UsePrefixes(WithinPrefixes(new GeoBox(54.9, 14.1, 49, 24.2), Europe, new[] { "SP" }), new[] { "HF", "SN", "SO", "SP", "SQ", "3Z" }, ref map);
         UsePrefixes(WithinPrefixes(new GeoBox(51.1, 12.1, 48.6, 18.9), Europe, new[] { "OK" }), new[] { "OK", "OL" }, ref map);
-        UsePrefixes(WithinPrefixes(new GeoBox(49.6, 16.1, 47.7, 22.9), Europe, new[] { "HA" }), new[] { "HA", "HG" }, ref map);
-        UsePrefixes(WithinPrefixes(new GeoBox(48.6, 16.1, 46.4, 22.9), Europe, new[] { "OE" }), new[] { "OE" }, ref map);
-        UsePrefixes(WithinPrefixes(new GeoBox(48.3, 13.4, 45.7, 19.6), Europe, new[] { "S5" }), new[] { "S5" }, ref map);
+        UsePrefixes(WithinPrefixes(new GeoBox(48.6, 16.1, 45.7, 22.9), Europe, new[] { "HA" }), new[] { "HA", "HG" }, ref map);
+        UsePrefixes(WithinPrefixes(new GeoBox(49, 9.5, 46.4, 17.2), Europe, new[] { "OE" }), new[] { "OE" }, ref map);
+        UsePrefixes(WithinPrefixes(new GeoBox(46.9, 13.4, 45.4, 16.6), Europe, new[] { "S5" }), new[] { "S5" }, ref map);
         UsePrefixes(WithinPrefixes(new GeoBox(46.9, 13.4, 42.4, 19.4), Europe, new[] { "9A" }), new[] { "9A" }, ref map);
-        UsePrefixes(WithinPrefixes(new GeoBox(44.8, 13.5, 42.4, 19.3), Europe, new[] { "YU" }), new[] { "YU", "YT", "YZ" }, ref map);
-        UsePrefixes(WithinPrefixes(new GeoBox(48.3, 22.1, 43.6, 40.2), Europe, new[] { "YO" }), new[] { "YO", "YP", "YQ", "YR" }, ref map);
+        UsePrefixes(WithinPrefixes(new GeoBox(46.2, 18.8, 42.2, 23), Europe, new[] { "YU" }), new[] { "YU", "YT", "YZ" }, ref map);
+        UsePrefixes(WithinPrefixes(new GeoBox(48.3, 20.3, 43.6, 29.7), Europe, new[] { "YO" }), new[] { "YO", "YP", "YQ", "YR" }, ref map);
         UsePrefixes(WithinPrefixes(new GeoBox(52.4, 22.1, 44.4, 40.2), Europe, new[] { "UR" }), new[] { "UR", "US", "UT", "UU", "UV", "UW", "UX", "UY", "UZ" }, ref map);
         // The single-letter keys "R" and "U" catch any call not matched by a longer key, such as
         // "UR" above; the filter still names "UA".
@@ -114,13 +114,13 @@ public static class CallsignRegions
 
         // Africa
         UsePrefixes(WithinPrefixes(new GeoBox(37.3, -17.3, 27.6, -13), Africa, new[] { "EA8" }), new[] { "EA8" }, ref map);
-        UsePrefixes(WithinPrefixes(new GeoBox(37.1, -9, 27.7, 11.1), Africa, new[] { "CN" }), new[] { "CN" }, ref map);
-        UsePrefixes(WithinPrefixes(new GeoBox(37.3, 7.5, 19.1, 12), Africa, new[] { "7X" }), new[] { "7X" }, ref map);
+        UsePrefixes(WithinPrefixes(new GeoBox(35.9, -13.2, 27.7, -1), Africa, new[] { "CN" }), new[] { "CN" }, ref map);
+        UsePrefixes(WithinPrefixes(new GeoBox(37.1, -8.7, 19, 12), Africa, new[] { "7X" }), new[] { "7X" }, ref map);
         // This box overlaps the one above; each prefix keeps its own Region, so the overlap does
         // not affect lookups.
         UsePrefixes(WithinPrefixes(new GeoBox(37.3, 7.5, 30.2, 11.6), Africa, new[] { "3V" }), new[] { "3V", "TS" }, ref map);
         UsePrefixes(WithinPrefixes(new GeoBox(31.7, 24.7, 22, 36.9), Africa, new[] { "SU" }), new[] { "SU" }, ref map);
-        UsePrefixes(WithinPrefixes(new GeoBox(22.2, 9.4, -35, 32.9), Africa, new[] { "ZS" }), new[] { "ZS", "ZR", "ZU" }, ref map);
+        UsePrefixes(WithinPrefixes(new GeoBox(-22.1, 16.5, -35, 32.9), Africa, new[] { "ZS" }), new[] { "ZS", "ZR", "ZU" }, ref map);
 
         // Asia
         UsePrefixes(WithinPrefixes(new GeoBox(42.1, 26, 35.8, 44.8), Asia, new[] { "TA" }), new[] { "TA", "TB", "TC" }, ref map);

@@ -60,8 +60,8 @@ public sealed class DigipeaterEngine
         lock (_lock) PruneDupes();
 
         var key = DupeKey(incoming);
-        // Check and insert happen under separate locks, so two identical frames handled at the
-        // same time can both pass this check.
+        // Emit records the key only if it is still absent, so of two identical frames handled at
+        // the same time that both pass this check, only one is repeated.
         lock (_lock)
             if (_dupes.ContainsKey(key)) return null;
 
@@ -182,7 +182,8 @@ public sealed class DigipeaterEngine
 
         // The key is taken from the incoming frame, and it ignores the path, so the same packet
         // coming in by another route counts as a duplicate.
-        lock (_lock) _dupes[DupeKey(incoming)] = DateTime.UtcNow;
+        lock (_lock)
+            if (!_dupes.TryAdd(DupeKey(incoming), DateTime.UtcNow)) return null;
 
         return frame;
     }

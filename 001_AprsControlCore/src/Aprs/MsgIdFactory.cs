@@ -15,8 +15,8 @@ public static class MsgIdFactory
         lock (Lock)
         {
             // 46656 is 36³, so ids are one to three base-36 characters. The sequence runs 1..46655
-            // and then wraps to 0.
-            _seq = (_seq + 1) % 46656;
+            // and then wraps to 1.
+            _seq = _seq % 46655 + 1;
             return ToBase36(_seq);
         }
     }

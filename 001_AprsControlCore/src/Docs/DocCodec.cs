@@ -167,7 +167,11 @@ public sealed class DocAssembler
         }
         list.RemoveAll(c => c.Kind == chunk.Kind && c.Seq == chunk.Seq);
         list.Add(chunk);
-        if (chunk.Kind != "END") return null;
+        // END may overtake a piece that was lost or delayed on RF, so decoding waits until END,
+        // META and every DATA piece are in.
+        var data = list.Where(c => c.Kind == "DATA").ToList();
+        if (!list.Any(c => c.Kind == "END") || !list.Any(c => c.Kind == "META") || data.Count == 0 || data.Count != data[0].Total)
+            return null;
         try
         {
             var table = DocCodec.Decode(list);

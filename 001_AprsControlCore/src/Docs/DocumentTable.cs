@@ -35,10 +35,15 @@ public sealed class DocumentTable
     {
         var t = new DocumentTable { Title = title ?? "Missing persons", DocId = docId ?? GenerateDocId() };
         t.Columns.Clear();
-        var lines = csv.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n', StringSplitOptions.RemoveEmptyEntries);
-        if (lines.Length == 0) return t;
+        // A line that leaves a quoted cell open goes on in the next one, so a cell holding line
+        // breaks stays in its row.
+        var lines = new List<string>();
+        foreach (var line in csv.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n'))
+            if (lines.Count > 0 && lines[^1].Count(c => c == '"') % 2 == 1) lines[^1] += "\n" + line;
+            else if (line.Length > 0) lines.Add(line);
+        if (lines.Count == 0) return t;
         t.Columns.AddRange(ParseCsvLine(lines[0]));
-        for (var i = 1; i < lines.Length; i++)
+        for (var i = 1; i < lines.Count; i++)
             t.Rows.Add(ParseCsvLine(lines[i]));
         return t;
     }

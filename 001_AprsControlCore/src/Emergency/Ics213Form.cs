@@ -220,9 +220,13 @@ public sealed class Ics213Form
     {
         var dict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var lines = csv.Replace("\r\n", "\n").Split('\n');
-        foreach (var raw in lines)
+        for (var i = 0; i < lines.Length; i++)
         {
-            var line = raw.Trim();
+            var line = lines[i];
+            // A quoted value may hold line breaks, so lines are joined until its quotes close.
+            while (line.Count(c => c == '"') % 2 == 1 && i + 1 < lines.Length)
+                line += "\n" + lines[++i];
+            line = line.Trim();
             if (line.Length == 0) continue;
             var comma = line.IndexOf(',');
             if (comma <= 0) continue;

@@ -10,13 +10,13 @@ public static class Maidenhead
             throw new ArgumentOutOfRangeException(nameof(lat), "Invalid lat/lon.");
 
         // Shift to 0..360 / 0..180 ranges for fields (each field = 20° x 10°).
-        lon += 180; lat += 90;
+        // Exactly lat 90 or lon 180 stays just inside the last field ('R'), the end of the A-R
+        // range that ToLatLon accepts.
+        lon = Math.Min(lon + 180, 360 - 1e-9); lat = Math.Min(lat + 90, 180 - 1e-9);
 
         // The buffer is sized 4 to 8, but only 4, 6 or 8 characters are returned; precision 7
         // fills 6 of them.
         char[] g = new char[Math.Clamp(precision, 4, 8)];
-        // Exactly lat 90 or lon 180 gives index 18 ('S'), just past the A-R range that ToLatLon
-        // accepts.
         g[0] = (char)('A' + (int)(lon / 20));
         g[1] = (char)('A' + (int)(lat / 10));
         lon %= 20; lat %= 10;
@@ -46,10 +46,8 @@ public static class Maidenhead
     /// <exception cref="ArgumentException">Bad grid.</exception>
     public static (double lat, double lon) ToLatLon(string grid)
     {
-        if (string.IsNullOrWhiteSpace(grid) || grid.Length < 4)
+        if (string.IsNullOrWhiteSpace(grid) || grid.Trim().Length < 4)
             throw new ArgumentException("Maidenhead grid too short.", nameof(grid));
-        // The length check runs before trimming, so padding can let a shorter string through and
-        // grid[3] can be out of range.
         grid = grid.Trim().ToUpperInvariant();
 
         // Validate character classes: A-R field, 0-9 square, a-x/A-X subsquare (rejects digits in letter positions, e.g. "4N6FQ").

@@ -129,10 +129,37 @@ public class CoreJobTests
     public void Ics213_csv_round_trips_commas_quotes_and_lines()
     {
         var form = new Ics213Form { Code = "ab12cd", IncidentName = "Flood, north", To = "K1AB", From = "N0CALL",
-            Subject = "Say \"hi\"", Message = "line 1\nline 2, more", ApprovedBy = "Chief" };
+            Subject = "Say \"hi\"", Message = "line 1\nline 2, more", ApprovedBy = "Chief", Reply = "Received\nsending 2 trucks" };
         var back = Ics213Form.ImportCsv(form.ExportCsv());
-        Assert.Equal((form.Code, form.IncidentName, form.Subject, form.Message, form.ApprovedBy),
-            (back.Code.ToLowerInvariant(), back.IncidentName, back.Subject, back.Message, back.ApprovedBy));
+        Assert.Equal((form.Code, form.IncidentName, form.Subject, form.Message, form.ApprovedBy, form.Reply),
+            (back.Code.ToLowerInvariant(), back.IncidentName, back.Subject, back.Message, back.ApprovedBy, back.Reply));
+    }
+
+    [Fact]
+    public void Doc_table_with_a_multiline_cell_assembles_when_end_overtakes_a_piece()
+    {
+        var table = DocumentTable.CreateEmpty("Shelter 3");
+        table.Rows.Add(new() { "Ana Diaz", "34", "F", "Plaza", "Luis", "555-0101", "seen at noon,\nnear the bridge", "missing" });
+        table.Rows.Add(new() { "Juan Rojas", "60", "M", "Rio", "", "", "", "found" });
+        var chunks = DocCodec.Encode(table, out _);
+        Assert.True(chunks.Count > 3);
+        var assembler = new DocAssembler();
+        // The first DATA piece is delayed on RF and comes after END.
+        Assert.All(chunks.Where((_, i) => i != 1), c => Assert.Null(assembler.Accept(c)));
+        var back = assembler.Accept(chunks[1]);
+        Assert.Equal(table.Rows, back!.Rows);
+        Assert.False(assembler.HasIncomplete);
+    }
+
+    [Theory]
+    [InlineData("OE1ABC", 48.21, 16.37, 47.27, 11.39)] // Vienna, Innsbruck
+    [InlineData("HA5ABC", 47.5, 19.04, 46.25, 20.15)] // Budapest, Szeged
+    public void Country_scope_filter_boxes_the_callsigns_country(string call, double lat1, double lon1, double lat2, double lon2)
+    {
+        var area = AprsIsScopeFilter.Compose(AprsIsReceiveScope.Country, null, null, call).Split(' ')[0];
+        var n = area[2..].Split('/').Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        var box = new CallsignRegions.GeoBox(n[0], n[1], n[2], n[3]);
+        Assert.True(box.Contains(lat1, lon1) && box.Contains(lat2, lon2), area);
     }
 
     [Fact]
