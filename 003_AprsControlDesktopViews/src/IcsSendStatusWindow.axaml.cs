@@ -35,6 +35,7 @@ public partial class IcsSendStatusWindow : Window
             ? App.Tr("Lists.Send.StatusInternetOnly")
             : string.Format(CultureInfo.CurrentCulture, App.Tr("Lists.Send.StatusDigis"), rfPath);
         ProgressLabel.Text = "";
+        _log.Clear();
         LogText.Text = "";
         SendProgress.IsIndeterminate = true;
         SendProgress.Value = 0;

@@ -13,6 +13,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using AprsControl.Core.Aprs;
+using AprsControl.Core.Util;
 using AprsControl.Data.Repositories;
 using AprsControl.Services;
 using Ax25 = AprsControl.Core.Ax25;
@@ -36,8 +37,8 @@ public partial class MapView : UserControl
             if (action == StationAction.TrustedHeard)
             {
                 var save = new MenuItem { Header = Tr("Map.Action.SaveContact") };
-                // Save errors are swallowed, so a failed save leaves the menu with no feedback.
-                save.Click += (_, _) => { try { hub.Contacts.AddOrUpdate(callsign); } catch (Exception) { } };
+                // A failed save is written to the program log.
+                save.Click += (_, _) => { try { hub.Contacts.AddOrUpdate(callsign); } catch (Exception ex) { AppLogger.Error("Map.SaveContact", ex); } };
                 menu.Items.Add(save);
             }
             else
@@ -383,8 +384,8 @@ public partial class MapView : UserControl
                 if (action == StationAction.TrustedHeard)
                 {
                     var save = new Button { Content = Tr("Map.Action.SaveContact"), Margin = new Thickness(0, 6, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
-                    // Save errors are swallowed, as in the context menu.
-                    save.Click += (_, _) => { try { hub.Contacts.AddOrUpdate(p.Callsign); } catch (Exception) { } };
+                    // A failed save is written to the program log, as in the context menu.
+                    save.Click += (_, _) => { try { hub.Contacts.AddOrUpdate(p.Callsign); } catch (Exception ex) { AppLogger.Error("Map.SaveContact", ex); } };
                     content.Children.Add(save);
                 }
                 else

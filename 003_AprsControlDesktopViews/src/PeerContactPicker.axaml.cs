@@ -107,7 +107,8 @@ public partial class PeerContactPicker : UserControl
         // Fresh typing lifts the hold set by the last commit so suggestions may open again.
         _holdClosed = false;
         RefreshSuggestions(open: SearchBox.IsFocused);
-        DestinationChanged?.Invoke(this, new RoutedEventArgs());
+        // An exact single match has already raised DestinationChanged inside RefreshSuggestions.
+        if (_picked is null) DestinationChanged?.Invoke(this, new RoutedEventArgs());
     }
 
     private void SearchBox_GotFocus(object? sender, GotFocusEventArgs e)
@@ -179,8 +180,11 @@ public partial class PeerContactPicker : UserControl
         AcceptSuggestion(e.Source as Control, e);
     }
 
-    private void SuggestList_PointerReleased(object? sender, PointerReleasedEventArgs e) =>
+    private void SuggestList_PointerReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        if (e.InitialPressMouseButton != MouseButton.Left) return;
         AcceptSuggestion(e.Source as Control, e);
+    }
 
     private void AcceptSuggestion(Control? source, RoutedEventArgs e)
     {

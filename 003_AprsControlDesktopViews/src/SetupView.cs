@@ -559,6 +559,8 @@ public partial class SetupView : UserControl
             }
         }
 
+        // Reglages passerelle partages avec le dialogue dedie.
+        if (!TryWriteRelayGatewaySettings()) return;
         var set = App.Services.Hub.Settings;
         set.SetBool("message_relay.enabled", RelayEnabledBox.IsChecked == true);
         set.SetBool("message_relay.rf_to_is", RelayRfToIsBox.IsChecked == true);
@@ -567,9 +569,6 @@ public partial class SetupView : UserControl
         // Without a TNC selection the stored type decides. VARA types keep the previous tx_path.
         if (!VaraModem.ForcesDirectRfPath(TagOf(TncTypeBox) ?? set.Get("tnc.type")))
             set.Set("message_relay.tx_path", path);
-
-        // Reglages passerelle partages avec le dialogue dedie.
-        if (!TryWriteRelayGatewaySettings()) return;
         // IS-to-RF relaying needs APRS-IS, so when it is off the message asks the user to turn it
         // on.
         RelayStatus.Text = RelayIsToRfBox.IsChecked == true && !set.GetBool("aprsis.enabled")
