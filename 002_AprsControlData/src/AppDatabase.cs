@@ -360,9 +360,9 @@ ON chat_messages(thread_key, direction, body, created_utc);
             delete.Parameters.AddWithValue("$id", row.Id);
             delete.ExecuteNonQuery();
         }
-        // Threads are grouped ignoring case; the queries below still compare with the table's
+        // Threads are grouped by their exact key, as the queries below compare with the table's
         // default case-sensitive collation.
-        foreach (var group in rows.GroupBy(x => x.ThreadKey, StringComparer.OrdinalIgnoreCase))
+        foreach (var group in rows.GroupBy(x => x.ThreadKey))
         {
             string? latest = null, latestBody = null;
             using (var select = connection.CreateCommand())
