@@ -31,6 +31,7 @@ public sealed class ConnectedChatSession : IAsyncDisposable
     private readonly CancellationTokenSource _shutdown = new();
     private DateTimeOffset? _lastHumanActivity;
     private bool _disposed;
+    private int _disposeStarted;
 
     public event Action<ConnectedChatSessionState>? StateChanged;
 
@@ -82,6 +83,11 @@ public sealed class ConnectedChatSession : IAsyncDisposable
                     SetState(ConnectedChatSessionState.IdleDisconnected);
                     throw;
                 }
+
+                // The fresh connection starts the idle timeout, so a send that fails next still
+                // leaves it to be dropped when idle.
+                NoteHumanActivity();
+                SetState(ConnectedChatSessionState.Connected);
             }
 
             await _transport.SendHumanTextAsync(text, linked.Token);
@@ -189,7 +195,9 @@ public sealed class ConnectedChatSession : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (_disposed) return;
+        // Only the first caller goes on, so a second one never touches the token or gate that
+        // the first disposes.
+        if (Interlocked.Exchange(ref _disposeStarted, 1) != 0) return;
 
         _shutdown.Cancel();
         await _timer.DisposeAsync();
@@ -198,8 +206,7 @@ public sealed class ConnectedChatSession : IAsyncDisposable
         await _gate.WaitAsync();
         try
         {
-            // Checked again under the gate because two callers can both pass the unlocked check
-            // above.
+            // Set under the gate, where the other methods read the flag.
             if (_disposed) return;
             _disposed = true;
             if (_transport.IsConnected)

@@ -189,7 +189,7 @@ public sealed class RfChannelActivityDetector : IRfChannelBusyDetector
                         Waited: wasBusy,
                         TimedOut: false,
                         Elapsed: elapsedClear,
-                        Reason: elapsedClear > TimeSpan.Zero ? "decoded RF activity cleared" : "clear");
+                        Reason: wasBusy ? "decoded RF activity cleared" : "clear");
                 }
 
                 // Once any pass sees busy, the result reports Waited even if the channel clears on

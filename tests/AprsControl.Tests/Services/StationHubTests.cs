@@ -398,7 +398,8 @@ public sealed class ConnectedChatSessionTests
         public List<string> Calls { get; } = new();
         public bool IsConnected { get; private set; }
         public Task ConnectAsync(string peer, string route, CancellationToken ct) { Calls.Add($"connect {peer} via {route}"); IsConnected = true; return Task.CompletedTask; }
-        public Task SendHumanTextAsync(string text, CancellationToken ct) { Calls.Add("send " + text); return Task.CompletedTask; }
+        public bool FailSends { get; set; }
+        public Task SendHumanTextAsync(string text, CancellationToken ct) { Calls.Add("send " + text); return FailSends ? Task.FromException(new IOException("frame rejected")) : Task.CompletedTask; }
         public Task DisconnectAsync(CancellationToken ct) { Calls.Add("disconnect"); IsConnected = false; return Task.CompletedTask; }
     }
 
@@ -411,6 +412,11 @@ public sealed class ConnectedChatSessionTests
         await session.SendHumanTextAsync("again");
         Assert.Equal(ConnectedChatSessionState.Connected, session.State);
         await Hubs.Until(() => session.State == ConnectedChatSessionState.IdleDisconnected);
-        Assert.Equal(["connect N0BBB via N0DIG", "send hi", "send again", "disconnect"], link.Calls);
+        // A send that fails on the fresh connection still leaves the link to the idle timeout.
+        link.FailSends = true;
+        await Assert.ThrowsAsync<IOException>(() => session.SendHumanTextAsync("lost"));
+        await Hubs.Until(() => session.State == ConnectedChatSessionState.IdleDisconnected);
+        Assert.Equal(["connect N0BBB via N0DIG", "send hi", "send again", "disconnect",
+            "connect N0BBB via N0DIG", "send lost", "disconnect"], link.Calls);
     }
 }
