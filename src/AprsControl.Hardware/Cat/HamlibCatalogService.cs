@@ -28,7 +28,7 @@ public sealed class HamlibCatalogService
             rows.Add((id, l[mfgAt..modelAt].Trim(), l[modelAt..versionAt].Trim()));
         }
         using var gate = new SemaphoreSlim(4);
-        var models = await Task.WhenAll(rows.Select(async r =>
+        return await Task.WhenAll(rows.Select(async r =>
         {
             await gate.WaitAsync();
             try
@@ -40,7 +40,6 @@ public sealed class HamlibCatalogService
             }
             finally { gate.Release(); }
         }));
-        return models;
     }
 
     private static async Task<string> RunAsync(string exe, params string[] args)
