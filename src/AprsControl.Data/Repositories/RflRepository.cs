@@ -42,7 +42,7 @@ public sealed class RflRepository
     public void EnsureDefaultEvent() =>
         UpsertEvent(new RflEvent
         {
-            EventId = "DFLT",
+            EventId = RflCodec.DefaultEventId,
             Name = "GENERAL",
             EventDate = "",
             Place = "",
@@ -58,7 +58,7 @@ public sealed class RflRepository
         // itself.
         if (ev.Name.Length == 0)
         {
-            ev.Name = ev.EventId.Equals("DFLT", StringComparison.OrdinalIgnoreCase)
+            ev.Name = ev.EventId.Equals(RflCodec.DefaultEventId, StringComparison.OrdinalIgnoreCase)
                 ? "GENERAL"
                 : ev.EventId;
         }
@@ -118,7 +118,7 @@ public sealed class RflRepository
         // timestamps.
         cmd.CommandText = EventSelectSql +
                           "\nORDER BY CASE WHEN event_id = $dflt THEN 0 ELSE 1 END, created_utc DESC, event_id";
-        cmd.Parameters.AddWithValue("$dflt", "DFLT");
+        cmd.Parameters.AddWithValue("$dflt", RflCodec.DefaultEventId);
         var list = new List<RflEvent>();
         using var reader = cmd.ExecuteReader();
         while (reader.Read())
@@ -284,7 +284,7 @@ public sealed class RflRepository
         UpsertEvent(new RflEvent
         {
             EventId = normalized,
-            Name = normalized.Equals("DFLT", StringComparison.OrdinalIgnoreCase)
+            Name = normalized.Equals(RflCodec.DefaultEventId, StringComparison.OrdinalIgnoreCase)
                 ? "GENERAL"
                 : normalized,
             CreatedUtc = DateTime.UtcNow,
@@ -294,7 +294,7 @@ public sealed class RflRepository
     private static RflRegistry Read(SqliteDataReader r) => new()
     {
         RecordId = r.GetString(0),
-        EventId = r.IsDBNull(1) ? "DFLT" : r.GetString(1),
+        EventId = r.IsDBNull(1) ? RflCodec.DefaultEventId : r.GetString(1),
         CallsignOwner = r.GetString(2),
         Status = r.GetString(3),
         FullName = r.GetString(4),
