@@ -238,11 +238,11 @@ CREATE INDEX IF NOT EXISTS idx_rfl_registry_name_norm
         AddColumnIfMissing(connection, "tactical_packs", "unread",
             "INTEGER NOT NULL DEFAULT 0");
         // Day-scoped event records with a stable default migration target.
-        using (var cmd2 = connection.CreateCommand())
+        using (var cmdDefaultEvent = connection.CreateCommand())
         {
             // The INSERT OR IGNORE keeps the first DFLT row and its created_utc; later startups
             // leave it unchanged.
-            cmd2.CommandText = """
+            cmdDefaultEvent.CommandText = """
 CREATE TABLE IF NOT EXISTS rfl_events (
     event_id TEXT PRIMARY KEY NOT NULL,
     name TEXT NOT NULL,
@@ -253,8 +253,8 @@ CREATE TABLE IF NOT EXISTS rfl_events (
 INSERT OR IGNORE INTO rfl_events(event_id, name, event_date, place, created_utc)
 VALUES('DFLT', 'GENERAL', '', '', $ts);
 """;
-            cmd2.Parameters.AddWithValue("$ts", DateTime.UtcNow.ToString("o"));
-            cmd2.ExecuteNonQuery();
+            cmdDefaultEvent.Parameters.AddWithValue("$ts", DateTime.UtcNow.ToString("o"));
+            cmdDefaultEvent.ExecuteNonQuery();
         }
         // Must run before the UPDATE below, which reads event_id on databases created before the
         // column existed.
