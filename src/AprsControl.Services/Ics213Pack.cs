@@ -1,7 +1,6 @@
 using AprsControl.Core.Ax25;
 using AprsControl.Core.Docs;
 using AprsControl.Core.Emergency;
-using AprsControl.Core.Ot;
 
 namespace AprsControl.Services;
 

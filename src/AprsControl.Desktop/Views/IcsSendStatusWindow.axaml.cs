@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using AprsControl.Core.Ot;
+using AprsControl.Core.Emergency;
 
 namespace AprsControl.Desktop.Views;
 

@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using AprsControl.Core.Ax25;
 using AprsControl.Core.Docs;
 using AprsControl.Core.Emergency;
-using AprsControl.Core.Ot;
 using AprsControl.Core.Tnc;
 using AprsControl.Data.Repositories;
 using AprsControl.Services;

@@ -1,7 +1,6 @@
 using System.Text;
 using AprsControl.Core.Docs;
 using AprsControl.Core.Emergency;
-using AprsControl.Core.Ot;
 using AprsControl.Services;
 using AprsControl.Tests.Services;
 

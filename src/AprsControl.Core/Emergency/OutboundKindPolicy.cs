@@ -1,7 +1,6 @@
 using AprsControl.Core.Docs;
-using AprsControl.Core.Emergency;
 
-namespace AprsControl.Core.Ot;
+namespace AprsControl.Core.Emergency;
 
 /// <summary>How an outbound form may travel.</summary>
 public enum OutboundTransportKind
