@@ -29,7 +29,7 @@ public static class Ics213Pack
     /// under the inbox for the sent mailbox. Throws when the pack exceeds the 1200-baud budget.
     /// </summary>
     public static Task<Ics213Outbound> QueueOutboundAsync<TDialog>(StationHub hub, string peer, string csv,
-        string kind, TacticalBundleAttachment? icsDocument, Ier203Document? ierDocument,
+        string kind, TacticalBundleAttachment? icsDocument, IerDocument? ierDocument,
         OutboundTransportKind transportKind, string packId, string? chatMessageId, byte[] preBuiltBundle,
         Func<string, TDialog>? dialogApp)
     {

@@ -14,9 +14,9 @@ public static class IerForm
 }
 
 /// <summary>An ICS record read back from the protocol CSV (<see cref="Ics213Form.ExportCsv"/>).</summary>
-public sealed class Ier203Document
+public sealed class IerDocument
 {
-    private Ier203Document(string kind, Ics213Form form)
+    private IerDocument(string kind, Ics213Form form)
     {
         Kind = kind;
         Form = form;
@@ -26,11 +26,11 @@ public sealed class Ier203Document
     public Ics213Form Form { get; }
 
     /// <summary>Null when the CSV carries no ICS form row.</summary>
-    public static Ier203Document? FromProtocolCsv(string? csv)
+    public static IerDocument? FromProtocolCsv(string? csv)
     {
         if (string.IsNullOrWhiteSpace(csv)) return null;
         var kind = Ics213Form.ParseKeyValueCsv(csv).GetValueOrDefault("form") ?? "";
-        return IerForm.IsKind(kind) ? new Ier203Document(kind.Trim().ToLowerInvariant(), Ics213Form.ImportCsv(csv)) : null;
+        return IerForm.IsKind(kind) ? new IerDocument(kind.Trim().ToLowerInvariant(), Ics213Form.ImportCsv(csv)) : null;
     }
 }
 

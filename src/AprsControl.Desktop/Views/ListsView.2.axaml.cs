@@ -179,12 +179,12 @@ public partial class ListsView : UserControl
 
         var csv = form.ExportCsv();
         var (packId, bundle) = Ics213Pack.BuildBundle(form);
-        Ier203Document? ier = null;
+        IerDocument? ier = null;
         // The IER document and the attached file are only built for IER kinds; other kinds send
         // the CSV alone.
         if (IerForm.IsKind(form.Kind))
         {
-            ier = Ier203Document.FromProtocolCsv(csv);
+            ier = IerDocument.FromProtocolCsv(csv);
         }
 
         TacticalBundleAttachment? icsDoc = IerForm.IsKind(form.Kind) ? _icsDoc : null;

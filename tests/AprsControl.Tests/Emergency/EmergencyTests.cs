@@ -25,10 +25,10 @@ public sealed class EmergencyKindRuleTests
     public void IerDocument_ReadsIcsCsvOnly()
     {
         var form = new Ics213Form { Code = "AB12CD", To = "N0BBB", From = "N0AAA", Subject = "Water", Message = "Need 40 L\nat shelter" };
-        var doc = Ier203Document.FromProtocolCsv(form.ExportCsv());
+        var doc = IerDocument.FromProtocolCsv(form.ExportCsv());
         Assert.Equal(("ics213", "Water", "Need 40 L\nat shelter"), (doc!.Kind, doc.Form.Subject, doc.Form.Message));
-        Assert.Null(Ier203Document.FromProtocolCsv(new ArrlRadiogram { Text = "hello" }.ExportCsv()));
-        Assert.Null(Ier203Document.FromProtocolCsv(""));
+        Assert.Null(IerDocument.FromProtocolCsv(new ArrlRadiogram { Text = "hello" }.ExportCsv()));
+        Assert.Null(IerDocument.FromProtocolCsv(""));
     }
 }
 
@@ -72,7 +72,7 @@ public sealed class EmergencyOverAirTests : IAsyncLifetime
         var (packId, bundle) = Ics213Pack.BuildBundle(form);
         var csv = form.ExportCsv();
 
-        var queued = await Ics213Pack.QueueOutboundAsync(_a, "N0BBB", csv, form.Kind, doc, Ier203Document.FromProtocolCsv(csv),
+        var queued = await Ics213Pack.QueueOutboundAsync(_a, "N0BBB", csv, form.Kind, doc, IerDocument.FromProtocolCsv(csv),
             OutboundKindPolicy.Classify(form.Kind), packId, null, bundle, (Func<string, bool>?)null);
         Assert.True(queued.Queued);
         var lines = new List<string>();
