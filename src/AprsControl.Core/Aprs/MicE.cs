@@ -42,16 +42,16 @@ public static class MicE
 
             // Each byte carries its value plus 28.
             var lon = info[1] - 28;
-            var sp = info[2] - 28;
-            var t = info[3] - 28;
+            var lonMinutes = info[2] - 28;
+            var lonHundredths = info[3] - 28;
             if (lonOff != 0)
                 lon += 100;
             // Folds offset values back into range: 180–189 becomes 100–109, and 190–199 becomes
             // 0–9.
             if (lon >= 180 && lon <= 189) lon -= 80;
             else if (lon >= 190 && lon <= 199) lon -= 190;
-            if (sp >= 60) sp -= 60;
-            var londeg = lon + (sp + t / 100.0) / 60.0;
+            if (lonMinutes >= 60) lonMinutes -= 60;
+            var londeg = lon + (lonMinutes + lonHundredths / 100.0) / 60.0;
             if (ew == 'W') londeg = -londeg;
 
             var sa = info[4] - 28;
@@ -59,9 +59,9 @@ public static class MicE
             var se = info[6] - 28;
             // Speed is split across two bytes, and so is course. Example: sa=5, dc=23, se=45 give
             // speed 52 knots and course 345.
-            var sp2 = sa * 10 + dc / 10;
+            var speed = sa * 10 + dc / 10;
             var course = dc % 10 * 100 + se;
-            if (sp2 >= 800) sp2 -= 800;
+            if (speed >= 800) speed -= 800;
             if (course >= 400) course -= 400;
 
             var symbolCode = info[7];
@@ -75,7 +75,7 @@ public static class MicE
                 SymbolTable = symbolTable,
                 SymbolCode = symbolCode,
                 Course = course,
-                SpeedKnots = sp2,
+                SpeedKnots = speed,
                 Comment = comment,
                 MessagingCapable = true,
                 MicEMessage = messageType,
