@@ -152,9 +152,9 @@ public static class AprsIsScopeFilter
 
     public static double DistanceKm(double lat1, double lon1, double lat2, double lon2)
     {
-        var phi1 = ToRad(lat2 - lat1);
+        var dLat = ToRad(lat2 - lat1);
         var dl = ToRad(lon2 - lon1);
-        var a = Math.Sin(phi1 / 2) * Math.Sin(phi1 / 2) +
+        var a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) +
                 Math.Cos(ToRad(lat1)) * Math.Cos(ToRad(lat2)) * Math.Sin(dl / 2) * Math.Sin(dl / 2);
         // Haversine on a 6371 km sphere; the Min(1, ...) clamp keeps rounding just above 1 from
         // making Asin return NaN for near-antipodal points.
