@@ -76,10 +76,10 @@ public static class RouteDiscovery
             }
 
             repeatedCount++;
-            var ssid = digi.ToCallSsid();
-            if (!IsGenericAlias(ssid))
+            var callSsid = digi.ToCallSsid();
+            if (!IsGenericAlias(callSsid))
             {
-                hops.Add(ssid);
+                hops.Add(callSsid);
             }
         }
 
