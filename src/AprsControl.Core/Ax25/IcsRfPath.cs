@@ -132,7 +132,7 @@ public static class IcsRfPath
     /// True when the route mode is "hops" and a learned route is available.
     /// </summary>
     public static bool ShouldPreferLearned(string? mode, bool hasLearnedRoute)
-        => DirectMessageRoute.NormalizeMode(mode) == "hops" && hasLearnedRoute;
+        => DirectMessageRoute.NormalizeMode(mode) == DirectMessageRoute.HopsMode && hasLearnedRoute;
 
     /// <summary>
     /// A safe default route for a new file: flood paths give an empty path, anything else is normalized.
@@ -153,7 +153,7 @@ public static class IcsRfPath
         string? manualPath,
         bool usesFallback)
     {
-        if (DirectMessageRoute.NormalizeMode(mode) == "learned")
+        if (DirectMessageRoute.NormalizeMode(mode) == DirectMessageRoute.LearnedMode)
         {
             if (usesFallback)
             {
