@@ -72,5 +72,5 @@ public static class ChatIngressClassifier
       new(@"^EMSG\|(ONLINE|BUSY|OFFLINE)(?:\|[^|\r\n]{1,16})?$",
           RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
-  private static bool IsAprsUi(Ax25Frame frame) => frame.IsUi && frame.Pid == 0xF0;
+  private static bool IsAprsUi(Ax25Frame frame) => frame.IsUi && frame.Pid == Ax25Frame.PidNoL3;
 }

@@ -40,7 +40,7 @@ public sealed class DigipeaterEngine
     public Ax25Frame? TryDigipeat(Ax25Frame incoming)
     {
         // Only APRS UI frames are ever repeated.
-        if (!incoming.IsUi || incoming.Pid != 0xF0) return null;
+        if (!incoming.IsUi || incoming.Pid != Ax25Frame.PidNoL3) return null;
 
         var my = _config.MyCall;
 
@@ -150,7 +150,7 @@ public sealed class DigipeaterEngine
             // Hops remain and the path has room below 8, so the hop is split. For example, WIDE2-2
             // becomes MYCALL* followed by WIDE2-1. On the last hop, or when the path is full, only
             // the substitution is made.
-            if (newLeft > 0 && frame.Digipeaters.Count < 8)
+            if (newLeft > 0 && frame.Digipeaters.Count < RouteDiscovery.MaxDigipeaters)
             {
                 // Split: substitute ourselves, insert new WIDE-N-(N-1)
                 var me = new Ax25Address(_config.MyCall.Callsign, _config.MyCall.Ssid,

@@ -156,7 +156,7 @@ public sealed class Ax25Frame
 	/// <summary>Encode to raw AX.25 (no KISS). Applies the 1-bit shift and end-of-address flags.</summary>
 	public byte[] Encode()
 	{
-		if (Digipeaters.Count > 8)
+		if (Digipeaters.Count > RouteDiscovery.MaxDigipeaters)
 			throw new InvalidOperationException("AX.25 allows at most 8 digipeaters.");
 		using var ms = new MemoryStream();
 		var addresses = new List<Ax25Address> { Destination, Source };
@@ -206,7 +206,7 @@ public sealed class Ax25Frame
 			frame.Digipeaters.Add(digi);
 			offset += 7;
 			// The check runs after adding, so a ninth digipeater is rejected.
-			if (frame.Digipeaters.Count > 8)
+			if (frame.Digipeaters.Count > RouteDiscovery.MaxDigipeaters)
 				throw new ArgumentException("Too many digipeaters.");
 		}
 		if (offset >= data.Length) throw new ArgumentException("Missing control.");

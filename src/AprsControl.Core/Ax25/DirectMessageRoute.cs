@@ -68,7 +68,7 @@ public static class DirectMessageRoute
 			throw new ArgumentException("'*' is a received/repeated marker and is not valid in an outbound route.", nameof(input));
 		// Entries are trimmed, so " WIDE1-1 , WIDE2-2" normalizes to "WIDE1-1,WIDE2-2".
 		var parts = input.Split(',', StringSplitOptions.TrimEntries);
-		if (parts.Length > 8)
+		if (parts.Length > RouteDiscovery.MaxDigipeaters)
 			throw new ArgumentException("AX.25 allows at most 8 digipeater hops.", nameof(input));
 		if (parts.Any(string.IsNullOrWhiteSpace))
 			throw new ArgumentException("Route contains an empty hop.", nameof(input));

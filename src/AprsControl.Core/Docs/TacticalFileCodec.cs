@@ -171,7 +171,7 @@ public static class TacticalFileCodec
 
     private static byte[] DecodeYappBlockBase64(string concatenated)
     {
-        var blockB64Len = Base64UrlLength(256);
+        var blockB64Len = Base64UrlLength(YappCodec.MaxDataBytes);
         var blocks = new List<byte[]>();
         for (var o = 0; o < concatenated.Length; o += blockB64Len)
         {

@@ -15,7 +15,7 @@ public static class KissSessionLeave
 
     /// <summary>True when the buffer is exactly a KISS-off command (C0 FF C0).</summary>
     public static bool IsExitFrame(byte[] data) =>
-        data.Length == 3 && data[0] == 0xC0 && data[1] == 0xFF && data[2] == 0xC0;
+        data.Length == 3 && data[0] == KissFramer.Fend && data[1] == KissFramer.CmdReturn && data[2] == KissFramer.Fend;
 
     public static async Task SendAsync(
         Func<byte[], CancellationToken, Task> writeBytes,
