@@ -156,18 +156,18 @@ public static class RfAirtimeModel
         double? txDelaySeconds = null,
         double? appBudgetSecondsOverride = null)
     {
-        // Margin and tail delay are resolved once and passed down so every field in the result
+        // Margin and TX delay are resolved once and passed down so every field in the result
         // uses the same values.
         double margin = Math.Max(1.0, retryMargin ?? DefaultRetryMargin);
-        double tail = txDelaySeconds ?? DefaultTxDelaySeconds;
+        double txDelay = txDelaySeconds ?? DefaultTxDelaySeconds;
         int frameBytes = TotalFrameBytes(payloadBytes, digipeaters);
-        double single = SingleTransmissionSeconds(payloadBytes, digipeaters, baudRate, tail);
-        double oneWay = OneWayDeliverySeconds(payloadBytes, digipeaters, baudRate, tail);
+        double single = SingleTransmissionSeconds(payloadBytes, digipeaters, baudRate, txDelay);
+        double oneWay = OneWayDeliverySeconds(payloadBytes, digipeaters, baudRate, txDelay);
         double exchange = ConfirmedExchangeSeconds(
-            payloadBytes, ackPayloadBytes, digipeaters, baudRate, margin, tail);
+            payloadBytes, ackPayloadBytes, digipeaters, baudRate, margin, txDelay);
         double app = appBudgetSecondsOverride ?? AppBudgetSeconds();
         int maxSafe = MaxSafeFanoutMembers(
-            baudRate, digipeaters, payloadBytes, ackPayloadBytes, margin, tail, app);
+            baudRate, digipeaters, payloadBytes, ackPayloadBytes, margin, txDelay, app);
 
         return new RfCapacityResult(
             BaudRate: baudRate,
@@ -175,7 +175,7 @@ public static class RfAirtimeModel
             MessagePayloadBytes: payloadBytes,
             AckPayloadBytes: ackPayloadBytes,
             TotalMessageFrameBytes: frameBytes,
-            TxDelaySeconds: tail,
+            TxDelaySeconds: txDelay,
             SingleTransmissionSeconds: single,
             OneWayDeliverySeconds: oneWay,
             RetryMargin: margin,
