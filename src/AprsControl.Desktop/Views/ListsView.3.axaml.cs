@@ -1,7 +1,0 @@
-namespace AprsControl.Desktop.Views;
-
-using Avalonia.Controls;
-
-public partial class ListsView : UserControl
-{
-}
