@@ -53,20 +53,20 @@ public partial class MapView : UserControl
         // of 6 is used.
         if (_viewW < 40 || _viewH < 40) { _zoom = 6; return; }
         // 전체 마커가 화면의 85% 이내에 들어가는 가장 높은 줌
-        int z = 18;
+        int z = MapTiles.MaxZoom;
         // Walks down from zoom 18 and stops at the first zoom where the bounding box fits within
         // 85% of the view in both axes. The loop never tests below 4; if nothing fits, z ends at
         // 3.
-        for (; z > 3; z--)
+        for (; z > MapTiles.MinZoom; z--)
         {
             // LonToX and LatToY return tile units, so multiplying by 256 gives pixels. Latitude
             // uses min minus max because tile Y grows southward.
-            double dx = Math.Abs(MapTiles.LonToX(maxLon, z) - MapTiles.LonToX(minLon, z)) * 256;
-            double dy = Math.Abs(MapTiles.LatToY(minLat, z) - MapTiles.LatToY(maxLat, z)) * 256;
+            double dx = Math.Abs(MapTiles.LonToX(maxLon, z) - MapTiles.LonToX(minLon, z)) * MapTiles.TileSize;
+            double dy = Math.Abs(MapTiles.LatToY(minLat, z) - MapTiles.LatToY(maxLat, z)) * MapTiles.TileSize;
             if (dx < _viewW * 0.85 && dy < _viewH * 0.85) break;
         }
         // 단일 마커면 11로 맞춘다
-        _zoom = _points.Count == 1 ? 11 : Math.Clamp(z, 3, 18);
+        _zoom = _points.Count == 1 ? 11 : Math.Clamp(z, MapTiles.MinZoom, MapTiles.MaxZoom);
     }
 
     private void RenderAll()
@@ -120,17 +120,17 @@ public partial class MapView : UserControl
         TileCanvas.Children.Clear();
         if (_viewW < 40 || _viewH < 40) return;
         int n = 1 << _zoom;
-        double cx = MapTiles.LonToX(_centerLon, _zoom) * 256, cy = MapTiles.LatToY(_centerLat, _zoom) * 256;
+        double cx = MapTiles.LonToX(_centerLon, _zoom) * MapTiles.TileSize, cy = MapTiles.LatToY(_centerLat, _zoom) * MapTiles.TileSize;
         // originX/originY is where world pixel (0,0) lands on screen, chosen so the center
         // coordinate sits at the middle of the view. A tile at column tx is drawn at originX +
         // tx*256.
         double originX = _viewW / 2 - cx, originY = _viewH / 2 - cy;
         // x0..x1 covers every column that touches the view; columns may be negative or at least n
         // and are wrapped per tile below.
-        int x0 = (int)Math.Floor(-originX / 256), x1 = (int)Math.Floor((_viewW - originX) / 256);
+        int x0 = (int)Math.Floor(-originX / MapTiles.TileSize), x1 = (int)Math.Floor((_viewW - originX) / MapTiles.TileSize);
         // Rows are clamped to 0..n-1 because latitude does not wrap; rows beyond the poles would
         // have no tile.
-        int y0 = Math.Max(0, (int)Math.Floor(-originY / 256)), y1 = Math.Min(n - 1, (int)Math.Floor((_viewH - originY) / 256));
+        int y0 = Math.Max(0, (int)Math.Floor(-originY / MapTiles.TileSize)), y1 = Math.Min(n - 1, (int)Math.Floor((_viewH - originY) / MapTiles.TileSize));
         for (int ty = y0; ty <= y1; ty++)
             for (int tx = x0; tx <= x1; tx++)
             {
@@ -138,11 +138,11 @@ public partial class MapView : UserControl
                 // world. Adding n before the second modulo keeps negative columns positive: at
                 // zoom 2 (n=4), tx=-1 gives ((-1%4)+4)%4 = 3.
                 int wx = ((tx % n) + n) % n;   // 경도는 이어진 세계라 감싸고, 위도는 끝에서 멈춘다
-                double px = originX + tx * 256, py = originY + ty * 256;
+                double px = originX + tx * MapTiles.TileSize, py = originY + ty * MapTiles.TileSize;
                 // 다운로드가 끝나기 전까지는 그리지 않는다.
                 var bmp = MapTiles.Get(_layer, _zoom, wx, ty, QueueTileRefresh);
                 if (bmp == null) continue;
-                var img = new Image { Width = 256, Height = 256, Source = bmp };
+                var img = new Image { Width = MapTiles.TileSize, Height = MapTiles.TileSize, Source = bmp };
                 Canvas.SetLeft(img, px); Canvas.SetTop(img, py);
                 TileCanvas.Children.Add(img);
             }
