@@ -464,11 +464,11 @@ public partial class SetupView : UserControl
             return;
         }
         int rKm = ParseTagInt(OfflineRadiusBox, 50);
-        int zmin = ParseTagInt(OfflineMinZoomBox, 8);
-        int zmax = ParseTagInt(OfflineMaxZoomBox, 15);
+        int zmin = ParseTagInt(OfflineMinZoomBox, TileMath.DefaultPackMinZoom);
+        int zmax = ParseTagInt(OfflineMaxZoomBox, TileMath.DefaultPackMaxZoom);
         // Defaults are a 50 km radius over zoom 8 to 15. The last argument is the tile limit; a
         // plan above it disables download.
-        var plan = TileMath.PlanRadius(lat, lon, rKm, zmin, zmax, 40000);
+        var plan = TileMath.PlanRadius(lat, lon, rKm, zmin, zmax, TileMath.SafetyTileCap);
         string size = FormatBytes(plan.EstimatedBytes);
         string centerText = lat.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + ", " +
                             lon.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
@@ -494,11 +494,11 @@ public partial class SetupView : UserControl
         }
 
         int rKm = ParseTagInt(OfflineRadiusBox, 50);
-        int zmin = ParseTagInt(OfflineMinZoomBox, 8);
-        int zmax = ParseTagInt(OfflineMaxZoomBox, 15);
+        int zmin = ParseTagInt(OfflineMinZoomBox, TileMath.DefaultPackMinZoom);
+        int zmax = ParseTagInt(OfflineMaxZoomBox, TileMath.DefaultPackMaxZoom);
         // The plan is rebuilt from the current boxes rather than trusting the last estimate, so
         // the limit holds even if the button was enabled earlier.
-        var plan = TileMath.PlanRadius(lat, lon, rKm, zmin, zmax, 40000);
+        var plan = TileMath.PlanRadius(lat, lon, rKm, zmin, zmax, TileMath.SafetyTileCap);
         if (plan.ExceedsSafetyCap)
         {
             OfflinePackStatusText.Text = TrFmt("Setup.Offline.TooLarge2", plan.TileCount, plan.SafetyCap);
@@ -567,9 +567,9 @@ public partial class SetupView : UserControl
         else { OfflineDownloadButton.IsEnabled = false; return; }
         var plan = TileMath.PlanRadius(lat, lon,
             ParseTagInt(OfflineRadiusBox, 50),
-            ParseTagInt(OfflineMinZoomBox, 8),
-            ParseTagInt(OfflineMaxZoomBox, 15),
-            40000);
+            ParseTagInt(OfflineMinZoomBox, TileMath.DefaultPackMinZoom),
+            ParseTagInt(OfflineMaxZoomBox, TileMath.DefaultPackMaxZoom),
+            TileMath.SafetyTileCap);
         OfflineDownloadButton.IsEnabled = !run && !plan.ExceedsSafetyCap && maps.Mode != MapOfflineMode.Off;
     }
 

@@ -82,12 +82,12 @@ namespace AprsControl.Desktop.Views
             var (lat, lon) = coords.Value;
 
             var radiusKm = ParseTagInt(OfflineRadiusBox, 50);
-            var minZoom = ParseTagInt(OfflineMinZoomBox, 8);
-            var maxZoom = ParseTagInt(OfflineMaxZoomBox, 15);
+            var minZoom = ParseTagInt(OfflineMinZoomBox, TileMath.DefaultPackMinZoom);
+            var maxZoom = ParseTagInt(OfflineMaxZoomBox, TileMath.DefaultPackMaxZoom);
 
             // The same plan with a 40000 cap drives the estimate label, so on refusal that label's
             // text already explains why and is copied into the status.
-            if (TileMath.PlanRadius(lat, lon, radiusKm, minZoom, maxZoom, 40000).ExceedsSafetyCap)
+            if (TileMath.PlanRadius(lat, lon, radiusKm, minZoom, maxZoom, TileMath.SafetyTileCap).ExceedsSafetyCap)
             {
                 OfflinePackStatusText.Text = OfflineEstimateText.Text;
                 return;

@@ -13,6 +13,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using AprsControl.Core.Aprs;
 using AprsControl.Core.Kenwood;
+using AprsControl.Core.Maps;
 using AprsControl.Core.Tnc;
 using AprsControl.Hardware.Tnc;
 using AprsControl.Hardware.Cat;
@@ -469,8 +470,8 @@ public partial class SetupView : UserControl
         var offlineMode = TagOf(OfflineModeBox) ?? "auto";
         s.Set("map.offline_mode", offlineMode);
         s.Set("map.offline_radius_km", TagOf(OfflineRadiusBox) ?? 50.ToString());
-        s.Set("map.offline_min_zoom", TagOf(OfflineMinZoomBox) ?? 8.ToString());
-        s.Set("map.offline_max_zoom", TagOf(OfflineMaxZoomBox) ?? 15.ToString());
+        s.Set("map.offline_min_zoom", TagOf(OfflineMinZoomBox) ?? TileMath.DefaultPackMinZoom.ToString());
+        s.Set("map.offline_max_zoom", TagOf(OfflineMaxZoomBox) ?? TileMath.DefaultPackMaxZoom.ToString());
         // The map service mode is set directly, so the change applies from the next tile request
         // without a restart.
         App.Services.Maps.Mode = AprsControl.Core.Maps.MapOfflineModeParser.Parse(offlineMode);
