@@ -47,8 +47,8 @@ public static class ScreenMetrics
         var scaling = target.Scaling > 0 ? target.Scaling : 1.0;
         var w = double.IsNaN(window.Width) ? 0 : (int)(window.Width * scaling);
         var h = double.IsNaN(window.Height) ? 0 : (int)(window.Height * scaling);
-        var x = Math.Clamp(position.X, wa.X, Math.Max(wa.X, wa.Right - (int)w));
-        var y = Math.Clamp(position.Y, wa.Y, Math.Max(wa.Y, wa.Bottom - (int)h));
+        var x = Math.Clamp(position.X, wa.X, Math.Max(wa.X, wa.Right - w));
+        var y = Math.Clamp(position.Y, wa.Y, Math.Max(wa.Y, wa.Bottom - h));
         return new PixelPoint(x, y);
     }
 
