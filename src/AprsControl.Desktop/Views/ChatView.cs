@@ -18,7 +18,6 @@ using AprsControl.Data;
 using AprsControl.Data.Repositories;
 using AprsControl.Services;
 using AprsControl.Services.Chat;
-using ChatPacketRow = AprsControl.Data.Repositories.ChatThreadRow;
 
 namespace AprsControl.Desktop.Views
 {
@@ -27,7 +26,7 @@ namespace AprsControl.Desktop.Views
     /// </summary>
     public partial class ChatView : UserControl
     {
-        private Border BuildMyContactRow(ContactRow c, ChatPacketRow? thread, string status)
+        private Border BuildMyContactRow(ContactRow c, ChatThreadRow? thread, string status)
         {
             // The hub is captured once here so that the context-menu handlers below use the same
             // instance.

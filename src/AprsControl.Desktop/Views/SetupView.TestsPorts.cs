@@ -16,9 +16,6 @@ using AprsControl.Services;
 using AprsControl.Core.Aprs;
 using AprsControl.Core.Kiss;
 using AprsControl.Core.Tnc;
-using Av = Avalonia.Controls;
-using SysProc = System.Diagnostics.Process;
-using SysTimer = System.Timers.Timer;
 using AprsControl.Hardware.Audio;
 using AprsControl.Hardware.Cat;
 using AprsControl.Hardware.DireWolf;
@@ -31,7 +28,7 @@ namespace AprsControl.Desktop.Views;
 /// Radio model picker, receive level meter, DireWolf / VARA checks, TNC panel
 /// switching, relay status, onboarding shortcut and radio profiles.
 /// </summary>
-public partial class SetupView : Av.UserControl
+public partial class SetupView : UserControl
 {
     // ---- radio model picker ----
 
@@ -208,7 +205,7 @@ public partial class SetupView : Av.UserControl
         });
     }
 
-    private void RxVol_Changed(object? sender, Av.Primitives.RangeBaseValueChangedEventArgs e)
+    private void RxVol_Changed(object? sender, Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs e)
     {
         if (_loadingAudio) return;
         RxVolText.Text = $"{(int)e.NewValue}%";
