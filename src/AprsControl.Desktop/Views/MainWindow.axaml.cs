@@ -869,11 +869,11 @@ public partial class MainWindow : Window
         AprsIsDetailText.Text = isLabel;
 
         // The check time is formatted in the current culture with a fixed 24-hour pattern.
-        var checked_ = status.CheckedAt is null
+        var checkedAt = status.CheckedAt is null
             ? Tr("MainWindow.Status.NotVerifiedYet")
             : TrFmt("MainWindow.Status.CheckedAt", status.CheckedAt.Value.ToString("HH:mm:ss"));
         var isTip = !App.Services.Hub.AprsIsEnabled ? Tr("MainWindow.AprsIs.Disabled") : isLabel;
-        var tip = $"{status.Detail} - {checked_}\n{isTip}";
+        var tip = $"{status.Detail} - {checkedAt}\n{isTip}";
         ToolTip.SetTip(InternetChip, tip);
         ToolTip.SetTip(AprsIsDetailText, tip);
     }
