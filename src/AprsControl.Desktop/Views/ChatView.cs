@@ -168,7 +168,7 @@ namespace AprsControl.Desktop.Views
             {
                 // Saves the key as a contact with no display name and no second field. An existing
                 // record with the same key goes through AddOrUpdate.
-                App.Services.Hub.Contacts.AddOrUpdate(key, (string?)null, (string?)null);
+                App.Services.Hub.Contacts.AddOrUpdate(key, null, null);
             }
             catch
             {
@@ -358,7 +358,6 @@ namespace AprsControl.Desktop.Views
                 return;
             }
             ThreadTitle.Text = App.Tr("Chat.Reliable.InvalidGroupPrompt");
-            await Task.CompletedTask;
         }
 
         private async Task ShowReliableGroupDialogAsync(string groupName)
@@ -459,7 +458,6 @@ namespace AprsControl.Desktop.Views
                     error.Text = ex.Message;
                     error.IsVisible = true;
                 }
-                await Task.CompletedTask;
             }
 
             add.Click += AddMember;
