@@ -332,9 +332,9 @@ public partial class ChatView
         var subtitle = new TextBlock { Text = preview };
         subtitle.Classes.Add("contactPreview");
 
-        var rightCol = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 2 };
-        rightCol.Children.Add(BuildCallsignTitle(name, unreadCount > 0));
-        rightCol.Children.Add(subtitle);
+        var textStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 2 };
+        textStack.Children.Add(BuildCallsignTitle(name, unreadCount > 0));
+        textStack.Children.Add(subtitle);
 
         var timeLabel = new TextBlock
         {
@@ -399,7 +399,7 @@ public partial class ChatView
         }
 
         Grid.SetColumn(avatar, col++);
-        var middle = new Border { Child = rightCol, Margin = new Thickness(10, 0, 8, 0) };
+        var middle = new Border { Child = textStack, Margin = new Thickness(10, 0, 8, 0) };
         Grid.SetColumn(middle, col++);
         Grid.SetColumn(rightStack, col);
 
