@@ -313,10 +313,8 @@ public partial class ChatView : UserControl
         };
         cancel.Click += (_, _) => dialog.Close();
         var groups = new WrapPanel { Margin = new Thickness(0, 2, 0, 0) };
-        foreach (var suggested in AprsBulletin.SuggestedJoins)
+        foreach (var suggestion in AprsBulletin.SuggestedJoins)
         {
-            // A per-iteration copy captured by the click handler below.
-            var suggestion = suggested;
             var button = new Button { Content = suggestion.Name };
             button.Classes.Add("secondary");
             ToolTip.SetTip(button, App.Tr(suggestion.HintKey));
