@@ -110,23 +110,23 @@ public partial class SetupView : UserControl
       RadioProfileHelp.Text = Tr("Setup.RadioProfile.Help.Unix");
     // A stored VARA modem type is treated as "none" on an OS that cannot run it, so unsupported
     // panels and baud defaults are never chosen.
-    var tnc0 = s.Get("tnc.type", "none");
-    if (AprsControl.Core.Tnc.VaraModem.IsVaraType(tnc0) && !AprsControl.Core.Tnc.VaraModem.IsSupportedOnThisOs)
-      tnc0 = "none";
-    var radSer = 115200.ToString();
+    var tncType = s.Get("tnc.type", "none");
+    if (AprsControl.Core.Tnc.VaraModem.IsVaraType(tncType) && !AprsControl.Core.Tnc.VaraModem.IsSupportedOnThisOs)
+      tncType = "none";
+    var radtelBaud = 115200.ToString();
     PopulateComPorts(RadtelSerialBox, s.Get("tnc.serial", "COM3"), addCatalogDefaults: true);
-    var radLink = s.Get("tnc.link", "serial");
+    var radtelLink = s.Get("tnc.link", "serial");
     // BLE links are offered only on Windows. Elsewhere a stored "ble" falls back to "serial".
-    if (!OperatingSystem.IsWindows() && radLink.Equals("ble", StringComparison.OrdinalIgnoreCase))
-      radLink = "serial";
-    SelectByTag(RadtelLinkBox, radLink);
+    if (!OperatingSystem.IsWindows() && radtelLink.Equals("ble", StringComparison.OrdinalIgnoreCase))
+      radtelLink = "serial";
+    SelectByTag(RadtelLinkBox, radtelLink);
     RadtelBleAddressBox.Text = s.Get("tnc.ble_address", "");
     // The stored TNC baud applies to the Radtel box only when Radtel serial KISS is the active
     // type. Otherwise it would carry another TNC's rate (default 9600) into a link that defaults
     // to 115200.
-    FillOptions(RadtelBaudBox, BaudRates, AprsControl.Core.Tnc.TncKindParser.Parse(tnc0) == AprsControl.Core.Tnc.TncKind.RadtelSerialKiss
-      ? s.Get("tnc.baud", radSer)
-      : radSer);
+    FillOptions(RadtelBaudBox, BaudRates, AprsControl.Core.Tnc.TncKindParser.Parse(tncType) == AprsControl.Core.Tnc.TncKind.RadtelSerialKiss
+      ? s.Get("tnc.baud", radtelBaud)
+      : radtelBaud);
     FillOptions(NetKissPortBox, KissPorts, s.Get("tnc.port", "8001"));
     if (AgwHostBox != null)
       AgwHostBox.Text = s.Get("tnc.host", "127.0.0.1");
@@ -136,7 +136,7 @@ public partial class SetupView : UserControl
     FillOptions(VaraKissPortBox, VaraKissPorts, s.Get("vara.kiss_port", 8100.ToString()));
     VaraManagedBox.IsChecked = s.GetBool("vara.managed", true);
     VaraExeBox.Text = s.Get("vara.exe", "");
-    PopulateVaraProfile(AprsControl.Core.Tnc.TncKindParser.Parse(tnc0), s.Get("vara.profile", ""));
+    PopulateVaraProfile(AprsControl.Core.Tnc.TncKindParser.Parse(tncType), s.Get("vara.profile", ""));
     PopulateComPorts(SerialKissPortBox, s.Get("tnc.serial", "COM3"), addCatalogDefaults: false);
     FillOptions(SerialKissBaudBox, BaudRates, s.Get("tnc.baud", "9600"));
     SelectByTag(KantronicsModelBox, s.Get("tnc.kantronics_model", "kpc3plus"));
@@ -305,14 +305,14 @@ public partial class SetupView : UserControl
       var iface = TagOf(InterfacePttPortBox) ?? TagOf(PttPortBox);
       return AprsControl.Hardware.Soundmodem.SoundInterfaceCatalog.BuildPttSpec(preset, iface, line);
     }
-    var pp = TagOf(PttPortBox);
+    var pttPort = TagOf(PttPortBox);
     // Without a preset, DTR/RTS need a port. With no port the result is "-" (no PTT), the same as
     // VOX.
     return CurrentPttMethod() switch
     {
       "CAT" => "HAMLIB",
-      "DTR" => string.IsNullOrEmpty(pp) ? "-" : pp + " DTR",
-      "RTS" => string.IsNullOrEmpty(pp) ? "-" : pp + " RTS",
+      "DTR" => string.IsNullOrEmpty(pttPort) ? "-" : pttPort + " DTR",
+      "RTS" => string.IsNullOrEmpty(pttPort) ? "-" : pttPort + " RTS",
       _ => "-",
     };
   }

@@ -27,11 +27,11 @@ public partial class SetupView : UserControl
         var s = App.Services.Hub.Settings;
         // On a parse error nothing is stored, so an invalid list never overwrites the saved
         // prefixes.
-        if (!CallsignPrefixFilter.TryParse(RelayPrefixBox.Text, out var prefixes, out var perr))
+        if (!CallsignPrefixFilter.TryParse(RelayPrefixBox.Text, out var prefixes, out _))
         {
-            string et = Tr("Setup.Relay.PrefixesInvalid");
-            RelayStatus.Text = et;
-            if (RelayGatewayStatus != null) RelayGatewayStatus.Text = et;
+            string invalidText = Tr("Setup.Relay.PrefixesInvalid");
+            RelayStatus.Text = invalidText;
+            if (RelayGatewayStatus != null) RelayGatewayStatus.Text = invalidText;
             return false;
         }
 
