@@ -18,7 +18,6 @@ using AprsControl.Data;
 using AprsControl.Data.Repositories;
 using AprsControl.Services;
 using AprsControl.Services.Chat;
-using ChatPacketRow = AprsControl.Data.Repositories.ChatThreadRow;
 
 namespace AprsControl.Desktop.Views
 {
@@ -27,7 +26,7 @@ namespace AprsControl.Desktop.Views
     /// </summary>
     public partial class ChatView : UserControl
     {
-        private Border BuildMyContactRow(ContactRow c, ChatPacketRow? thread, string status)
+        private Border BuildMyContactRow(ContactRow c, ChatThreadRow? thread, string status)
         {
             // The hub is captured once here so that the context-menu handlers below use the same
             // instance.
@@ -169,7 +168,7 @@ namespace AprsControl.Desktop.Views
             {
                 // Saves the key as a contact with no display name and no second field. An existing
                 // record with the same key goes through AddOrUpdate.
-                App.Services.Hub.Contacts.AddOrUpdate(key, (string?)null, (string?)null);
+                App.Services.Hub.Contacts.AddOrUpdate(key, null, null);
             }
             catch
             {
@@ -359,7 +358,6 @@ namespace AprsControl.Desktop.Views
                 return;
             }
             ThreadTitle.Text = App.Tr("Chat.Reliable.InvalidGroupPrompt");
-            await Task.CompletedTask;
         }
 
         private async Task ShowReliableGroupDialogAsync(string groupName)
@@ -460,7 +458,6 @@ namespace AprsControl.Desktop.Views
                     error.Text = ex.Message;
                     error.IsVisible = true;
                 }
-                await Task.CompletedTask;
             }
 
             add.Click += AddMember;
