@@ -12,24 +12,24 @@ public static class TacticalListOrganizer
     /// </summary>
     public static TacticalListSections Split(IEnumerable<TacticalStationRow> rows)
     {
-        var contacts = new List<TacticalStationRow>();
+        var liveHeartbeat = new List<TacticalStationRow>();
         var heard = new List<TacticalStationRow>();
 
         foreach (var row in rows)
         {
             if (row.HasLiveHeartbeat)
-                contacts.Add(row);
+                liveHeartbeat.Add(row);
             else
                 heard.Add(row);
         }
 
-        return new(contacts, heard);
+        return new(liveHeartbeat, heard);
     }
 }
 
 /// <summary>
-/// The first list holds the live-heartbeat rows, whatever its name suggests.
+/// The first list holds the live-heartbeat rows.
 /// </summary>
 public sealed record TacticalListSections(
-    IReadOnlyList<TacticalStationRow> MessengerNotContacts,
+    IReadOnlyList<TacticalStationRow> LiveHeartbeatStations,
     IReadOnlyList<TacticalStationRow> HeardStations);
