@@ -918,7 +918,7 @@ public sealed partial class StationHub : IAsyncDisposable
         var table = NonBlank(Settings.Get("beacon.symbol_table"), "/")[0];
         var code = NonBlank(Settings.Get("beacon.symbol_code"), "I")[0];
         var ext = fix.CourseDeg is { } c && fix.SpeedKmh > 0
-            ? string.Create(CultureInfo.InvariantCulture, $"{(int)Math.Round(c) % 360:000}/{(int)Math.Round(fix.SpeedKmh / 1.852):000}")
+            ? string.Create(CultureInfo.InvariantCulture, $"{(int)Math.Round(c) % 360:000}/{(int)Math.Round(fix.SpeedKmh / NmeaParser.KnotsToKmh):000}")
             : "";
         return new AprsPosition
         {
