@@ -156,9 +156,9 @@ public sealed class ReliableGroupService
 
         // Reliable delivery is tracked PER MEMBER. A body that needs multipart chunking would make
         // one "delivered" status ambiguous about which chunk landed, so the group path refuses it.
-        if (text.Length > 67)
+        if (text.Length > MultipartSplitter.MaxBody)
             throw new ArgumentException(
-                $"Reliable group messages must fit a single APRS line (max {67} chars) to keep per-member tracking and airtime bounded.",
+                $"Reliable group messages must fit a single APRS line (max {MultipartSplitter.MaxBody} chars) to keep per-member tracking and airtime bounded.",
                 nameof(text));
 
         // Checked again at send time because the baud rate may have dropped since members were
