@@ -22,7 +22,7 @@ public sealed class WxService
 
     public WxService(SettingsRepository settings, Func<System.Threading.Tasks.Task<IFrameTransport>> getTransport,
         AprsIsClient? isClient = null)
-        : this(settings, getTransport, () => isClient as IAprsIsLink)
+        : this(settings, getTransport, () => isClient)
     {
     }
 
@@ -51,7 +51,7 @@ public sealed class WxService
     /// A missing or non-numeric setting becomes null rather than zero, so absent sensors stay
     /// distinct from a real reading of 0.
     /// </summary>
-    private int? ParseInt(string key) => int.TryParse(_settings.Get(key), out var v) ? v : (int?)null;
+    private int? ParseInt(string key) => int.TryParse(_settings.Get(key), out var v) ? v : null;
 
     /// <summary>Inject weather to RF TNC and/or the station's APRS-IS link.</summary>
     public async System.Threading.Tasks.Task InjectAsync(AprsWeather? weather = null,
