@@ -17,16 +17,16 @@ namespace AprsControl.Services;
 public sealed class WxService
 {
     private readonly SettingsRepository _settings;
-    private readonly Func<System.Threading.Tasks.Task<IFrameTransport>> _getTransport;
+    private readonly Func<Task<IFrameTransport>> _getTransport;
     private readonly Func<IAprsIsLink> _getIs;
 
-    public WxService(SettingsRepository settings, Func<System.Threading.Tasks.Task<IFrameTransport>> getTransport,
+    public WxService(SettingsRepository settings, Func<Task<IFrameTransport>> getTransport,
         AprsIsClient? isClient = null)
         : this(settings, getTransport, () => isClient)
     {
     }
 
-    public WxService(SettingsRepository settings, Func<System.Threading.Tasks.Task<IFrameTransport>> getTransport,
+    public WxService(SettingsRepository settings, Func<Task<IFrameTransport>> getTransport,
         Func<IAprsIsLink> getIs)
     {
         _settings = settings;
@@ -54,7 +54,7 @@ public sealed class WxService
     private int? ParseInt(string key) => int.TryParse(_settings.Get(key), out var v) ? v : null;
 
     /// <summary>Inject weather to RF TNC and/or the station's APRS-IS link.</summary>
-    public async System.Threading.Tasks.Task InjectAsync(AprsWeather? weather = null,
+    public async Task InjectAsync(AprsWeather? weather = null,
         bool toRf = true, bool toIs = true, bool toCwop = false,
         CancellationToken ct = default)
     {
@@ -99,7 +99,7 @@ public sealed class WxService
     }
 
     /// <summary>Send weather directly to CWOP via APRS-IS port 14580.</summary>
-    public async System.Threading.Tasks.Task SendCwopAsync(AprsWeather weather, double lat, double lon,
+    public async Task SendCwopAsync(AprsWeather weather, double lat, double lon,
         CancellationToken ct = default)
     {
         var cwopId = _settings.Get("wx.cwop_id", "");
@@ -119,14 +119,14 @@ public sealed class WxService
         await stream.WriteAsync(auth, ct);
         // The pause gives the server time to process the login before the packet arrives;
         // cancelling here abandons the send.
-        await System.Threading.Tasks.Task.Delay(3000, ct);
+        await Task.Delay(3000, ct);
 
         var info = weather.EncodePositioned(lat, lon, '/', '_');
         var packet = AprsToCall.FormatIsPacket(cwopId, info) + "\r\n";
         var pdata = Encoding.ASCII.GetBytes(packet);
         await stream.WriteAsync(pdata, ct);
         // The wait lets the packet leave before the connection is disposed on return.
-        await System.Threading.Tasks.Task.Delay(3000, ct);
+        await Task.Delay(3000, ct);
 
         AppLogger.Info("Wx", $"CWOP sent for {cwopId}");
     }
