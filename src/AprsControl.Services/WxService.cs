@@ -83,13 +83,13 @@ public sealed class WxService
             if (t != null) await t.SendFrameAsync(frame.Encode(), ct);
         }
 
-        var is_ = _getIs();
+        var aprsIs = _getIs();
         // APRS-IS needs the caller flag, a live connection and the enabled setting; any one
         // missing skips it without error.
-        if (toIs && is_ != null && is_.IsConnected && _settings.GetBool("aprsis.enabled", false))
+        if (toIs && aprsIs != null && aprsIs.IsConnected && _settings.GetBool("aprsis.enabled", false))
         {
             var pkt = AprsToCall.FormatIsPacket(src.ToCallSsid(), info);
-            await is_.SendPacketAsync(pkt, ct);
+            await aprsIs.SendPacketAsync(pkt, ct);
         }
 
         // CWOP runs last, so its connect or wait failures cannot block the RF or APRS-IS sends
