@@ -1,5 +1,3 @@
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AprsControl.Tests")]
-
 namespace AprsControl.Services;
 
 public sealed partial class StationHub
