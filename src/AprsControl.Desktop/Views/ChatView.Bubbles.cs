@@ -20,7 +20,7 @@ namespace AprsControl.Desktop.Views;
 
 public partial class ChatView : UserControl
 {
-    // Avatar paleti
+    // Avatar palette
     private static readonly string[] AvatarColors =
         { "#00D4FF", "#2BD576", "#F0B429", "#FF7A7A", "#B18CFF",
           "#5AC8FA", "#FF9F5A", "#57D9C0", "#E86AA6", "#8FD14F" };
@@ -33,7 +33,7 @@ public partial class ChatView : UserControl
         string display = m.Body;
         string? from = null;
 
-        // Kanal mesajinda govdeden gonderen ve metin ayrilir; gonderen etiket olarak gosterilir.
+        // In a channel message the body is split into sender and text; the sender is shown as a label.
         if (_activeIsChannel)
         {
             string mycall = App.Services.Hub.Settings.Get("station.call", "NOCALL");
@@ -53,7 +53,7 @@ public partial class ChatView : UserControl
         };
         text.Classes.Add("bubbleBody");
 
-        // Saat + (giden) teslim durumu
+        // Time + (outgoing) delivery status
         var meta = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -64,11 +64,11 @@ public partial class ChatView : UserControl
         meta.Children.Add(new TextBlock { Text = m.CreatedUtc.ToLocalTime().ToString("HH:mm"), FontSize = UiFonts.Caption, Classes = { "muted" } });
         if (outgoing)
         {
-            // Kanal mesajlari teslim onayi tasimaz — gonderilmis kanal mesaji onaysiz gonderildi olarak gosterilir.
+            // Channel messages carry no delivery ack — a sent channel message is shown as sent without ack.
             var st = _activeIsChannel && m.Status == ChatDeliveryStatus.Sent
                 ? ChatDeliveryStatus.SentNoAck
                 : m.Status;
-            // Duruma ozel ikon, renk ve aciklayici tooltip
+            // Per-status icon, color and explanatory tooltip
             var (icon, colorHex, tip) = st switch
             {
                 ChatDeliveryStatus.Queued     => ("⏳", "#64748B", App.Tr("Chat.AckTip.Queued")),
@@ -92,7 +92,7 @@ public partial class ChatView : UserControl
             fromLabel.Margin = new Thickness(0, 0, 0, 2);
             inner.Children.Add(fromLabel);
         }
-        // Fotograf mesaji — dosya varsa balon icinde gorsel, yoksa eksik notu
+        // Photo message — the image inside the bubble if the file exists, otherwise a missing note
         if (ChatImageMarker.TryParse(display, out var imgFile))
         {
             // Resolve is given the bare file name from the marker plus the inbox folder, so a
@@ -108,7 +108,7 @@ public partial class ChatView : UserControl
                     inner.Children.Add(new Image { Source = new Bitmap(fs), MaxWidth = 220, MaxHeight = 165,
                                                    Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left });
                 }
-                catch { inner.Children.Add(text); }   // bozuk dosya → duz metin
+                catch { inner.Children.Add(text); }   // corrupt file → plain text
             }
             else
             {
@@ -133,7 +133,7 @@ public partial class ChatView : UserControl
         bubble.Classes.Add("bubble");
         bubble.Classes.Add(outgoing ? "bubbleOut" : "bubbleIn");
 
-        // Gelen DM balonunda sag tik: manuel Ack gonder. Kanal mesajlarina menu eklenmez.
+        // Right-click on an incoming DM bubble: send a manual Ack. Channel messages get no menu.
         if (!outgoing && !_activeIsChannel && !string.IsNullOrEmpty(m.MsgId) && _activeThread is not null)
         {
             string peer = _activeThread;
@@ -160,7 +160,7 @@ public partial class ChatView : UserControl
         return bubble;
     }
 
-    /// Bugun HH:mm, degilse dd/MM. Yerel saate cevrilir.
+    /// HH:mm if today, otherwise dd/MM. Converted to local time.
     private static string FormatClock(DateTime utc)
     {
         var local = utc.ToLocalTime();
@@ -169,7 +169,7 @@ public partial class ChatView : UserControl
         return local.Date == DateTime.Today ? local.ToString("HH:mm") : local.ToString("dd/MM");
     }
 
-    /// Ne kadar onceydi: simdi, dakika, saat veya gun.
+    /// How long ago: now, minutes, hours or days.
     private static string FormatAge(TimeSpan age)
     {
         if (age.TotalMinutes < 1) return App.Tr("Chat.Age.Now");
@@ -180,7 +180,7 @@ public partial class ChatView : UserControl
         return $"{(int)age.TotalDays}d";
     }
 
-    // Periyodik yenileme: istasyonlar, sohbetler ve baslik cevrimici durumu
+    // Periodic refresh: stations, chats and the header online status
     private void OnPresenceTick(object? sender, EventArgs e)
     {
         ReloadStations();
@@ -188,7 +188,7 @@ public partial class ChatView : UserControl
         RefreshHeaderPresence();
     }
 
-    // Acil durumda kendi durum noktasini yanip sondur
+    // In an emergency, blink our own status dot
     private void OnSosPulseTick(object? sender, EventArgs e)
     {
         // The toggle alternates between 1 and 0.25, so the dot dims but never disappears

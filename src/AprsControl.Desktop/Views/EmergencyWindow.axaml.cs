@@ -5,7 +5,7 @@ using AprsControl.Services;
 namespace AprsControl.Desktop.Views;
 
 /// <summary>
-/// 急停弹出窗，承载 ListsView（漂动模式）。
+/// Emergency pop-out window hosting ListsView (floating mode).
 /// </summary>
 public partial class EmergencyWindow : Window
 {
@@ -121,7 +121,7 @@ public partial class EmergencyWindow : Window
         }
         catch
         {
-            // 没记住位置比崩一个急停弹窗好
+            // Not remembering the position is better than crashing the emergency pop-out
         }
     }
 }

@@ -24,9 +24,9 @@ public static class MapTiles
 
     private static AprsControl.Services.OfflineMapService _maps;
 
-    // Host (App.axaml.cs) gibt die gemeinsame Karten-Zentrale weiter — Cache und
-    // Quell-/Online-Einstellung sind damit ueberall identisch. Ohne Host faellt es
-    // auf eine eigene Instanz am Standardpfad zurueck.
+    // The host (App.axaml.cs) passes in the shared map hub — so cache and
+    // source/online settings are the same everywhere. Without a host it falls
+    // back to its own instance at the default path.
     public static void Attach(AprsControl.Services.OfflineMapService maps)
     {
         _maps = maps ?? throw new ArgumentNullException(nameof(maps));
@@ -37,10 +37,10 @@ public static class MapTiles
     public static AprsControl.Services.OfflineMapService Maps =>
         _maps ??= AprsControl.Services.OfflineMapService.CreateDefault();
 
-    // Im Arbeitsspeicher haengt ein dekodiertes Bitmap pro Tile — bei viel Zoom/Pan wird
-    // das sehr schnell sehr viel. Der Tile-Cache liegt auf der Platte (TileCache): wird
-    // der Speicher eng, auch als Erstes hier raeumen und von dort erneut lesen, statt
-    // das OS zu zwingen, die App nach dem Arbeitsspeicher zu beenden.
+    // Memory holds one decoded bitmap per tile — with a lot of zoom/pan that
+    // grows very large very fast. The tile cache lives on disk (TileCache): when
+    // memory gets tight, clear here first as well and read again from there, rather than
+    // forcing the OS to kill the app over its memory.
     public static void ClearMemory() => Mem.Clear();
 
     // Tile sources the offline pack can take: the built-in servers and the one set in map.tile_url.

@@ -18,12 +18,12 @@ using AprsControl.Services;
 namespace AprsControl.Desktop.Views;
 
 /// <summary>
-/// 지도 뷰. Canvas에 래스터 타일을 직접 배치한 슬리피 맵 위에
-/// 국 항적과 내 좌표·관측 국 핀을 그린다.
+/// Map view. Over a slippy map of raster tiles placed directly on a Canvas, draws
+/// station tracks and pins for our own position and heard stations.
 /// </summary>
 public partial class MapView : UserControl
 {
-    // 타일 fetch는 비동기이므로 도착 시 타일 캔버스만 다시 그린다.
+    // Tile fetches are async, so only the tile canvas is redrawn when a tile arrives.
     private void QueueTileRefresh()
     {
         // Coalesces bursts of tile arrivals into one redraw. The flag is cleared inside the posted
@@ -40,7 +40,7 @@ public partial class MapView : UserControl
         }, DispatcherPriority.Background);
     }
 
-    // 뷰가 처음 크기를 얻으면 전체 마커가 들어오는 줌/중심으로 맞춘다
+    // When the view first gets a size, sets the zoom/center so all markers fit
     private void FitToPoints()
     {
         // With no points, the view shows the whole world at zoom 2 centered on 0,0.
@@ -52,7 +52,7 @@ public partial class MapView : UserControl
         // Before the view has a usable size there is nothing to measure against, so a fixed zoom
         // of 6 is used.
         if (_viewW < 40 || _viewH < 40) { _zoom = 6; return; }
-        // 전체 마커가 화면의 85% 이내에 들어가는 가장 높은 줌
+        // Highest zoom at which all markers fit within 85% of the view
         int z = MapTiles.MaxZoom;
         // Walks down from zoom 18 and stops at the first zoom where the bounding box fits within
         // 85% of the view in both axes. The loop never tests below 4; if nothing fits, z ends at
@@ -65,7 +65,7 @@ public partial class MapView : UserControl
             double dy = Math.Abs(MapTiles.LatToY(minLat, z) - MapTiles.LatToY(maxLat, z)) * MapTiles.TileSize;
             if (dx < _viewW * 0.85 && dy < _viewH * 0.85) break;
         }
-        // 단일 마커면 11로 맞춘다
+        // A single marker gets zoom 11
         _zoom = _points.Count == 1 ? 11 : Math.Clamp(z, MapTiles.MinZoom, MapTiles.MaxZoom);
     }
 
@@ -101,7 +101,7 @@ public partial class MapView : UserControl
     {
         var (x1, y1) = Project(a.Lat, a.Lon);
         var (x2, y2) = Project(b.Lat, b.Lon);
-        // 어두운 외곽선 위에 밝은 분홍 선을 겹쳐 그려 지도 위에서도 잘 보이게 한다.
+        // A bright pink line drawn over a dark outline stays easy to see on the map.
         var halo = new Avalonia.Controls.Shapes.Line { StartPoint = new(x1, y1), EndPoint = new(x2, y2) };
         halo.Stroke = new SolidColorBrush(Avalonia.Media.Color.Parse("#04101A"));
         halo.StrokeThickness = 4.4; halo.Opacity = 0.75;
@@ -113,8 +113,8 @@ public partial class MapView : UserControl
         TrackCanvas.Children.Add(line);
     }
 
-    /// <summary>보이는 창을 덮는 슬리피 타일 격자를 그린다.
-    /// 타일은 받는 대로 채워지고, 없는 칸은 배경색이다.</summary>
+    /// <summary>Draws the slippy tile grid that covers the visible window.
+    /// Tiles fill in as they arrive; missing cells show the background color.</summary>
     private void RenderTiles()
     {
         TileCanvas.Children.Clear();
@@ -137,9 +137,9 @@ public partial class MapView : UserControl
                 // Wraps the tile column into 0..n-1 so panning past the antimeridian repeats the
                 // world. Adding n before the second modulo keeps negative columns positive: at
                 // zoom 2 (n=4), tx=-1 gives ((-1%4)+4)%4 = 3.
-                int wx = ((tx % n) + n) % n;   // 경도는 이어진 세계라 감싸고, 위도는 끝에서 멈춘다
+                int wx = ((tx % n) + n) % n;   // Longitude wraps around the world; latitude stops at the edge
                 double px = originX + tx * MapTiles.TileSize, py = originY + ty * MapTiles.TileSize;
-                // 다운로드가 끝나기 전까지는 그리지 않는다.
+                // Nothing is drawn until the download has finished.
                 var bmp = MapTiles.Get(_layer, _zoom, wx, ty, QueueTileRefresh);
                 if (bmp == null) continue;
                 var img = new Image { Width = MapTiles.TileSize, Height = MapTiles.TileSize, Source = bmp };
@@ -176,7 +176,7 @@ public partial class MapView : UserControl
         switch (p.Kind)
         {
             case PinKind.Qth:
-                // 내 좌표: 어두운 원 위에 흰 배지 원을 깔고 그 위에 노란 별을 그린다.
+                // Own position: a white badge circle on a dark circle, with a yellow star on top.
                 bgSize = OwnStationStarSize + 8;
                 iconBg = new Avalonia.Controls.Shapes.Ellipse
                 {
@@ -208,7 +208,7 @@ public partial class MapView : UserControl
                 };
                 break;
             case PinKind.Person:
-                // ◆ 배지 — 일반 관측 국(원)과 모양으로 구분한다.
+                // ◆ badge — its shape sets it apart from ordinary heard stations (circles).
                 icon = new TextBlock { Text = "◆", FontSize = UiFonts.Subheading, Foreground = new SolidColorBrush(Avalonia.Media.Color.Parse("#F0B429")) };
                 break;
             default:
@@ -242,7 +242,7 @@ public partial class MapView : UserControl
         // sizes stay concentric.
         Canvas.SetLeft(icon, x - size / 2); Canvas.SetTop(icon, y - size / 2);
 
-        // 선택된 핀은 점선 링으로 강조한다.
+        // A selected pin is highlighted with a dashed ring.
         Control? selectionRing = null;
         if (IsSelected(p))
         {
@@ -258,7 +258,7 @@ public partial class MapView : UserControl
             Canvas.SetLeft(selectionRing, x - (size + 18) / 2); Canvas.SetTop(selectionRing, y - (size + 18) / 2);
         }
 
-        // messenger peer는 상태 링과 배지로 표시한다(BUSY면 주의색).
+        // A messenger peer gets a status ring and badge (warning color when BUSY).
         Control? peerRing = null;
         Control? peerBadge = null;
         if (p.Kind == PinKind.Station && p.IsMessengerPeer)
@@ -282,7 +282,7 @@ public partial class MapView : UserControl
             Canvas.SetTop(peerBadge, y - size / 2 - 8);
         }
 
-        // 비상 상태인 국에는 빨간 이중 링을 그린다.
+        // A station in emergency gets a red double ring.
         Control? emergencyRing = null;
         Control? emergencyAreaRing = null;
         if (p.Kind == PinKind.Station && p.IsEmergency)
@@ -357,11 +357,11 @@ public partial class MapView : UserControl
             Padding = new Thickness(4, 1),
             Child = labelStack,
         };
-        // 내 좌표 라벨은 배경 원 바깥에 둔다.
+        // The own-position label sits outside the background circle.
         double labelOffset = p.Kind == PinKind.Qth ? bgSize / 2 + 6 : 10;
         Canvas.SetLeft(label, x + labelOffset); Canvas.SetTop(label, y - 8);
 
-        // 호버 툴팁 — 국이면 상태 요약까지
+        // Hover tooltip — for a station, with a status summary too
         if (p.Kind == PinKind.Station)
         {
             string tip;
@@ -388,7 +388,7 @@ public partial class MapView : UserControl
             ToolTip.SetTip(label, tip);
         }
 
-        // 클릭은 상세 팝업, 호버는 핀 강조.
+        // Click opens the detail popup, hover highlights the pin.
         icon.Cursor = new Avalonia.Input.Cursor(StandardCursorType.Hand);
         label.Cursor = new Avalonia.Input.Cursor(StandardCursorType.Hand);
         // Both the icon and the label react to press and hover, and both highlight the icon, so
@@ -401,7 +401,7 @@ public partial class MapView : UserControl
         icon.PointerExited += (_, _) => HoverPin(icon, false);
         label.PointerExited += (_, _) => HoverPin(icon, false);
 
-        // 우클릭 컨텍스트 메뉴 — 국 핀만.
+        // Right-click context menu — station pins only.
         if (p.Kind == PinKind.Station && !string.IsNullOrEmpty(p.Callsign))
         {
             // One menu instance is shared by the icon and the label.

@@ -361,7 +361,7 @@ public partial class SetupView : UserControl
         // lost on the next save.
         if (ports.Count == 0) box.Items.Add(NewItem(Tr("Setup.Common.NoPorts"), selected));
         foreach (var p in ports) box.Items.Add(NewItem(p, p));
-        // gespeicherter Port ist meist cu.*: in der Liste das zughörige cu.* bevorzugen
+        // The saved port is usually cu.*: prefer the matching cu.* in the list
         SelectByTag(box, SerialPortEnumerator.PreferCalloutDevice(selected), true);
     }
 
@@ -429,7 +429,7 @@ public partial class SetupView : UserControl
         SelectByTag(box, selected, add: true);
     }
 
-    /// Wie <see cref="FillOptions"/>, aber mit Klartext-Bezeichnung je Eintrag (Tag = technischer Wert).
+    /// Like <see cref="FillOptions"/>, but with a plain-text label per entry (Tag = technical value).
     private static void FillTaggedOptions(
         ComboBox box, IEnumerable<(string Text, string Value)> values, string? selected)
     {

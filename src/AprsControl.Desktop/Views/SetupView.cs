@@ -42,7 +42,7 @@ public partial class SetupView : UserControl
         // Picking the profile that is already active is not a switch, so the form is not saved and
         // the hub is not asked to change anything.
         if (string.Equals(newId, store.ActiveId, StringComparison.OrdinalIgnoreCase))
-            return; // rechargement de la liste - pas un vrai changement
+            return; // list reload - not a real change
 
         // The current form is saved before switching so unsaved edits are not lost. On a port
         // conflict nothing is switched and the combo is reloaded so it shows the active profile
@@ -273,8 +273,8 @@ public partial class SetupView : UserControl
     }
 
     /// <summary>
-    /// Ecrit le formulaire actif dans settings. Retourne un message en cas de conflit de port,
-    /// sinon null.
+    /// Writes the active form to settings. Returns a message on a port conflict,
+    /// otherwise null.
     /// </summary>
     private string? PersistRadioSettings()
     {
@@ -311,7 +311,7 @@ public partial class SetupView : UserControl
             TagOf(SoundInterfaceBox)));
         // The embedded soundmodem always listens on 18501. The soundcard and direwolf cases below
         // point tnc.port at the same value, so the two must stay equal.
-        s.Set("soundcard.kiss_port", "18501"); // port KISS interne - utilisateur ne change pas
+        s.Set("soundcard.kiss_port", "18501"); // internal KISS port - the user does not change it
         s.SetBool("soundcard.managed", true);
         s.Set("soundcard.kiss_txdelay", (ScKissTxDelayBox.Text ?? "").Trim());
         s.Set("soundcard.kiss_persist", (ScKissPersistBox.Text ?? "").Trim());
@@ -323,7 +323,7 @@ public partial class SetupView : UserControl
         if (!string.IsNullOrWhiteSpace(kenwoodModel))
             s.Set("tnc.kenwood_model", kenwoodModel);
 
-        // RF : pour VARA, le debit est derive du profil plus bas.
+        // RF: for VARA, the baud rate is derived from the profile below.
         if (!VaraModem.IsVaraType(type))
             s.Set("rf.baud", TagOf(RfBaudBox) ?? "1200");
         switch (type)
@@ -350,7 +350,7 @@ public partial class SetupView : UserControl
                 break;
             case "soundcard":
             case "direwolf":
-                // Port TCP fixe (18501) ; l'utilisateur ne change pas.
+                // Fixed TCP port (18501); the user does not change it.
                 s.Set("tnc.host", "127.0.0.1");
                 s.Set("tnc.port", 18501.ToString());
                 break;
@@ -396,7 +396,7 @@ public partial class SetupView : UserControl
                 break;
         }
 
-        // Emetteur CAT independant du type TNC (actif si PTT = CAT).
+        // CAT transmitter, independent of the TNC type (active if PTT = CAT).
         var hamlibModel = SelectedHamlibModel();
         var setupLayout = CurrentInterfaceLayout();
         // CAT is only enabled when the interface layout shows the radio CAT section and PTT is set
@@ -422,7 +422,7 @@ public partial class SetupView : UserControl
             // unconfirmed.
             s.SetBool("hamlib.model_confirmed", false);
         }
-        // Soundmodem embarque : frequence prise du champ de la colonne emetteur.
+        // Embedded soundmodem: frequency taken from the transmitter column field.
         if (type == "soundcard" || type == "direwolf")
             s.Set("tnc.freq_hz", TagOf(HamlibFreqBox) ?? "144390000");
         return null;
@@ -447,7 +447,7 @@ public partial class SetupView : UserControl
         var type = TagOf(TncTypeBox) ?? "none";
         s.SetBool("beacon.position_enabled", BeaconPosBox.IsChecked == true);
 
-        // Suivi station/GPS.
+        // Station/GPS tracking.
         s.SetBool("gps.enabled", GpsEnableBox?.IsChecked == true);
         if (GpsPortBox is not null) s.Set("gps.port", SerialPortEnumerator.PreferCalloutDevice(TagOf(GpsPortBox) ?? ""));
         if (GpsBaudBox is not null) s.Set("gps.baud", TagOf(GpsBaudBox) ?? 4800.ToString());
@@ -458,15 +458,15 @@ public partial class SetupView : UserControl
         if (!string.IsNullOrWhiteSpace(BeaconCommentBox.Text))
             s.Set("beacon.comment", BeaconCommentBox.Text.Trim());
 
-        // Balise : symbole APRS (table + code) depuis la grille.
+        // Beacon: APRS symbol (table + code) from the grid.
         var symbol = AprsSymbols.ByTag(TagOf(SymbolBox)) ?? AprsSymbols.Fallback;
         s.Set("beacon.symbol_table", symbol.Table.ToString());
         s.Set("beacon.symbol_code", symbol.Code.ToString());
 
-        // Persistance stations : minutes avant suppression.
+        // Station persistence: minutes before removal.
         App.Services.Hub.StationPersistenceMinutes = int.TryParse(TagOf(TacticalTimeoutBox), out var persistMinutes) ? persistMinutes : 60;
 
-        // Mode carte offline : pris en compte a chaud (prochaine tuile demandee).
+        // Offline map mode: applied live (from the next requested tile).
         var offlineMode = TagOf(OfflineModeBox) ?? "auto";
         s.Set("map.offline_mode", offlineMode);
         s.Set("map.offline_radius_km", TagOf(OfflineRadiusBox) ?? 50.ToString());
@@ -476,10 +476,10 @@ public partial class SetupView : UserControl
         // without a restart.
         App.Services.Maps.Mode = AprsControl.Core.Maps.MapOfflineModeParser.Parse(offlineMode);
 
-        // Chat : son d'arrivee.
+        // Chat: arrival sound.
         s.SetBool("chat.sound_enabled", ChatSoundBox.IsChecked == true);
 
-        // Reseau mondial APRS-IS : actif + serveur + port + passcode.
+        // Worldwide APRS-IS network: enabled + server + port + passcode.
         var aprsIsEnabled = IsEnabledBox.IsChecked == true;
         s.SetBool("aprsis.enabled", aprsIsEnabled);
         s.Set("aprsis.filter_scope", TagOf(IsReceiveScopeBox) ?? "city");
@@ -488,7 +488,7 @@ public partial class SetupView : UserControl
         // Only ports 1 to 65535 are accepted; anything else is stored as 14580.
         s.Set("aprsis.port", int.TryParse(isPortText, out var isPort) && isPort is > 0 and <= 65535
             ? isPort.ToString(CultureInfo.InvariantCulture) : 14580.ToString());
-        // Passcode : champ manuel sinon calcul depuis l'indicatif.
+        // Passcode: manual field, otherwise computed from the callsign.
         if (int.TryParse((IsPasscodeBox.Text ?? "").Trim(), NumberStyles.Integer,
                 CultureInfo.InvariantCulture, out var manualPasscode))
         {
@@ -515,9 +515,9 @@ public partial class SetupView : UserControl
         // values.
         RefreshIsFilterPreview();
 
-        // Digipeating transparent : reserve aux radios qui le supportent.
+        // Transparent digipeating: only for radios that support it.
         var digiAllowed = StationHub.SupportsTransparentDigipeating(type, TagOf(KenwoodModelBox));
-        // VARA : pas de digipeating transparent (path = destination directe).
+        // VARA: no transparent digipeating (path = direct destination).
         if (!VaraModem.ForcesDirectRfPath(type))
         {
             // Digipeating is stored as enabled only if the radio supports transparent digipeating
@@ -533,15 +533,15 @@ public partial class SetupView : UserControl
 
     private void SaveRelay_Click(object? sender, RoutedEventArgs e)
     {
-        // ── validation AVANT d'ecrire quoi que ce soit ──
+        // ── validation BEFORE anything is written ──
         if (!int.TryParse(RelayWindowBox.Text, out var window) || window is < 1 or > 180)
         {
             RelayStatus.Text = Tr("Setup.Relay.WindowInvalid");
             return;
         }
 
-        // Chemin d'emission : chaque saut doit etre une adresse AX.25 valide, sans alias
-        // reserve APRS-IS (NOGATE, RFONLY, TCPIP, TCPXX, q-construct).
+        // Transmit path: every hop must be a valid AX.25 address, with no alias
+        // reserved for APRS-IS (NOGATE, RFONLY, TCPIP, TCPXX, q-construct).
         var path = (RelayPathBox.Text ?? "").Trim().ToUpperInvariant();
         AprsControl.Core.Ax25.Ax25Address addr = default;
         // An empty path has no hops, so it passes validation and is stored as an empty string.
@@ -560,7 +560,7 @@ public partial class SetupView : UserControl
             }
         }
 
-        // Reglages passerelle partages avec le dialogue dedie.
+        // Gateway settings shared with the dedicated dialog.
         if (!TryWriteRelayGatewaySettings()) return;
         var set = App.Services.Hub.Settings;
         set.SetBool("message_relay.enabled", RelayEnabledBox.IsChecked == true);
