@@ -75,6 +75,37 @@ public sealed class ShellTests
     }
 
     [AvaloniaFact]
+    public void TheFirstOnboardingGivesTheIcs213DraftItsCallsign()
+    {
+        var settings = App.Services.Hub.Settings;
+        settings.Set("onboarding.done", "0");
+        settings.Set("station.call", "NOCALL");
+        OnboardingWindow? onboarding = null;
+        using var watch = Window.WindowOpenedEvent.AddClassHandler(typeof(OnboardingWindow), (s, _) => onboarding = (OnboardingWindow)s!);
+        try
+        {
+            var window = OpenMainWindow();
+            foreach (var (box, text) in new[] { ("CallBox", "k1abc"), ("LatBox", "40.7128"), ("LonBox", "-74.006") })
+                onboarding!.FindControl<TextBox>(box)!.Text = text;
+            onboarding!.GetLogicalDescendants().OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            window.FindControl<Button>("NavLists")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+
+            var lists = window.GetLogicalDescendants().OfType<ListsView>().Single();
+            Assert.Equal("K1ABC", lists.FindControl<TextBox>("IcsFrom")!.Text);
+            Assert.Contains("K1ABC", lists.FindControl<TextBox>("IcsPreview")!.Text);
+        }
+        finally
+        {
+            settings.Set("onboarding.done", "1");
+            settings.Set("station.call", "N0CALL");
+            settings.Set("station.name", "Test station");
+            settings.Set("station.lat", "4.6");
+            settings.Set("station.lon", "-74.1");
+        }
+    }
+
+    [AvaloniaFact]
     public void SetupAppearanceSwitchesThemeAndLanguageLive()
     {
         var window = OpenMainWindow();
@@ -120,8 +151,9 @@ public sealed class ShellTests
         var window = OpenMainWindow();
         await hub.StartAsync();
         await hub.ApplyLiveSettingsAsync();
-        Pump(() => !links.IsEmpty && window.FindControl<TextBlock>("RadioDetailText")!.Text == $"KISS 127.0.0.1:{port}");
-        Assert.Equal(App.Tr("MainWindow.Status.Connected"), window.FindControl<TextBlock>("RadioStateText")!.Text);
+        // The link is accepted before the hub reports it connected; the chip follows both.
+        Pump(() => !links.IsEmpty && window.FindControl<TextBlock>("RadioDetailText")!.Text == $"KISS 127.0.0.1:{port}"
+            && window.FindControl<TextBlock>("RadioStateText")!.Text == App.Tr("MainWindow.Status.Connected"));
 
         Assert.True(Ax25Frame.TryParseTnc2("K1XYZ>APZMSG::N0CALL   :are you there{3", out var frame));
         var kiss = KissFramer.Encode(frame!.Encode());

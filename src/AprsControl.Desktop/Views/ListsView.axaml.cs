@@ -444,6 +444,17 @@ public partial class ListsView : UserControl
         SetTransferStatus("");
     }
 
+    /// <summary>
+    /// Gives the draft the callsign that onboarding stored after the draft was made; a From other
+    /// than <paramref name="oldCall"/> was typed by the user and stays.
+    /// </summary>
+    public void RenewDraftFrom(string oldCall)
+    {
+        if (_icsReadOnly || IcsFrom.Text != oldCall) return;
+        IcsFrom.Text = App.Services.Hub.Settings.Get("station.call", "NOCALL");
+        IcsPreview.Text = ReadIcs213().ExportPlainText();
+    }
+
     private void ShowMailboxRow(TacticalPackRow row)
     {
         _openPack = row;

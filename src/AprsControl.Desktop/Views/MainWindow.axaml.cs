@@ -906,6 +906,8 @@ public partial class MainWindow : Window
 
         var dlg = new OnboardingWindow();
         await dlg.ShowDialog(this);
+        // The Emergency draft was made before the callsign was stored.
+        ActiveLists.RenewDraftFrom(call);
     }
 
     private Button NavButtonFor(string tag) => tag switch
